@@ -21,11 +21,11 @@ namespace PlayBoxUninstall
             try
             {
                 // 1) Desktop shortcut sil
-                string desktopShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "KairoBox.lnk");
+                string desktopShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "RenlaFen.lnk");
                 if (File.Exists(desktopShortcut)) File.Delete(desktopShortcut);
 
                 // 2) Start Menu qovluq və qısayol sil
-                string startMenuFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "KairoBox");
+                string startMenuFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "RenlaFen");
                 if (Directory.Exists(startMenuFolder)) Directory.Delete(startMenuFolder, true);
             }
             catch { }
@@ -33,14 +33,14 @@ namespace PlayBoxUninstall
             try
             {
                 // 3) Uninstall qeydiyyatini sil
-                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\KairoBox", false);
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RenlaFen", false);
             }
             catch { }
 
             try
             {
-                // 4) İşləyən KairoBox prosesini öldür
-                foreach (var p in Process.GetProcessesByName("KairoBox"))
+                // 4) İşləyən RenlaFen prosesini öldür
+                foreach (var p in Process.GetProcessesByName("RenlaFen"))
                 {
                     // Each kill has its own catch so one process that cannot be ended does not
                     // stop the rest; the short wait lets its files unlock before the folder is
