@@ -148,6 +148,88 @@ namespace LorvaRen
         }
 
         /// <summary>
+        /// Hidden window + pixel format + WGL context, current on the calling thread. ctxType 3
+        /// (libretro OPENGL_CORE) asks wglCreateContextAttribsARB for a major.minor core profile;
+        /// ctxType 1 keeps the legacy context. depth/stencil decide the FBO's renderbuffer.
+        /// </summary>
+        public unsafe bool Create(uint ctxType, uint major, uint minor, bool depth, bool stencil)
+        {
+            wantDepth = depth;
+            wantStencil = stencil;
+            try
+            {
+                // WS_POPUP, never shown: the context only renders into our FBO.
+                hwnd = CreateWindowEx(0, "STATIC", "", 0x80000000, 0, 0, 16, 16, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                if (hwnd == IntPtr.Zero) { LastError = "CreateWindowEx " + Marshal.GetLastWin32Error(); return false; }
+                hdc = GetDC(hwnd);
+
+                PIXELFORMATDESCRIPTOR pfd = new PIXELFORMATDESCRIPTOR();
+                pfd.nSize = (ushort)Marshal.SizeOf(typeof(PIXELFORMATDESCRIPTOR));
+                pfd.nVersion = 1;
+                pfd.dwFlags = 0x04 | 0x20 | 0x01;   // PFD_DRAW_TO_WINDOW | PFD_SUPPORT_OPENGL | PFD_DOUBLEBUFFER
+                pfd.iPixelType = 0;                 // PFD_TYPE_RGBA
+                pfd.cColorBits = 32;
+                pfd.cAlphaBits = 8;
+                pfd.cDepthBits = 24;
+                pfd.cStencilBits = 8;
+                int fmt = ChoosePixelFormat(hdc, ref pfd);
+                if (fmt == 0 || !SetPixelFormat(hdc, fmt, ref pfd)) { LastError = "SetPixelFormat failed"; return false; }
+
+                ctx = wglCreateContext(hdc);
+                if (ctx == IntPtr.Zero || !wglMakeCurrent(hdc, ctx)) { LastError = "wglCreateContext failed"; return false; }
+
+                if (ctxType == 3)
+                {
+                    // wglCreateContextAttribsARB only resolves while a (legacy) context is current.
+                    DCreateAttribs createAttribs = Load<DCreateAttribs>("wglCreateContextAttribsARB");
+                    if (createAttribs == null) { LastError = "wglCreateContextAttribsARB missing"; return false; }
+                    int* attribs = stackalloc int[7];
+                    attribs[0] = 0x2091; attribs[1] = (int)major;   // WGL_CONTEXT_MAJOR_VERSION_ARB
+                    attribs[2] = 0x2092; attribs[3] = (int)minor;   // WGL_CONTEXT_MINOR_VERSION_ARB
+                    attribs[4] = 0x9126; attribs[5] = 0x1;          // WGL_CONTEXT_PROFILE_MASK_ARB = CORE
+                    attribs[6] = 0;
+                    IntPtr coreCtx = createAttribs(hdc, IntPtr.Zero, attribs);
+                    if (coreCtx == IntPtr.Zero) { LastError = "GL " + major + "." + minor + " core context failed"; return false; }
+                    wglMakeCurrent(IntPtr.Zero, IntPtr.Zero);
+                    wglDeleteContext(ctx);
+                    ctx = coreCtx;
+                    if (!wglMakeCurrent(hdc, ctx)) { LastError = "wglMakeCurrent failed"; return false; }
+                }
+
+                glGenFramebuffers = Load<DGenFb>("glGenFramebuffers");
+                glBindFramebuffer = Load<DBindFb>("glBindFramebuffer");
+                glDeleteFramebuffers = Load<DDelFb>("glDeleteFramebuffers");
+                glFramebufferTexture2D = Load<DFbTex>("glFramebufferTexture2D");
+                glGenRenderbuffers = Load<DGenRb>("glGenRenderbuffers");
+                glBindRenderbuffer = Load<DBindRb>("glBindRenderbuffer");
+                glDeleteRenderbuffers = Load<DDelRb>("glDeleteRenderbuffers");
+                glRenderbufferStorage = Load<DRbStorage>("glRenderbufferStorage");
+                glFramebufferRenderbuffer = Load<DFbRb>("glFramebufferRenderbuffer");
+                glCheckFramebufferStatus = Load<DCheckFb>("glCheckFramebufferStatus");
+                glGenBuffers = Load<DGenBuf>("glGenBuffers");
+                glBindBuffer = Load<DBindBuf>("glBindBuffer");
+                glDeleteBuffers = Load<DDelBuf>("glDeleteBuffers");
+                glBufferData = Load<DBufData>("glBufferData");
+                glMapBuffer = Load<DMapBuf>("glMapBuffer");
+                glUnmapBuffer = Load<DUnmapBuf>("glUnmapBuffer");
+
+                // EnsureFbo and ReadFrame call these without a null check.
+                if (glGenFramebuffers == null || glBindFramebuffer == null || glFramebufferTexture2D == null
+                    || ((depth || stencil) && (glGenRenderbuffers == null || glBindRenderbuffer == null || glRenderbufferStorage == null || glFramebufferRenderbuffer == null)))
+                {
+                    LastError = "no framebuffer object support";
+                    return false;
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Fails without a context; the GL calls in this class assume a prior successful
         /// MakeCurrent on the calling thread.
         /// </summary>

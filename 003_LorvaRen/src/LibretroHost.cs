@@ -1716,6 +1716,95 @@ namespace LorvaRen
             return frames;
         }
 
+        private int audioSampleTick;
+
+        private unsafe void OnAudioSample(short left, short right)
+        {
+            if (suppressAudioCallback || AudioEngine == null) return;
+
+            // Fast-forward keeps every SpeedMultiplier-th sample, as the batch path does.
+            int speedMul = SpeedMultiplier;
+            if (speedMul > 1 && (++audioSampleTick % speedMul) != 0) return;
+
+            short* frame = stackalloc short[2];
+            frame[0] = left;
+            frame[1] = right;
+            AudioEngine.PushCoreStereoFrames(frame, 1);
+        }
+
+        private unsafe void OnVideoRefresh(IntPtr data, uint width, uint height, UIntPtr pitch)
+        {
+            int w = (int)width, h = (int)height;
+
+            // data == NULL is a duplicate frame (GET_CAN_DUPE): the front buffer stays as it is.
+            if (data != IntPtr.Zero && w > 0 && h > 0 && (long)w * h <= BackPixels.Length)
+            {
+                int[] dst = BackPixels;
+                int n = w * h;
+                fixed (int* pd = dst)
+                {
+                    if (data == (IntPtr)(-1))   // RETRO_HW_FRAME_BUFFER_VALID: the frame is in our GL framebuffer
+                    {
+                        var c = hwCtx;
+                        if (c == null) return;
+                        if (hwReadCap < n * 4)
+                        {
+                            if (hwReadPtr != IntPtr.Zero) Marshal.FreeHGlobal(hwReadPtr);
+                            hwReadPtr = Marshal.AllocHGlobal(n * 4);
+                            hwReadCap = n * 4;
+                        }
+                        // GL reads rows bottom-up, so a core drawing with a bottom-left origin needs the flip.
+                        c.ReadFrame(w, h, hwReadPtr, hwBottomLeft);
+                        int* ps = (int*)hwReadPtr;
+                        for (int i = 0; i < n; i++) pd[i] = ps[i] | unchecked((int)0xFF000000);   // FBO alpha is not opacity
+                    }
+                    else
+                    {
+                        byte* src = (byte*)data.ToPointer();
+                        long stride = (long)(ulong)pitch;
+                        if (PixelFormat == 1)   // XRGB8888
+                        {
+                            for (int y = 0; y < h; y++)
+                            {
+                                int* row = (int*)(src + y * stride);
+                                int* o = pd + y * w;
+                                for (int x = 0; x < w; x++) o[x] = row[x] | unchecked((int)0xFF000000);
+                            }
+                        }
+                        else   // 0 = 0RGB1555, 2 = RGB565
+                        {
+                            int[] lut = PixelFormat == 2 ? LutRgb565 : LutRgb1555;
+                            for (int y = 0; y < h; y++)
+                            {
+                                ushort* row = (ushort*)(src + y * stride);
+                                int* o = pd + y * w;
+                                for (int x = 0; x < w; x++) o[x] = lut[row[x]];
+                            }
+                        }
+                    }
+                }
+
+                // Swap the finished back buffer to the front; the window reads FrontPixels under FrameLock.
+                lock (FrameLock)
+                {
+                    BackPixels = FrontPixels;
+                    FrontPixels = dst;
+                    FrameWidth = w;
+                    FrameHeight = h;
+                    FrameSequence++;
+                }
+            }
+
+            // One frame per emulated frame (duplicates included) keeps the recording's 30 fps and the
+            // replay's 15 fps in step; run-ahead and cover-capture frames are not captured.
+            var cap = CaptureEngine;
+            if (cap != null && !suppressAudioCallback && !inCoverCapture && FrameWidth > 0 && FrameHeight > 0)
+            {
+                cap.SubmitVideoFrame(FrontPixels, FrameWidth, FrameHeight);
+                cap.SubmitReplayFrame(FrontPixels, FrameWidth, FrameHeight);
+            }
+        }
+
         public void ApplyCheatList(List<CheatEntry> cheats)
         {
             if (!IsGameRunning || retro_cheat_reset == null || retro_cheat_set == null) return;

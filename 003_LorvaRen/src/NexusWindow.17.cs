@@ -243,13 +243,13 @@ namespace LorvaRen
                 wasdKeyProfile = true;
                 LibraryHelper.SaveKeyBindings(baseDir, keyBindingsP1);
                 SavePersonalizationSettings();
-                SyncAllPs4InputConfigs(saveFile: true);
+                SyncAllPs4InputConfigs(forceOverwrite: true);
                 
                 string act;
                 if (host == null || !host.HardwareGamepadConnected) act = "";
                 else act = host.ConnectedPadLabel ?? "";
                 string acc = act;
-                ControllerBridge.SyncStandaloneControllerProfiles(baseDir, controllerProfiles, acc, saveFile: true);
+                ControllerBridge.SyncStandaloneControllerProfiles(baseDir, controllerProfiles, acc, forceOverwrite: true);
                 listeningSlot = -1;
                 listeningVisualIdx = -1;
                 refreshAllCaps();
@@ -358,8 +358,8 @@ namespace LorvaRen
                     Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center
                 }
             };
-            btnDone.MouseLeftButtonUp += (s, e) => { ConsoleSfx.PlayConfirm(host); SyncAllPs4InputConfigs(saveFile: true); dlg.Close(); };
-            dlg.Closed += (s, e) => { SyncAllPs4InputConfigs(saveFile: true); };
+            btnDone.MouseLeftButtonUp += (s, e) => { ConsoleSfx.PlayConfirm(host); SyncAllPs4InputConfigs(forceOverwrite: true); dlg.Close(); };
+            dlg.Closed += (s, e) => { SyncAllPs4InputConfigs(forceOverwrite: true); };
             actionBtns.Children.Add(btnReset);
             actionBtns.Children.Add(btnDone);
             DockPanel.SetDock(actionBtns, Dock.Right);

@@ -319,7 +319,7 @@ namespace LorvaRen {
                     e.Handled = true;
                     return;
                 }
-                if (e.Key == Key.Back && (Keyboard.Modifiers & ModifierKeys.Alt) != 0)
+                if (e.Key == Key.System && e.SystemKey == Key.Back)
                 {
                     ExitGameplayToLauncher();
                     e.Handled = true;
@@ -344,9 +344,9 @@ namespace LorvaRen {
                 e.Handled = true;
                 return;
             }
-            // The ordering matters. F9 is caught here as recording before the F2/F9 translation
-            // check further down, so that check only ever fires for F2. Likewise, F12 here takes
-            // precedence over Alt+F12 below.
+            // Plain F9 is caught here as recording; Shift+F9 goes on to the F2/F9 translation
+            // check further down. Alt+F12 arrives as Key.System (F12 in SystemKey), so F12 here
+            // leaves it to the Alt+F12 check below.
             if (e.Key == Key.F3 && !inGameplayView) {
                 OpenPlayBoxStoreDialog(null);
                 e.Handled = true;
@@ -357,7 +357,7 @@ namespace LorvaRen {
                 e.Handled = true;
                 return;
             }
-            if (e.Key == Key.F10 && inGameplayView) {
+            if ((e.Key == Key.F10 || e.SystemKey == Key.F10) && inGameplayView) {
                 OpenSaveSlotsGallery();
                 e.Handled = true;
                 return;
@@ -377,7 +377,7 @@ namespace LorvaRen {
                 e.Handled = true;
                 return;
             }
-            if (e.Key == Key.F9) {
+            if (e.Key == Key.F9 && (Keyboard.Modifiers & ModifierKeys.Shift) == 0) {
                 StartOrToggleRecordingFromAnywhere();
                 e.Handled = true;
                 return;
@@ -449,7 +449,7 @@ namespace LorvaRen {
                 e.Handled = true;
                 return;
             }
-            if (e.Key == Key.F12 && (Keyboard.Modifiers & ModifierKeys.Alt) != 0) {
+            if (e.Key == Key.System && e.SystemKey == Key.F12) {
                 SaveInstantReplayClip();
                 e.Handled = true;
                 return;

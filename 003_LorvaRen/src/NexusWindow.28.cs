@@ -29,6 +29,7 @@ namespace LorvaRen
                 Foreground = Brushes.White,
                 FontFamily = FontBody
             };
+            var ctx = new iv { owner = this, dlg = dlg };
 
             var outerBorder = new Border { BorderBrush = new SolidColorBrush(Color.FromArgb(255, 30, 38, 54)), BorderThickness = new Thickness(1), Padding = new Thickness(0) };
             var dualGrid = new Grid();
@@ -140,12 +141,14 @@ namespace LorvaRen
                 int count = VisualTreeHelper.GetChildrenCount(obj);
                 for (int i = 0; i < count; i++) collectTxt(VisualTreeHelper.GetChild(obj, i), sb);
             };
+            ctx.tbSetSearch = tbSetSearch; ctx.setSearchHint = setSearchHint; ctx.btnClearSetSearch = btnClearSetSearch; ctx.setSearchWrap = setSearchWrap; ctx.sp = sp; ctx.txtNoSetMatch = txtNoSetMatch; ctx.sv = sv; ctx.collectTxt = collectTxt;
 
             Action applyCatFilter = null;
-            // A non-empty query overrides the category filter. Every top-level child of sp,
-            // section headers included, is matched against the concatenated text of its TextBlocks
-            // and CheckBoxes. Clearing the query hands visibility back to applyCatFilter. The
-            // match is a case-insensitive substring test, so "sound" matches "Startup Boot Sound".
+            // A non-empty query overrides the category filter. Every card of sp is matched against
+            // the concatenated text of its TextBlocks and CheckBoxes (ctx.OnSearchTextChanged), and
+            // a section header stays only while its section has hits. Clearing the query hands
+            // visibility back to applyCatFilter. The match is a case-insensitive substring test,
+            // so "sound" matches "Startup Boot Sound".
             tbSetSearch.TextChanged += (s, e) => {
                 string q = tbSetSearch.Text.Trim().ToLower();
                 btnClearSetSearch.Visibility = string.IsNullOrEmpty(q) ? Visibility.Collapsed : Visibility.Visible;
@@ -155,28 +158,15 @@ namespace LorvaRen
                     if (applyCatFilter != null) applyCatFilter();
                     return;
                 }
-                // The no-match message is inserted lazily at index 0. Once inserted, it becomes a
-                // child of sp that syncNewToSection never assigns to a section, and the loop below
-                // skips it explicitly.
-                if (!sp.Children.Contains(txtNoSetMatch)) sp.Children.Insert(0, txtNoSetMatch);
-                int matchCount = 0;
-                foreach (UIElement el in sp.Children)
-                {
-                    if (el == txtNoSetMatch) continue;
-                    StringBuilder sb2 = new StringBuilder();
-                    collectTxt(el, sb2);
-                    bool isMatch = sb2.ToString().ToLower().Contains(q);
-                    el.Visibility = isMatch ? Visibility.Visible : Visibility.Collapsed;
-                    if (isMatch) matchCount++;
-                }
-                txtNoSetMatch.Visibility = matchCount > 0 ? Visibility.Collapsed : Visibility.Visible;
+                ctx.OnSearchTextChanged(s, e);
             };
 
             // PreviewKeyDown tunnels, so Escape and Ctrl+F work even while a TextBox has focus.
-            // The KeyDown handler at line 1327 only sees keys that were not handled here.
+            // Escape first clears a non-empty query and closes the dialog only when the query is
+            // empty. The KeyDown handler near the end only sees keys that were not handled here.
             dlg.PreviewKeyDown += (s, e) => {
-                if (e.Key == Key.Escape) { dlg.Close(); e.Handled = true; }
-                else if (e.Key == Key.F && Keyboard.Modifiers == ModifierKeys.Control) { tbSetSearch.Focus(); e.Handled = true; }
+                ctx.OnDialogKeyDown(s, e);
+                if (!e.Handled && e.Key == Key.Escape) { dlg.Close(); e.Handled = true; }
             };
 
             // Each setting card is assigned to a section by its index in sp.Children.
@@ -397,43 +387,27 @@ namespace LorvaRen
             string offLabel = StoreL("Sönülü", "Off", "Kapalı", "Выкл", "No");
 
             addSection(StoreL("Açılış Ekranı & PlayStation Menyu Səsləri", "Boot Screen & PlayStation Menu Audio", "Açılış Ekranı & PlayStation Menü Sesleri", "Экран запуска и звуки меню PlayStation", "Pantalla de Inicio y Sonidos PlayStation"));
-            var btnPreviewBoot = makeGlassChip("\uE890", StoreL("Önizlə", "Preview", "Önizle", "Тест", "Probar"), () => PreviewBootSplash());
-            addSettingToggle(StoreL("Açılış Ekranı (Boot Splash)", "Cinematic Boot Screen", "Açılış Ekranı (Boot Splash)", "Анимация запуска", "Pantalla de Inicio"), StoreL("Tətbiq açılarkən konsol loqosu və salamlama animasiyası", "Console emblem & greeting animation on app startup", "Uygulama açılırken konsol logosu ve karşılama animasyonu", "Анимация логотипа и приветствия при запуске", "Animación del logotipo al iniciar la app"), () => bootSplashOn, (v) => {
-                bootSplashOn = v;
-                SaveSettings();
+            var btnPreviewBoot = makeGlassChip("\uE890", StoreL("Önizlə", "Preview", "Önizle", "Тест", "Probar"), ctx.ShowBootSplash);
+            addSettingToggle(StoreL("Açılış Ekranı (Boot Splash)", "Cinematic Boot Screen", "Açılış Ekranı (Boot Splash)", "Анимация запуска", "Pantalla de Inicio"), StoreL("Tətbiq açılarkən konsol loqosu və salamlama animasiyası", "Console emblem & greeting animation on app startup", "Uygulama açılırken konsol logosu ve karşılama animasyonu", "Анимация логотипа и приветствия при запуске", "Animación del logotipo al iniciar la app"), () => bootSplashEnabled, (v) => {
+                bootSplashEnabled = v;
+                SavePersonalizationSettings();
             }, btnPreviewBoot);
 
-            var btnPlayChime = makeGlassChip("\uE768", StoreL("Dinlə", "Play", "Dinle", "Звук", "Oír"), () => PlayBootChime());
-            addSettingToggle(StoreL("Açılış Səsi (Boot Chime)", "Startup Boot Sound", "Açılış Sesi (Boot Chime)", "Звук запуска консоли", "Sonido de Inicio"), StoreL("PlayStation tipli stereo harmonik açılış melodiyası", "PlayStation-style stereo harmonic startup chime", "PlayStation tarzı stereo harmonik açılış melodisi", "Стерео-мелодия запуска в стиле PlayStation", "Melodía estéreo estilo PlayStation al iniciar"), () => bootChimeOn, (v) => {
-                bootChimeOn = v;
-                SaveSettings();
+            var btnPlayChime = makeGlassChip("\uE768", StoreL("Dinlə", "Play", "Dinle", "Звук", "Oír"), () => PreviewBootSound());
+            addSettingToggle(StoreL("Açılış Səsi (Boot Chime)", "Startup Boot Sound", "Açılış Sesi (Boot Chime)", "Звук запуска консоли", "Sonido de Inicio"), StoreL("PlayStation tipli stereo harmonik açılış melodiyası", "PlayStation-style stereo harmonic startup chime", "PlayStation tarzı stereo harmonik açılış melodisi", "Стерео-мелодия запуска в стиле PlayStation", "Melodía estéreo estilo PlayStation al iniciar"), () => bootSoundEnabled, (v) => {
+                bootSoundEnabled = v;
+                SavePersonalizationSettings();
             }, btnPlayChime);
 
             // Chosen media is copied into a per-kind library folder, and the returned copy's path
             // is what gets stored. Choosing the same file again therefore goes through
-            // CopyFileToMediaLibrary each time.
-            Func<string, string, string> copyToMediaLibrary = (sourcePath, kind) => CopyFileToMediaLibrary(sourcePath, kind);
-            Action<string, WrapPanel, Func<string>, Action<string>> refreshMediaChips = null;
-            // This rebuilds the chip list of saved files for one media kind. The chip whose path
-            // equals the current setting (ignoring case) gets a check icon and an accent border.
-            // Clicking a chip stores that path and rebuilds the list so the highlight moves. An
-            // empty library yields an empty wrap.
-            refreshMediaChips = (kind, wrap, getCur, setCur) => {
-                wrap.Children.Clear();
-                foreach (string file in GetMediaLibraryFiles(kind))
-                {
-                    string capFile = file;
-                    bool isActive = string.Equals(capFile, getCur(), StringComparison.OrdinalIgnoreCase);
-                    var chip = makeGlassChip(isActive ? "\uE73E" : "\uE8A5", Path.GetFileName(capFile), () => {
-                        setCur(capFile);
-                        refreshMediaChips(kind, wrap, getCur, setCur);
-                    });
-                    chip.Height = 26;
-                    chip.Margin = new Thickness(0, 0, 6, 6);
-                    if (isActive) chip.BorderBrush = accent;
-                    wrap.Children.Add(chip);
-                }
-            };
+            // CopyToMediaLibrary each time.
+            Func<string, string, string> copyToMediaLibrary = (sourcePath, kind) => CopyToMediaLibrary(sourcePath, kind);
+            // This rebuilds the chip row of saved files for one media kind (ctx.soundsChoose):
+            // clicking a chip stores that path, its ✕ deletes the file, and a current file from
+            // outside the library is copied in first.
+            Action<string, WrapPanel, Func<string>, Action<string>> refreshMediaChips = ctx.soundsChoose;
+            ctx.copyToMediaLibrary = copyToMediaLibrary; ctx.refreshMediaChips = refreshMediaChips; ctx.refreshAllSettingPills = refreshAllSettingPills; ctx.makeGlassChip = makeGlassChip;
 
             // --- Custom Startup Sound ---
             var bootSfxCard = new Border
@@ -448,7 +422,7 @@ namespace LorvaRen
             var bootSfxDock = new DockPanel();
             // The custom file name is shown only when the stored path is non-blank and the file
             // still exists. A path to a deleted file falls back to the built-in text.
-            Func<string> getBootSfxSubText = () => !string.IsNullOrWhiteSpace(customBootSfxPath) && File.Exists(customBootSfxPath) ? Path.GetFileName(customBootSfxPath) : StoreL("Daxili PS5 açılış səsi aktivdir • Öz MP3/WAV səsinizi seçə bilərsiniz", "Built-in PS5 chime • Pick your own MP3/WAV", "Dahili PS5 açılış sesi aktif • Kendi MP3/WAV sesinizi seçin", "Встроенный звук • Выберите свой MP3/WAV", "Sonido integrado • Elige tu MP3/WAV");
+            Func<string> getBootSfxSubText = () => !string.IsNullOrWhiteSpace(customBootSoundPath) && File.Exists(customBootSoundPath) ? Path.GetFileName(customBootSoundPath) : StoreL("Daxili PS5 açılış səsi aktivdir • Öz MP3/WAV səsinizi seçə bilərsiniz", "Built-in PS5 chime • Pick your own MP3/WAV", "Dahili PS5 açılış sesi aktif • Kendi MP3/WAV sesinizi seçin", "Встроенный звук • Выберите свой MP3/WAV", "Sonido integrado • Elige tu MP3/WAV");
             var bootSfxSub = new TextBlock
             {
                 Text = getBootSfxSubText(),
@@ -456,28 +430,19 @@ namespace LorvaRen
                 Foreground = new SolidColorBrush(Color.FromArgb(255, 134, 150, 178)),
                 Margin = new Thickness(0, 2, 0, 0)
             };
+            ctx.getBootSfxSubText = getBootSfxSubText; ctx.bootSfxSub = bootSfxSub;
             var bootSfxActions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            bootSfxActions.Children.Add(makeGlassChip("\uE8D6", StoreL("Səs Seç", "Choose", "Ses Seç", "Выбрать", "Elegir"), () => {
-                var sfxOfd = new WF.OpenFileDialog();
-                sfxOfd.Filter = "Audio Files|*.mp3;*.wav|All Files|*.*";
-                // The result is stored only on OK with an existing file. Cancel still refreshes
-                // the labels and every registered pill below.
-                if (sfxOfd.ShowDialog() == WF.DialogResult.OK && !string.IsNullOrWhiteSpace(sfxOfd.FileName) && File.Exists(sfxOfd.FileName)) {
-                    customBootSfxPath = copyToMediaLibrary(sfxOfd.FileName, "custom_boot_sfx");
-                    SaveSettings();
-                }
-                sfxOfd.Dispose();
-                bootSfxSub.Text = getBootSfxSubText();
-                foreach (var a in refreshAllSettingPills) a();
-            }));
-            var btnStopBootSfx = makeGlassChip("\uE71A", StoreL("Dayandır", "Stop", "Durdur", "Стоп", "Detener"), () => StopBootSound());
+            // The picked sound is refused when it cannot be read or is 0.05 s or shorter; an
+            // accepted one turns the boot sound on and is previewed.
+            bootSfxActions.Children.Add(makeGlassChip("\uE8D6", StoreL("Səs Seç", "Choose", "Ses Seç", "Выбрать", "Elegir"), ctx.openCustomBootSoundPickerFlow));
+            var btnStopBootSfx = makeGlassChip("\uE71A", StoreL("Dayandır", "Stop", "Durdur", "Стоп", "Detener"), () => StopBootSoundPreview());
             btnStopBootSfx.Margin = new Thickness(6, 0, 0, 0);
             bootSfxActions.Children.Add(btnStopBootSfx);
             var btnResetBootSfx = makeGlassChip("\uE711", StoreL("Sıfırla", "Default", "Sıfırla", "Сброс", "Restablecer"), () => {
                 // An empty string means "use the built-in sound". Every subtitle check treats a
                 // blank path as the default.
-                customBootSfxPath = "";
-                SaveSettings();
+                customBootSoundPath = "";
+                SavePersonalizationSettings();
                 bootSfxSub.Text = getBootSfxSubText();
                 foreach (var a in refreshAllSettingPills) a();
             });
@@ -492,11 +457,8 @@ namespace LorvaRen
             bootSfxDock.Children.Add(bootSfxTextCol);
 
             var bootSfxSavedWrap = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-            Action refreshBootSfxChips = () => refreshMediaChips("custom_boot_sfx", bootSfxSavedWrap, () => customBootSfxPath, (path) => {
-                customBootSfxPath = path;
-                SaveSettings();
-                bootSfxSub.Text = getBootSfxSubText();
-            });
+            ctx.bootSfxSavedWrap = bootSfxSavedWrap;
+            Action refreshBootSfxChips = ctx.bootSfxPopulateSaved;
             refreshAllSettingPills.Add(refreshBootSfxChips);
             refreshBootSfxChips();
             var bootSfxStack = new StackPanel();
@@ -510,19 +472,19 @@ namespace LorvaRen
             var bootLimitPresets = new int[] { 3, 6, 10, 15, 30, 60 };
             // The option index and the preset table must keep the same order. For example, index 2
             // selects 10 seconds.
-            addSettingOptions(StoreL("Açılış Səsi Limiti", "Startup Sound Limit", "Açılış Sesi Limiti", "Лимит звука запуска", "Límite de Sonido"), StoreL("Açılış ekranı və səs limiti (saniyə)", "Boot splash and sound duration limit (seconds)", "Açılış ekranı ve ses sınırı (saniye)", "Длительность заставки и звука (секунды)", "Límite de pantalla y sonido (segundos)"), new string[] { "3s", "6s", "10s", "15s", "30s", "60s" }, () => Array.IndexOf(bootLimitPresets, bootLimitSecs), (v) => {
-                if (v >= 0 && v < bootLimitPresets.Length) bootLimitSecs = bootLimitPresets[v];
-                SaveSettings();
+            addSettingOptions(StoreL("Açılış Səsi Limiti", "Startup Sound Limit", "Açılış Sesi Limiti", "Лимит звука запуска", "Límite de Sonido"), StoreL("Açılış ekranı və səs limiti (saniyə)", "Boot splash and sound duration limit (seconds)", "Açılış ekranı ve ses sınırı (saniye)", "Длительность заставки и звука (секунды)", "Límite de pantalla y sonido (segundos)"), new string[] { "3s", "6s", "10s", "15s", "30s", "60s" }, () => Array.IndexOf(bootLimitPresets, customBootSoundLimitSeconds), (v) => {
+                if (v >= 0 && v < bootLimitPresets.Length) customBootSoundLimitSeconds = bootLimitPresets[v];
+                SavePersonalizationSettings();
             }, null);
 
-            addSettingOptions(StoreL("Limitə Çatanda", "When Limit Reached", "Limite Ulaşınca", "По достижении лимита", "Al alcanzar el límite"), StoreL("Qoyulan limitə çatanda mahnı dayansın yoxsa oxumağa davam etsin", "Stop the music at the limit or let it continue playing", "Belirlenen limite ulaşınca şarkı dursun mu devam mı etsin", "Остановить музыку на лимите или продолжить воспроизведение", "Detener la música al llegar al límite o continuar"), new string[] { StoreL("Dayansın", "Stop", "Dursun", "Остановить", "Detener"), StoreL("Davam etsin", "Continue", "Devam etsin", "Продолжить", "Continuar") }, () => bootLimitContinue ? 1 : 0, (v) => {
-                bootLimitContinue = v == 1;
-                SaveSettings();
+            addSettingOptions(StoreL("Limitə Çatanda", "When Limit Reached", "Limite Ulaşınca", "По достижении лимита", "Al alcanzar el límite"), StoreL("Qoyulan limitə çatanda mahnı dayansın yoxsa oxumağa davam etsin", "Stop the music at the limit or let it continue playing", "Belirlenen limite ulaşınca şarkı dursun mu devam mı etsin", "Остановить музыку на лимите или продолжить воспроизведение", "Detener la música al llegar al límite o continuar"), new string[] { StoreL("Dayansın", "Stop", "Dursun", "Остановить", "Detener"), StoreL("Davam etsin", "Continue", "Devam etsin", "Продолжить", "Continuar") }, () => customBootSoundContinueAfterLimit ? 1 : 0, (v) => {
+                customBootSoundContinueAfterLimit = v == 1;
+                SavePersonalizationSettings();
             }, null);
 
-            addSettingOptions(StoreL("Açılışı Keçəndə", "When Skipping Boot", "Açılışı Geçince", "При пропуске заставки", "Al omitir el inicio"), StoreL("Açılış ekranına basıb keçdikdə mahnı dayansın yoxsa davam etsin", "Stop the music or keep playing when clicking/skipping the boot screen", "Açılış ekranına basıp geçince şarkı dursun mu devam mı etsin", "Остановить музыку или продолжить при пропуске заставки", "Detener la música o continuar al omitir la pantalla de inicio"), new string[] { StoreL("Dayansın", "Stop", "Dursun", "Остановить", "Detener"), StoreL("Davam etsin", "Continue", "Devam etsin", "Продолжить", "Continuar") }, () => bootSkipContinue ? 1 : 0, (v) => {
-                bootSkipContinue = v == 1;
-                SaveSettings();
+            addSettingOptions(StoreL("Açılışı Keçəndə", "When Skipping Boot", "Açılışı Geçince", "При пропуске заставки", "Al omitir el inicio"), StoreL("Açılış ekranına basıb keçdikdə mahnı dayansın yoxsa davam etsin", "Stop the music or keep playing when clicking/skipping the boot screen", "Açılış ekranına basıp geçince şarkı dursun mu devam mı etsin", "Остановить музыку или продолжить при пропуске заставки", "Detener la música o continuar al omitir la pantalla de inicio"), new string[] { StoreL("Dayansın", "Stop", "Dursun", "Остановить", "Detener"), StoreL("Davam etsin", "Continue", "Devam etsin", "Продолжить", "Continuar") }, () => customBootSoundContinueOnSkip ? 1 : 0, (v) => {
+                customBootSoundContinueOnSkip = v == 1;
+                SavePersonalizationSettings();
             }, null);
 
             // --- Custom Startup Video ---
@@ -543,21 +505,14 @@ namespace LorvaRen
                 Foreground = new SolidColorBrush(Color.FromArgb(255, 134, 150, 178)),
                 Margin = new Thickness(0, 2, 0, 0)
             };
+            ctx.bootVidSub = bootVidSub;
             var bootVidActions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            bootVidActions.Children.Add(makeGlassChip("\uE714", StoreL("Video Seç", "Choose Video", "Video Seç", "Выбрать видео", "Elegir Video"), () => {
-                var vidOfd = new WF.OpenFileDialog();
-                vidOfd.Filter = "Video Files|*.mp4;*.wmv;*.mov;*.avi|All Files|*.*";
-                if (vidOfd.ShowDialog() == WF.DialogResult.OK && !string.IsNullOrWhiteSpace(vidOfd.FileName) && File.Exists(vidOfd.FileName)) {
-                    customBootVideoPath = copyToMediaLibrary(vidOfd.FileName, "custom_boot_video");
-                    SaveSettings();
-                }
-                vidOfd.Dispose();
-                bootVidSub.Text = !string.IsNullOrWhiteSpace(customBootVideoPath) && File.Exists(customBootVideoPath) ? Path.GetFileName(customBootVideoPath) + "  •  " + StoreL("Maks. 1 dəq (60s)", "Max 1 min (60s)", "Maks. 1 dk (60sn)", "Макс. 1 мин (60с)", "Máx. 1 min (60s)") : StoreL("Daxili PS5 animasiyası aktivdir • Öz açılış videonuzu seçə bilərsiniz (maks. 1 dəq)", "Built-in PS5 splash • Pick your own MP4/WMV/MOV/AVI (max 1 min)", "Dahili PS5 açılışı aktif • Kendi videonuzu seçin (maks. 1 dk)", "Встроенная заставка • Выберите своё видео (макс. 1 мин)", "Intro integrada • Elige tu video (máx. 1 min)");
-                foreach (var a in refreshAllSettingPills) a();
-            }));
+            // A video that probes longer than 60 s is refused. An accepted one clears the startup
+            // image, turns the splash on and previews it.
+            bootVidActions.Children.Add(makeGlassChip("\uE714", StoreL("Video Seç", "Choose Video", "Video Seç", "Выбрать видео", "Elegir Video"), ctx.openCustomBootVideoPickerFlow));
             var btnResetBootVid = makeGlassChip("\uE711", StoreL("Sıfırla", "Default", "Sıfırla", "Сброс", "Restablecer"), () => {
                 customBootVideoPath = "";
-                SaveSettings();
+                SavePersonalizationSettings();
                 bootVidSub.Text = StoreL("Daxili PS5 animasiyası aktivdir • Öz açılış videonuzu seçə bilərsiniz (maks. 1 dəq)", "Built-in PS5 splash • Pick your own MP4/WMV/MOV/AVI (max 1 min)", "Dahili PS5 açılışı aktif • Kendi videonuzu seçin (maks. 1 dk)", "Встроенная заставка • Выберите своё видео (макс. 1 мин)", "Intro integrada • Elige tu video (máx. 1 min)");
                 foreach (var a in refreshAllSettingPills) a();
             });
@@ -573,12 +528,10 @@ namespace LorvaRen
 
             var bootVidSavedWrap = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
             // The chip's setter writes the file name without checking that the file exists. Chips
-            // come only from the library listing.
-            Action refreshBootVidChips = () => refreshMediaChips("custom_boot_video", bootVidSavedWrap, () => customBootVideoPath, (path) => {
-                customBootVideoPath = path;
-                SaveSettings();
-                bootVidSub.Text = Path.GetFileName(path) + "  •  " + StoreL("Maks. 1 dəq (60s)", "Max 1 min (60s)", "Maks. 1 dk (60sn)", "Макс. 1 мин (60с)", "Máx. 1 min (60s)");
-            });
+            // come only from the library listing; deleting the active chip restores the built-in
+            // splash.
+            ctx.bootVidSavedWrap = bootVidSavedWrap;
+            Action refreshBootVidChips = ctx.bootVidPopulateSaved;
             refreshAllSettingPills.Add(refreshBootVidChips);
             refreshBootVidChips();
             var bootVidStack = new StackPanel();
@@ -606,21 +559,13 @@ namespace LorvaRen
                 Foreground = new SolidColorBrush(Color.FromArgb(255, 134, 150, 178)),
                 Margin = new Thickness(0, 2, 0, 0)
             };
+            ctx.getBootImgSubText = getBootImgSubText; ctx.bootImgSub = bootImgSub;
             var bootImgActions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            bootImgActions.Children.Add(makeGlassChip("\uEB9F", StoreL("Şəkil Seç", "Choose Image", "Görsel Seç", "Выбрать фото", "Elegir Imagen"), () => {
-                var imgOfd = new WF.OpenFileDialog();
-                imgOfd.Filter = "Image Files|*.png;*.jpg;*.jpeg|All Files|*.*";
-                if (imgOfd.ShowDialog() == WF.DialogResult.OK && !string.IsNullOrWhiteSpace(imgOfd.FileName) && File.Exists(imgOfd.FileName)) {
-                    customBootImagePath = copyToMediaLibrary(imgOfd.FileName, "custom_boot_image");
-                    SaveSettings();
-                }
-                imgOfd.Dispose();
-                bootImgSub.Text = getBootImgSubText();
-                foreach (var a in refreshAllSettingPills) a();
-            }));
+            // Picking an image clears the startup video, turns the splash on and previews it.
+            bootImgActions.Children.Add(makeGlassChip("\uEB9F", StoreL("Şəkil Seç", "Choose Image", "Görsel Seç", "Выбрать фото", "Elegir Imagen"), ctx.openCustomBootImagePickerFlow));
             var btnResetBootImg = makeGlassChip("\uE711", StoreL("Sıfırla", "Default", "Sıfırla", "Сброс", "Restablecer"), () => {
                 customBootImagePath = "";
-                SaveSettings();
+                SavePersonalizationSettings();
                 bootImgSub.Text = getBootImgSubText();
                 foreach (var a in refreshAllSettingPills) a();
             });
@@ -635,11 +580,8 @@ namespace LorvaRen
             bootImgDock.Children.Add(bootImgTextCol);
 
             var bootImgSavedWrap = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-            Action refreshBootImgChips = () => refreshMediaChips("custom_boot_image", bootImgSavedWrap, () => customBootImagePath, (path) => {
-                customBootImagePath = path;
-                SaveSettings();
-                bootImgSub.Text = getBootImgSubText();
-            });
+            ctx.bootImgSavedWrap = bootImgSavedWrap;
+            Action refreshBootImgChips = ctx.bootImgPopulateSaved;
             refreshAllSettingPills.Add(refreshBootImgChips);
             refreshBootImgChips();
             var bootImgStack = new StackPanel();
@@ -648,19 +590,19 @@ namespace LorvaRen
             bootImgCard.Child = bootImgStack;
             sp.Children.Add(bootImgCard);
 
-            addSettingOptions(StoreL("Açılış Videosu Səsi", "Startup Video Audio", "Açılış Videosu Sesi", "Звук видео запуска", "Audio del Video de Inicio"), StoreL("Özəl açılış videosu səsli yoxsa səssiz açılsın", "Play custom startup video with sound or muted", "Özel açılış videosu sesli mi sessiz mi açılsın", "Воспроизводить видео запуска со звуком или без звука", "Reproducir video de inicio con sonido o silenciado"), new string[] { StoreL("Səsli", "With Sound", "Sesli", "Со звуком", "Con sonido"), StoreL("Səssiz", "Muted", "Sessiz", "Без звука", "Silenciado") }, () => bootVideoMuted ? 1 : 0, (v) => {
-                bootVideoMuted = v == 1;
-                SaveSettings();
+            addSettingOptions(StoreL("Açılış Videosu Səsi", "Startup Video Audio", "Açılış Videosu Sesi", "Звук видео запуска", "Audio del Video de Inicio"), StoreL("Özəl açılış videosu səsli yoxsa səssiz açılsın", "Play custom startup video with sound or muted", "Özel açılış videosu sesli mi sessiz mi açılsın", "Воспроизводить видео запуска со звуком или без звука", "Reproducir video de inicio con sonido o silenciado"), new string[] { StoreL("Səsli", "With Sound", "Sesli", "Со звуком", "Con sonido"), StoreL("Səssiz", "Muted", "Sessiz", "Без звука", "Silenciado") }, () => customBootVideoMuted ? 1 : 0, (v) => {
+                customBootVideoMuted = v == 1;
+                SavePersonalizationSettings();
             }, null);
 
-            addSettingOptions(StoreL("Açılış Mahnısı Səsi", "Startup Song Audio", "Açılış Şarkısı Sesi", "Звук песни запуска", "Audio de Canción de Inicio"), StoreL("Özəl açılış mahnısı səsli yoxsa səssiz açılsın", "Play custom startup song with sound or muted", "Özel açılış şarkısı sesli mi sessiz mi açılsın", "Воспроизводить музыку запуска со звуком или без звука", "Reproducir canción de inicio con sonido o silenciada"), new string[] { StoreL("Səsli", "With Sound", "Sesli", "Со звуком", "Con sonido"), StoreL("Səssiz", "Muted", "Sessiz", "Без звука", "Silenciado") }, () => bootSongMuted ? 1 : 0, (v) => {
-                bootSongMuted = v == 1;
-                SaveSettings();
+            addSettingOptions(StoreL("Açılış Mahnısı Səsi", "Startup Song Audio", "Açılış Şarkısı Sesi", "Звук песни запуска", "Audio de Canción de Inicio"), StoreL("Özəl açılış mahnısı səsli yoxsa səssiz açılsın", "Play custom startup song with sound or muted", "Özel açılış şarkısı sesli mi sessiz mi açılsın", "Воспроизводить музыку запуска со звуком или без звука", "Reproducir canción de inicio con sonido o silenciada"), new string[] { StoreL("Səsli", "With Sound", "Sesli", "Со звуком", "Con sonido"), StoreL("Səssiz", "Muted", "Sessiz", "Без звука", "Silenciado") }, () => customBootSoundMuted ? 1 : 0, (v) => {
+                customBootSoundMuted = v == 1;
+                SavePersonalizationSettings();
             }, null);
 
-            addSettingToggle(StoreL("Menyu Səsləri (UI SFX)", "Menu Navigation Sounds", "Menü Sesleri (UI SFX)", "Звуки навигации меню", "Sonidos de Menú"), StoreL("Oyun kartı, tab dəyişmə, açılış və geri dönüş səsləri", "Soft glass clicks on game select, tabs, confirm & back", "Kart seçimi, sekme geçişi, onay ve geri sesleri", "Мягкие звуки при выборе игр, вкладок и кнопок", "Sonidos suaves al navegar por juegos y pestañas"), () => uiSfxOn, (v) => {
-                uiSfxOn = v;
-                SaveSettings();
+            addSettingToggle(StoreL("Menyu Səsləri (UI SFX)", "Menu Navigation Sounds", "Menü Sesleri (UI SFX)", "Звуки навигации меню", "Sonidos de Menú"), StoreL("Oyun kartı, tab dəyişmə, açılış və geri dönüş səsləri", "Soft glass clicks on game select, tabs, confirm & back", "Kart seçimi, sekme geçişi, onay ve geri sesleri", "Мягкие звуки при выборе игр, вкладок и кнопок", "Sonidos suaves al navegar por juegos y pestañas"), () => menuSfxEnabled, (v) => {
+                menuSfxEnabled = v;
+                SavePersonalizationSettings();
             }, null);
 
             // This builds a reusable picker card for one short UI sound kind. applyPath stores and
@@ -683,7 +625,7 @@ namespace LorvaRen
 
                 Action<string> applyPath = (path) => {
                     setPath(path);
-                    SaveSettings();
+                    SavePersonalizationSettings();
                     subTxt.Text = !string.IsNullOrWhiteSpace(path) && File.Exists(path) ? Path.GetFileName(path) : sub;
                 };
                 Action refreshPicker = () => {
@@ -692,19 +634,18 @@ namespace LorvaRen
                     refreshMediaChips(kind, savedWrap, getPath, applyPath);
                 };
 
+                // The card's Choose refuses sounds longer than 1.5 s; Default previews the built-in one.
+                var cardCtx = new jb { ben = ctx, cardTitle = title, defaultSub = sub, saveBaseName = kind, setPath = applyPath, previewAct = preview, cSub = subTxt };
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 actions.Children.Add(makeGlassChip("\uE8D6", StoreL("Səs Seç", "Choose", "Ses Seç", "Выбрать", "Elegir"), () => {
-                    var sfxOfd = new WF.OpenFileDialog();
-                    sfxOfd.Filter = "Audio Files|*.mp3;*.wav|All Files|*.*";
-                    if (sfxOfd.ShowDialog() == WF.DialogResult.OK && !string.IsNullOrWhiteSpace(sfxOfd.FileName) && File.Exists(sfxOfd.FileName)) applyPath(copyToMediaLibrary(sfxOfd.FileName, kind));
-                    sfxOfd.Dispose();
+                    cardCtx.beo();
                     refreshPicker();
                 }));
                 var previewChip = makeGlassChip("\uE768", StoreL("Dinlə", "Play", "Dinle", "Звук", "Oír"), preview);
                 previewChip.Margin = new Thickness(6, 0, 0, 0);
                 actions.Children.Add(previewChip);
                 var resetChip = makeGlassChip("\uE711", StoreL("Sıfırla", "Default", "Sıfırla", "Сброс", "Restablecer"), () => {
-                    applyPath("");
+                    cardCtx.bep();
                     refreshPicker();
                 });
                 resetChip.Margin = new Thickness(6, 0, 0, 0);
@@ -727,25 +668,25 @@ namespace LorvaRen
                 sp.Children.Add(card);
             };
 
-            addSoundPicker(StoreL("Özəl Düymə / Klik Səsi (Maks. 1.5 san)", "Custom Button Click Sound (Max 1.5s)", "Özel Tuş / Tık Sesi (Maks. 1.5sn)", "Свой звук клика кнопок (Макс. 1.5с)", "Sonido de Botones Propio (Máx. 1.5s)"), StoreL("Daxili şüşə klik səsi • Öz qısa MP3/WAV klik səsinizi seçin", "Built-in glass click • Pick your own short MP3/WAV click", "Dahili cam tık sesi • Kendi kısa MP3/WAV sesinizi seçin", "Встроенный клик • Выберите свой короткий MP3/WAV", "Clic integrado • Elige tu MP3/WAV corto"), "custom_click_sfx", () => customClickSfxPath, (path) => { customClickSfxPath = path; }, () => PlayClickSfx());
-            addSoundPicker(StoreL("Özəl Tab Keçid Səsi — L1/R1 (Maks. 1.5 san)", "Custom Tab Switch Sound — L1/R1 (Max 1.5s)", "Özel Sekme Geçiş Sesi — L1/R1 (Maks. 1.5sn)", "Свой звук вкладок — L1/R1 (Макс. 1.5с)", "Sonido de Pestañas — L1/R1 (Máx. 1.5s)"), StoreL("Daxili kristal tab səsi • Öz qısa MP3/WAV səsinizi seçin", "Built-in crystal tab tone • Pick your own short MP3/WAV", "Dahili kristal sekme sesi • Kendi kısa MP3/WAV sesinizi seçin", "Встроенный звук вкладок • Выберите свой короткий MP3/WAV", "Tono cristal integrado • Elige tu MP3/WAV corto"), "custom_tab_sfx", () => customTabSfxPath, (path) => { customTabSfxPath = path; }, () => PlayTabSfx());
+            addSoundPicker(StoreL("Özəl Düymə / Klik Səsi (Maks. 1.5 san)", "Custom Button Click Sound (Max 1.5s)", "Özel Tuş / Tık Sesi (Maks. 1.5sn)", "Свой звук клика кнопок (Макс. 1.5с)", "Sonido de Botones Propio (Máx. 1.5s)"), StoreL("Daxili şüşə klik səsi • Öz qısa MP3/WAV klik səsinizi seçin", "Built-in glass click • Pick your own short MP3/WAV click", "Dahili cam tık sesi • Kendi kısa MP3/WAV sesinizi seçin", "Встроенный клик • Выберите свой короткий MP3/WAV", "Clic integrado • Elige tu MP3/WAV corto"), "custom_click_sfx", () => customClickSoundPath, (path) => { customClickSoundPath = path; }, () => PreviewClickSound());
+            addSoundPicker(StoreL("Özəl Tab Keçid Səsi — L1/R1 (Maks. 1.5 san)", "Custom Tab Switch Sound — L1/R1 (Max 1.5s)", "Özel Sekme Geçiş Sesi — L1/R1 (Maks. 1.5sn)", "Свой звук вкладок — L1/R1 (Макс. 1.5с)", "Sonido de Pestañas — L1/R1 (Máx. 1.5s)"), StoreL("Daxili kristal tab səsi • Öz qısa MP3/WAV səsinizi seçin", "Built-in crystal tab tone • Pick your own short MP3/WAV", "Dahili kristal sekme sesi • Kendi kısa MP3/WAV sesinizi seçin", "Встроенный звук вкладок • Выберите свой короткий MP3/WAV", "Tono cristal integrado • Elige tu MP3/WAV corto"), "custom_tab_sfx", () => customTabSoundPath, (path) => { customTabSoundPath = path; }, () => PreviewTabSound());
 
             // This is parallel to the labels 0%/30%/65%/95%. The getter searches its own identical
             // literal array, so both arrays must be changed together.
             var volSteps = new int[] { 0, 30, 65, 95 };
-            addSettingOptions(StoreL("Menyu Səs Səviyyəsi", "UI Sound Volume", "Menü Ses Seviyesi", "Громкость звуков меню", "Volumen de Interfaz"), StoreL("Açılış və menyu səslərinin gücü (oyun səsindən müstəqil)", "Volume for startup & menu SFX (independent of game audio)", "Açılış ve menü seslerinin şiddeti", "Громкость интерфейса (отдельно от игр)", "Volumen de inicio y menú"), new string[] { "0%", "30%", "65%", "95%" }, () => Array.IndexOf(new[] { 0, 30, 65, 95 }, uiSfxVolume), (v) => {
-                if (v >= 0 && v < volSteps.Length) uiSfxVolume = volSteps[v];
-                SaveSettings();
+            addSettingOptions(StoreL("Menyu Səs Səviyyəsi", "UI Sound Volume", "Menü Ses Seviyesi", "Громкость звуков меню", "Volumen de Interfaz"), StoreL("Açılış və menyu səslərinin gücü (oyun səsindən müstəqil)", "Volume for startup & menu SFX (independent of game audio)", "Açılış ve menü seslerinin şiddeti", "Громкость интерфейса (отдельно от игр)", "Volumen de inicio y menú"), new string[] { "0%", "30%", "65%", "95%" }, () => Array.IndexOf(new[] { 0, 30, 65, 95 }, sfxVolumePercent), (v) => {
+                if (v >= 0 && v < volSteps.Length) sfxVolumePercent = volSteps[v];
+                SavePersonalizationSettings();
             }, null);
 
             addSection(StoreL("Görünüş & Fərdiləşdirmə", "Appearance & Personalization", "Görünüm & Kişiselleştirme", "Внешний вид и персонализация", "Apariencia y Personalización"));
 
-            addSettingOptions(StoreL("İnterfeys Teması", "Interface Theme", "Arayüz Teması", "Тема интерфейса", "Tema de Interfaz"), StoreL("OLED Qaranlıq və ya Açıq rejim", "OLED Dark or Light mode", "OLED Karanlık veya Açık mod", "Тёмная OLED или светлая тема", "Modo Oscuro OLED o Claro"), new string[] { StoreL("Açıq", "Light", "Açık", "Светлая", "Claro"), StoreL("OLED Qaranlıq", "OLED Dark", "OLED Koyu", "OLED Тёмная", "OLED Oscuro") }, () => isDarkOledMode ? 1 : 0, (v) => {
-                // ToggleDarkOledMode flips the mode, so it is called only when the requested mode
+            addSettingOptions(StoreL("İnterfeys Teması", "Interface Theme", "Arayüz Teması", "Тема интерфейса", "Tema de Interfaz"), StoreL("OLED Qaranlıq və ya Açıq rejim", "OLED Dark or Light mode", "OLED Karanlık veya Açık mod", "Тёмная OLED или светлая тема", "Modo Oscuro OLED o Claro"), new string[] { StoreL("Açıq", "Light", "Açık", "Светлая", "Claro"), StoreL("OLED Qaranlıq", "OLED Dark", "OLED Koyu", "OLED Тёмная", "OLED Oscuro") }, () => isDarkMode ? 1 : 0, (v) => {
+                // ToggleDarkTheme flips the mode, so it is called only when the requested mode
                 // differs from the current one. Calling it unconditionally would invert the mode
                 // on every click, including a click on the already active pill.
-                if ((v == 1) != isDarkOledMode) ToggleDarkOledMode();
-                SaveSettings();
+                if ((v == 1) != isDarkMode) ToggleDarkTheme();
+                SavePersonalizationSettings();
             }, null);
 
             // --- Accent Color ---
@@ -760,7 +701,7 @@ namespace LorvaRen
             };
             var accentDock = new DockPanel();
             var swatchRow = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            // Item1 is the code stored in accentThemeCode, Item2 the tooltip, Item3 the base
+            // Item1 is the code stored in accentPreset, Item2 the tooltip, Item3 the base
             // colour and Item4 the lighter colour. The swatch gradient runs from Item4 to Item3.
             var presets = new Tuple<string, string, Color, Color>[]
             {
@@ -775,7 +716,7 @@ namespace LorvaRen
             // active, no preset shows as selected even if its code is still stored.
             Action paintSwatches = () => {
                 for (int i = 0; i < swRings.Count && i < presets.Length; i++) {
-                    bool isActive = string.IsNullOrWhiteSpace(customAccentHex) && presets[i].Item1 == accentThemeCode;
+                    bool isActive = string.IsNullOrWhiteSpace(customAccentHex) && presets[i].Item1 == accentPreset;
                     swRings[i].BorderBrush = isActive ? (Brush)Brushes.White : Brushes.Transparent;
                 }
             };
@@ -800,12 +741,12 @@ namespace LorvaRen
                     Child = swatchDot
                 };
                 swatchRing.MouseLeftButtonUp += (s, e) => {
-                    accentThemeCode = capCode;
+                    accentPreset = capCode;
                     // Choosing a preset clears the custom hex, so the preset wins at the next load
                     // and paintSwatches can highlight it.
                     customAccentHex = "";
-                    ApplyAccentTheme(capCode);
-                    SaveSettings();
+                    ApplyThemeBrushes(); RebuildNavTabs(); RebuildGameShelf();
+                    SavePersonalizationSettings();
                     paintSwatches();
                     foreach (var a in refreshAllSettingPills) a();
                 };
@@ -823,30 +764,12 @@ namespace LorvaRen
                 ToolTip = StoreL("Özəl HEX rəng (məs. #00D4FF)", "Custom HEX color (e.g. #00D4FF)", "Özel HEX renk (örn. #00D4FF)", "Свой HEX цвет (напр. #00D4FF)", "Color HEX personalizado (ej. #00D4FF)"),
                 Child = tbHex
             };
-            // The colour is applied only for a complete "#RRGGBB" string. Partial input is ignored
-            // while typing, and invalid hex digits throw inside ConvertFromString, which the empty
-            // catch swallows. For example, "#00D4FF" sets accentSoft to alpha 32 of that colour.
-            tbHex.TextChanged += (s, e) => {
-                try {
-                    string hex = tbHex.Text.Trim();
-                    if (hex.StartsWith("#") && hex.Length == 7) {
-                        Color cCol = (Color)ColorConverter.ConvertFromString(hex);
-                        customAccentHex = hex;
-                        accent = new SolidColorBrush(cCol);
-                        accentColor = cCol;
-                        accentSoft = new SolidColorBrush(Color.FromArgb(32, cCol.R, cCol.G, cCol.B));
-                        accentGlow = new SolidColorBrush(Color.FromArgb(255, cCol.R, cCol.G, cCol.B));
-                        hexWrap.BorderBrush = new SolidColorBrush(Color.FromArgb(185, cCol.R, cCol.G, cCol.B));
-                        // Invalidate caches so next load reconstructs it
-                        for (int k = 0; k < marqueeGenresCache.Count; k++) marqueeGenresCache[k].AccentBrush = null;
-                        if (marqueeIndex >= 0 && marqueeIndex < marqueeGenresCache.Count) LoadShowcase(marqueeGenresCache[marqueeIndex]);
-                        
-                        SaveSettings();
-                        foreach (var a in refreshAllSettingPills) a();
-                        paintSwatches();
-                    }
-                } catch {}
-            };
+            // The colour is applied once the text parses as six hex digits, with or without "#"
+            // (ctx.onHexTextChanged). It is stored as "#RRGGBB", the accent becomes CUSTOM, and the
+            // theme, tabs, shelf, swatches and pills are repainted. Partial input is ignored while
+            // typing.
+            ctx.tbHex = tbHex; ctx.hexWrap = hexWrap; ctx.paintSwatches = paintSwatches;
+            tbHex.TextChanged += ctx.onHexTextChanged;
             swatchRow.Children.Add(hexWrap);
             DockPanel.SetDock(swatchRow, Dock.Right);
             accentDock.Children.Add(swatchRow);
@@ -857,40 +780,38 @@ namespace LorvaRen
             accentCard.Child = accentDock;
             sp.Children.Add(accentCard);
 
-            // The option index is stored directly as wallpaperIdx. wpLabels is indexed with it, so
-            // WP_BG_LABELS must have at least three entries.
-            addSettingOptions(StoreL("Arxa Plan İşıqlandırması (Backdrop)", "Game Backdrop Ambience", "Arka Plan Parlaklığı", "Фоновая подсветка игр", "Ambiente de Fondo"), StoreL("Seçilmiş oyunun arxa plan şəklinin görünmə intensivliyi", "Background artwork intensity on the showcase card", "Seçili oyunun arka plan görsel yoğunluğu", "Интенсивность фоновой обложки на витрине", "Intensidad de la carátula de fondo"), new string[] { offLabel, StoreL("Yumşaq", "Balanced", "Dengeli", "Мягкий", "Suave"), StoreL("Güclü", "Rich", "Güçlü", "Яркий", "Intenso") }, () => wallpaperIdx, (v) => {
-                wallpaperIdx = v;
-                SaveSettings();
+            // The option index is stored directly as backdropOpacityLevel, which ApplyThemeBrushes
+            // applies. wpLabels is indexed with it, so WP_BG_LABELS must have at least three
+            // entries.
+            addSettingOptions(StoreL("Arxa Plan İşıqlandırması (Backdrop)", "Game Backdrop Ambience", "Arka Plan Parlaklığı", "Фоновая подсветка игр", "Ambiente de Fondo"), StoreL("Seçilmiş oyunun arxa plan şəklinin görünmə intensivliyi", "Background artwork intensity on the showcase card", "Seçili oyunun arka plan görsel yoğunluğu", "Интенсивность фоновой обложки на витрине", "Intensidad de la carátula de fondo"), new string[] { offLabel, StoreL("Yumşaq", "Balanced", "Dengeli", "Мягкий", "Suave"), StoreL("Güclü", "Rich", "Güçlü", "Яркий", "Intenso") }, () => backdropOpacityLevel, (v) => {
+                backdropOpacityLevel = v;
+                SavePersonalizationSettings();
+                ApplyThemeBrushes();
                 string[] wpLabels = StoreState.L4("WP_BG_LABELS");
-                MotionPreviewP("Backdrop: " + wpLabels[wallpaperIdx], StoreL("Ambiente dəyişdirildi", "Atmosphere updated", "Atmosfer güncellendi", "Атмосфера обновлена", "Ambiente actualizado"), accent);
+                ShowPs5Toast("Backdrop: " + wpLabels[backdropOpacityLevel], StoreL("Ambiente dəyişdirildi", "Atmosphere updated", "Atmosfer güncellendi", "Атмосфера обновлена", "Ambiente actualizado"));
             }, null);
 
-            addSettingToggle(StoreL("4:3 Konsol Çərçivəsi (Bezel)", "4:3 Console Bezel Frame", "4:3 Konsol Çerçevesi (Bezel)", "Рамка консоли 4:3 (Bezel)", "Marco de Consola 4:3 (Bezel)"), StoreL("4:3 retro oyunlarda yan boşluqlarda konsola uyğun çərçivə (0% CPU)", "Console-branded matte frame on 4:3 retro games (0% CPU cost)", "4:3 retro oyunlarda yan boşluklarda konsol çerçevesi", "Стильная рамка консоли для игр 4:3 (0% CPU)", "Marco de consola para juegos retro 4:3 (0% CPU)"), () => retroBezelOn, (v) => {
-                retroBezelOn = v;
-                SaveSettings();
-                MotionPreviewP("4:3 Bezel", v ? accQualOn : accQualOff, accent);
+            addSettingToggle(StoreL("4:3 Konsol Çərçivəsi (Bezel)", "4:3 Console Bezel Frame", "4:3 Konsol Çerçevesi (Bezel)", "Рамка консоли 4:3 (Bezel)", "Marco de Consola 4:3 (Bezel)"), StoreL("4:3 retro oyunlarda yan boşluqlarda konsola uyğun çərçivə (0% CPU)", "Console-branded matte frame on 4:3 retro games (0% CPU cost)", "4:3 retro oyunlarda yan boşluklarda konsol çerçevesi", "Стильная рамка консоли для игр 4:3 (0% CPU)", "Marco de consola para juegos retro 4:3 (0% CPU)"), () => consoleBezelEnabled, (v) => {
+                consoleBezelEnabled = v;
+                SavePersonalizationSettings();
+                ShowPs5Toast("4:3 Bezel", v ? accQualOn : accQualOff);
             }, null);
 
-            addSettingToggle("Discord Rich Presence", StoreL("Discord profilində hansı konsolda hansı oyunu oynadığını canlı göstər", "Show active game & console live on your Discord profile (0% idle CPU)", "Discord profilinde aktif oyun ve konsolu canlı göster", "Показывать текущую игру и консоль в профиле Discord", "Mostrar juego y consola en tu perfil de Discord"), () => discordRpcOn, (v) => {
-                discordRpcOn = v;
-                // The worker thread starts only once per process, the first time the setting is
-                // turned on. Later toggles only change the activity text sent to it. As a
-                // background thread, it does not keep the process alive.
-                if (v && !discordRpcStarted) { discordRpcStarted = true; new Thread(() => { try { DiscordRpcWorker(); } catch {} }) { IsBackground = true }.Start(); }
-                if (v) DiscordRpcSetActivity("KairoBox", "Idle");
-                else DiscordRpcSetActivity("KairoBox", "Offline");
-                SaveSettings();
-                MotionPreviewP("Discord Rich Presence", v ? accQualOn : accQualOff, accent);
+            addSettingToggle("Discord Rich Presence", StoreL("Discord profilində hansı konsolda hansı oyunu oynadığını canlı göstər", "Show active game & console live on your Discord profile (0% idle CPU)", "Discord profilinde aktif oyun ve konsolu canlı göster", "Показывать текущую игру и консоль в профиле Discord", "Mostrar juego y consola en tu perfil de Discord"), () => discordRpcEnabled, (v) => {
+                discordRpcEnabled = v;
+                // Saving hands the flag to DiscordRpc; the presence is then set for the current
+                // view, or cleared when turned off.
+                SavePersonalizationSettings();
+                UpdateDiscordPresenceForCurrentState();
+                ShowPs5Toast("Discord Rich Presence", v ? accQualOn : accQualOff);
             }, null);
 
-            addSettingToggle(StoreL("PS5 Share — Son 15 Saniyə Klipi (Alt+F12)", "PS5 Share — 15s Instant Replay (Alt+F12)", "PS5 Share — Son 15sn Klip (Alt+F12)", "PS5 Share — Повтор 15 сек (Alt+F12)", "PS5 Share — Clip 15s (Alt+F12)"), StoreL("Oyun zamanı son 15 saniyəni RAM-da saxlayır (~5 MB, 0% boş CPU)", "Buffers last 15s in RAM during gameplay (~5 MB, 0% idle CPU)", "Oyun sırasında son 15 saniyeyi RAM'de tutar (~5 MB)", "Хранит последние 15 сек игры в RAM (~5 МБ, 0% простоя)", "Guarda los últimos 15s en RAM (~5 MB, 0% en reposo)"), () => instantReplayOn, (v) => {
-                instantReplayOn = v;
-                // The replay buffer is started only when it is not already active. Turning the
-                // setting off does not stop it here.
-                if (v && !replayBufferActive) { try { StartReplayBuffer(); } catch {} }
-                SaveSettings();
-                MotionPreviewP("PS5 Share Instant Replay", v ? accQualOn : accQualOff, accent);
+            addSettingToggle(StoreL("PS5 Share — Son 15 Saniyə Klipi (Alt+F12)", "PS5 Share — 15s Instant Replay (Alt+F12)", "PS5 Share — Son 15sn Klip (Alt+F12)", "PS5 Share — Повтор 15 сек (Alt+F12)", "PS5 Share — Clip 15s (Alt+F12)"), StoreL("Oyun zamanı son 15 saniyəni RAM-da saxlayır (~5 MB, 0% boş CPU)", "Buffers last 15s in RAM during gameplay (~5 MB, 0% idle CPU)", "Oyun sırasında son 15 saniyeyi RAM'de tutar (~5 MB)", "Хранит последние 15 сек игры в RAM (~5 МБ, 0% простоя)", "Guarda los últimos 15s en RAM (~5 MB, 0% en reposo)"), () => instantReplayEnabled, (v) => {
+                instantReplayEnabled = v;
+                // Saving hands the flag to the capture engine, which buffers frames only while it
+                // is on.
+                SavePersonalizationSettings();
+                ShowPs5Toast("PS5 Share Instant Replay", v ? accQualOn : accQualOff);
             }, null);
             
             // --- Oyunçu Profil Adı ---
@@ -907,13 +828,9 @@ namespace LorvaRen
             // gate, which is assigned later once the voice card exists. The null check covers text
             // changes that happen before that.
             Action syncVoiceGreetGate = null;
-            // Every keystroke trims, stores and saves the name, then re-evaluates whether the
-            // voice greeting may be toggled.
-            tbUser.TextChanged += (s, e) => {
-                userDisplayName = tbUser.Text.Trim();
-                SaveSettings();
-                if (syncVoiceGreetGate != null) syncVoiceGreetGate();
-            };
+            // Every keystroke trims, stores and saves the name and refreshes the profile badge,
+            // then re-evaluates whether the voice greeting may be toggled.
+            tbUser.TextChanged += ctx.onUserNameTextChanged;
             
             var tbWrap = new Border {
                 Width = 210, Height = 32, CornerRadius = new CornerRadius(7),
@@ -924,6 +841,9 @@ namespace LorvaRen
             };
             tbUser.GotFocus += (s, e) => { tbWrap.BorderBrush = accent; tbWrap.Background = new SolidColorBrush(Color.FromArgb(255, 18, 24, 38)); };
             tbUser.LostFocus += (s, e) => { tbWrap.BorderBrush = new SolidColorBrush(Color.FromArgb(55, 255, 255, 255)); tbWrap.Background = new SolidColorBrush(Color.FromArgb(255, 9, 13, 22)); };
+            // Leaving the box also prepares the spoken greeting for the new name.
+            ctx.tbUser = tbUser; ctx.tbWrap = tbWrap;
+            tbUser.LostFocus += ctx.onUserNameLostFocus;
             DockPanel.SetDock(tbWrap, Dock.Right);
             nameDock.Children.Add(tbWrap);
             
@@ -964,18 +884,15 @@ namespace LorvaRen
             };
             var vgGenderTxt = new TextBlock { FontFamily = FontDisplay, FontSize = 11.5, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromArgb(255, 210, 222, 244)), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             vgGenderPill.Child = vgGenderTxt;
-            Action paintVgGender = () => {
-                vgGenderTxt.Text = vgGenderFemale ? StoreL("💅 Qadın səsi", "💅 Female voice", "💅 Kadın sesi", "💅 Женский голос", "💅 Voz femenina") : StoreL("🥇 Kişi səsi", "🥇 Male voice", "🥇 Erkek sesi", "🥇 Мужской голос", "🥇 Voz masculina");
-            };
+            // The voice cycles through the three personas (bootVoiceGender 0..2), and the greeting
+            // is spoken in the new voice.
+            ctx.vgGenderTxt = vgGenderTxt;
+            Action paintVgGender = ctx.paintVoiceGender;
+            ctx.paintVgGender = paintVgGender;
             paintVgGender();
-            vgGenderPill.MouseLeftButtonUp += (s, e) => {
-                vgGenderFemale = !vgGenderFemale;
-                SaveSettings();
-                paintVgGender();
-                MotionPreviewP(StoreL("Səslənmə Səsi", "Voice Style", "Ses Stili", "Стиль голоса", "Estilo de voz"), vgGenderFemale ? StoreL("💅 Qadın səsi", "💅 Female voice", "💅 Kadın sesi", "💅 Женский голос", "💅 Voz femenina") : StoreL("🥇 Kişi səsi", "🥇 Male voice", "🥇 Erkek sesi", "🥇 Мужской голос", "🥇 Voz masculina"), accent);
-            };
+            vgGenderPill.MouseLeftButtonUp += ctx.onVoiceGenderClick;
             vgTogglesBlock.Children.Add(vgGenderPill);
-            var vgSpeedGlassBtn = makeGlassChip("\uE767", StoreL("Dinlə", "Test", "Dinle", "Тест", "Probar"), () => InstantVoiceAnnouncementP());
+            var vgSpeedGlassBtn = makeGlassChip("\uE767", StoreL("Dinlə", "Test", "Dinle", "Тест", "Probar"), () => TrySpeakStartupVoiceGreeting(true));
             vgSpeedGlassBtn.Margin = new Thickness(0, 0, 8, 0);
             vgTogglesBlock.Children.Add(vgSpeedGlassBtn);
 
@@ -983,20 +900,20 @@ namespace LorvaRen
             var vgToggleTxt = new TextBlock { FontFamily = FontDisplay, FontSize = 11.5, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             vgTogglePill.Child = vgToggleTxt;
             Action paintVgToggle = () => {
-                bool en = voiceGreetingOn;
+                bool en = bootVoiceGreetingEnabled;
                 vgTogglePill.Background = new SolidColorBrush(en ? Color.FromArgb(129, 0, 134, 183) : Color.FromArgb(255, 24, 30, 44));
                 vgTogglePill.BorderBrush = new SolidColorBrush(en ? Color.FromArgb(255, 0, 134, 183) : Color.FromArgb(65, 255, 255, 255));
                 vgToggleTxt.Text = en ? StoreL("Aktif", "On", "Aktif", "Вкл", "Activo") : StoreL("Sönülü", "Off", "Kapalı", "Выкл", "No");
                 vgToggleTxt.Foreground = new SolidColorBrush(en ? Colors.White : Color.FromArgb(255, 136, 152, 178));
             };
-            // The Opacity check mirrors the gate. IsEnabled is already false when there is no
-            // name, so this is a second guard against toggling the greeting without a player name.
+            // The gate disables the whole card when there is no name, so the pill takes no clicks
+            // then; the Opacity check is a second guard against toggling the greeting without one.
             vgTogglePill.MouseLeftButtonUp += (s, e) => {
                 if (vgTogglePill.Opacity < 0.5) return;
-                voiceGreetingOn = !voiceGreetingOn;
-                SaveSettings();
+                bootVoiceGreetingEnabled = !bootVoiceGreetingEnabled;
+                SavePersonalizationSettings();
                 paintVgToggle();
-                MotionPreviewP(StoreL("Səsli Açılış", "Voice Boot", "Sesli Açılış", "Голос при запуске", "Inicio con voz"), voiceGreetingOn ? StoreL("Səsli salamlama aktivdir", "Voice ON", "Sesli etkin", "Голос ВКЛ", "Voz ON") : StoreL("Səsli salamlama sönülüdür", "Voice OFF", "Sesli kapalı", "Голос ВЫКЛ", "Voz OFF"), accent);
+                ShowPs5Toast(StoreL("Səsli Açılış", "Voice Boot", "Sesli Açılış", "Голос при запуске", "Inicio con voz"), bootVoiceGreetingEnabled ? StoreL("Səsli salamlama aktivdir", "Voice ON", "Sesli etkin", "Голос ВКЛ", "Voz ON") : StoreL("Səsli salamlama sönülüdür", "Voice OFF", "Sesli kapalı", "Голос ВЫКЛ", "Voz OFF"));
             };
             vgTogglesBlock.Children.Add(vgTogglePill);
             DockPanel.SetDock(vgTogglesBlock, Dock.Right);
@@ -1010,18 +927,12 @@ namespace LorvaRen
             voiceGreetCard.Child = voiceGreetDock;
             sp.Children.Add(voiceGreetCard);
             
-            // The voice greeting toggle is usable only while the name box holds non-whitespace
-            // text. Without a name, the pill is dimmed to 0.28 and disabled, and the subtitle
-            // explains the steps to unlock it.
-            syncVoiceGreetGate = () => {
-                bool hasName = tbUser != null && !string.IsNullOrWhiteSpace(tbUser.Text);
-                if (vgTogglePill != null) vgTogglePill.Opacity = hasName ? 1.0 : 0.28;
-                if (vgTogglePill != null) vgTogglePill.IsEnabled = hasName;
-                if (voiceGreetSub != null) voiceGreetSub.Text = hasName
-                    ? StoreL("Açılış ekranında " + tbUser.Text.Trim() + " salamlama qəbul edəcək", "The boot screen will use · " + tbUser.Text.Trim() + " · as greeting name", "Açılış ekranında " + tbUser.Text.Trim() + " olarak karşılanacak", "Имя " + tbUser.Text.Trim() + " будет показано при запуске", "El nombre " + tbUser.Text.Trim() + " se usará al iniciar")
-                    : StoreL("1) Əvvəlcə yuxarıdakı Oyuncu Adı qutusunda adını yaz 2) Sonra bu panel seçimləri açılacaq", "1) First enter your player name above 2) Then these controls unlock", "1) Önce yukarıda adınızı yazın 2) Sonra bu seçenekler açılacak", "1) Сначала введите имя ↑ 2) Затем откроются настройки", "1) Primero escribe tu nombre arriba 2) Luego se activan estas opciones");
-                paintVgToggle();
-            };
+            // The voice greeting card is usable only while the name, as it will be spoken, is not
+            // blank. Without one the card is dimmed and disabled, and the subtitle says how to
+            // unlock it; with one it shows the greeting sentence.
+            ctx.voiceGreetCard = voiceGreetCard; ctx.voiceGreetSub = voiceGreetSub; ctx.paintVgToggle = paintVgToggle;
+            syncVoiceGreetGate = ctx.syncVoiceGreetCard;
+            ctx.syncVoiceGreetGate = syncVoiceGreetGate;
             syncVoiceGreetGate();
 
             // --- App Lock Control Panel ---
@@ -1058,7 +969,7 @@ namespace LorvaRen
                 if (btnRemoveLock != null) btnRemoveLock.Visibility = hasPw ? Visibility.Visible : Visibility.Collapsed;
             };
             Action<bool> openPwModal = (unlockOnly) => {
-                ShowPasswordModal(dlg, unlockOnly);
+                ctx.openPasswordModal(unlockOnly);
                 refreshLockCard();
             };
             lockActions.Children.Add(makeGlassChip("\uE72E", StoreL("Şifrə Qoy", "Set Password", "Şifre Koy", "Пароль", "Contraseña"), () => openPwModal(false)));
@@ -1066,7 +977,7 @@ namespace LorvaRen
             btnLockNow = makeGlassChip("\uE785", StoreL("Kilidlə", "Lock Now", "Kilitle", "Блок", "Bloquear"), () => {
                 // The settings dialog closes after locking, so it does not stay open over the
                 // locked app.
-                lockApp();
+                ShowAppLockOverlay();
                 dlg.Close();
             });
             btnLockNow.Margin = new Thickness(6, 0, 0, 0);
@@ -1074,10 +985,9 @@ namespace LorvaRen
             lockActions.Children.Add(btnLockNow);
             
             btnRemoveLock = makeGlassChip("\uE74D", StoreL("Sil", "Remove", "Sil", "Удалить", "Quitar"), () => {
-                appPasswordHash = "";
-                SaveSettings();
+                SetAppPassword("");
                 if (refreshLockCard != null) refreshLockCard();
-                MotionPreviewP("App Kilid", StoreL("Şifrə silindi", "Password removed", "Şifre kaldırıldı", "Пароль удалён", "Contraseña eliminada"), Brushes.White);
+                ShowPs5Toast("App Kilid", StoreL("Şifrə silindi", "Password removed", "Şifre kaldırıldı", "Пароль удалён", "Contraseña eliminada"));
             });
             btnRemoveLock.Margin = new Thickness(6, 0, 0, 0);
             btnRemoveLock.Visibility = !string.IsNullOrWhiteSpace(appPasswordHash) ? Visibility.Visible : Visibility.Collapsed;
@@ -1111,7 +1021,7 @@ namespace LorvaRen
             Action paintAvs = () => {
                 for (int i = 0; i < avBtns.Count; i++) {
                     var cap = avBtns[i].Item2; int capIdx = avBtns[i].Item1;
-                    if (capIdx == userAvatarId) {
+                    if (capIdx == profileAvatarId) {
                         cap.Background = accentSoft;
                         cap.BorderBrush = accent;
                         ((TextBlock)cap.Child).Foreground = accent;
@@ -1124,8 +1034,8 @@ namespace LorvaRen
             };
 
             // IDs 0 through 6 are the built-in avatars. ID 0 shows a letter in the display font,
-            // while 1 to 6 index BuiltInAvatarGlyphs, so that table needs at least 7 entries. ID 7
-            // is reserved for the showcase image (line 1037).
+            // while 1 to 6 index BuiltInAvatarGlyphs, so that table needs at least 7 entries. ID 99
+            // is a photo picked with the Photo chip below.
             for (int i = 0; i <= 6; i++) {
                 int capAid = i;
                 var capBorder = new Border
@@ -1143,26 +1053,19 @@ namespace LorvaRen
                 };
                 capBorder.Child = capTxt;
                 capBorder.MouseLeftButtonUp += (s, e) => {
-                    userAvatarId = capAid;
-                    SaveSettings();
+                    profileAvatarId = capAid;
+                    SavePersonalizationSettings();
                     paintAvs();
-                    UpdateHomeProfileHeader();
+                    RefreshProfileAvatarUI();
                 };
                 avBtns.Add(Tuple.Create<int, Border>(capAid, capBorder));
                 avGrid.Children.Add(capBorder);
             }
 
-            var capPickImgBtn = makeGlassChip("\uEB9F", StoreL("Şəkil", "Photo", "Foto", "Фото", "Foto"), () => {
-                bool picked = WF.MessageBox.Show("Use selected Showcase background as Profile Avatar?", "KairoBox Profile", WF.MessageBoxButtons.YesNo, WF.MessageBoxIcon.Question) == WF.DialogResult.Yes;
-                if (picked) {
-                    // 7 selects the showcase background as the avatar. No button in avBtns carries
-                    // ID 7, so none is highlighted afterwards.
-                    userAvatarId = 7;
-                    SaveSettings();
-                    paintAvs();
-                    UpdateHomeProfileHeader();
-                }
-            });
+            // The photo is copied into saves as avatar 99; no button in avBtns carries that ID,
+            // so none is highlighted afterwards.
+            ctx.paintAvs = paintAvs;
+            var capPickImgBtn = makeGlassChip("\uEB9F", StoreL("Şəkil", "Photo", "Foto", "Фото", "Foto"), ctx.onPickCustomAvatarClick);
             capPickImgBtn.Margin = new Thickness(8, 0, 0, 0);
             avGrid.Children.Add(capPickImgBtn);
             paintAvs();
@@ -1204,13 +1107,9 @@ namespace LorvaRen
                 wpOfd.Filter = "Image Files|*.png;*.jpg;*.jpeg|All Files|*.*";
                 if (wpOfd.ShowDialog() == WF.DialogResult.OK && !string.IsNullOrWhiteSpace(wpOfd.FileName) && File.Exists(wpOfd.FileName)) {
                     customWallpaperPath = wpOfd.FileName;
-                    SaveSettings();
-                    // This assumes the first Border in cardsHost is the card that carries the home
-                    // backdrop. If there is none, the backdrop is not reapplied until that card is
-                    // rebuilt.
-                    var bgCard = cardsHost.Children.OfType<Border>().FirstOrDefault();
-                    if (bgCard != null) ApplyCardBackdrop(bgCard);
-                    MotionPreviewP("Divar Kağızı", StoreL("Özəl divar kağızı tətbiq edildi!", "Custom Wallpaper applied!", "Özel duvar kağıdı uygulandı!", "Обои установлены!", "¡Fondo de pantalla aplicado!"), accent);
+                    SavePersonalizationSettings();
+                    ApplyCustomWallpaper();
+                    ShowPs5Toast("Divar Kağızı", StoreL("Özəl divar kağızı tətbiq edildi!", "Custom Wallpaper applied!", "Özel duvar kağıdı uygulandı!", "Обои установлены!", "¡Fondo de pantalla aplicado!"));
                 }
                 wpOfd.Dispose();
                 if (wpSub != null) wpSub.Text = !string.IsNullOrWhiteSpace(customWallpaperPath) && File.Exists(customWallpaperPath) ? Path.GetFileName(customWallpaperPath) : StoreL("Dinamik oyun fonu aktivdir (0% CPU)", "Dynamic game backdrop active (0% CPU)", "Dinamik oyun arka planı aktif", "Динамический фон игр (0% CPU)", "Fondo dinámico activo (0% CPU)");
@@ -1218,10 +1117,9 @@ namespace LorvaRen
             
             var wpClearGlassBtn = makeGlassChip("\uE711", StoreL("Sıfırla", "Clear", "Temizle", "Сброс", "Quitar"), () => {
                 customWallpaperPath = "";
-                SaveSettings();
-                var bgCard = cardsHost.Children.OfType<Border>().FirstOrDefault();
-                if (bgCard != null) ApplyCardBackdrop(bgCard);
-                MotionPreviewP("Divar Kağızı", StoreL("Dinamik oyun fonu bərpa edildi", "Dynamic backdrop restored", "Dinamik oyun arka planı geri yüklendi", "Динамический фон рестартнут", "Fondo dinámico restaurado"), accent);
+                SavePersonalizationSettings();
+                ApplyCustomWallpaper();
+                ShowPs5Toast("Divar Kağızı", StoreL("Dinamik oyun fonu bərpa edildi", "Dynamic backdrop restored", "Dinamik oyun arka planı geri yüklendi", "Динамический фон рестартнут", "Fondo dinámico restaurado"));
                 if (wpSub != null) wpSub.Text = StoreL("Dinamik oyun fonu aktivdir (0% CPU)", "Dynamic game backdrop active (0% CPU)", "Dinamik oyun arka planı aktif", "Динамический фон игр (0% CPU)", "Fondo dinámico activo (0% CPU)");
             });
             wpClearGlassBtn.Margin = new Thickness(6, 0, 0, 0);
@@ -1239,120 +1137,116 @@ namespace LorvaRen
             sp.Children.Add(wpCard);
 
             // --- Wallpaper Fit Mode (Stretch/Fill/Center) ---
-            addSettingOptions(StoreL("Divar Kağızı Yerləşməsi", "Wallpaper Fit Mode", "Duvar Kağıdı Hizalama", "Масштаб обоев", "Ajuste de Fondo"), StoreL("Tam (kəsmədən), Uzat (ekrana tam) və ya Kəsərək doldur", "Full image (no crop), Stretch to screen, or Crop to fill", "Tam (kesmeden), Ekrana uzat veya Keserek doldur", "Целиком (без обрезки), Растянуть или Заполнить", "Completo (sin recorte), Estirar o Rellenar"), new string[] { StoreL("Tam Göstər", "Full (Fit)", "Tam Göster", "Целиком", "Completo"), StoreL("Uzat (Fill)", "Stretch", "Uzat", "Растянуть", "Estirar"), StoreL("Kəs (Crop)", "Crop", "Kırp", "Обрезать", "Recortar") }, () => Array.IndexOf(new[] { "FIT", "STRETCH", "CROP" }, wallpaperFitMode), (v) => {
-                string[] fModes = new[] { "FIT", "STRETCH", "CROP" };
-                if (v >= 0 && v < fModes.Length) wallpaperFitMode = fModes[v];
-                SaveSettings();
-                var bgCard = cardsHost.Children.OfType<Border>().FirstOrDefault();
-                if (bgCard != null) ApplyCardBackdrop(bgCard);
+            addSettingOptions(StoreL("Divar Kağızı Yerləşməsi", "Wallpaper Fit Mode", "Duvar Kağıdı Hizalama", "Масштаб обоев", "Ajuste de Fondo"), StoreL("Tam (kəsmədən), Uzat (ekrana tam) və ya Kəsərək doldur", "Full image (no crop), Stretch to screen, or Crop to fill", "Tam (kesmeden), Ekrana uzat veya Keserek doldur", "Целиком (без обрезки), Растянуть или Заполнить", "Completo (sin recorte), Estirar o Rellenar"), new string[] { StoreL("Tam Göstər", "Full (Fit)", "Tam Göster", "Целиком", "Completo"), StoreL("Uzat (Fill)", "Stretch", "Uzat", "Растянуть", "Estirar"), StoreL("Kəs (Crop)", "Crop", "Kırp", "Обрезать", "Recortar") }, () => wallpaperFitMode, (v) => {
+                // 0 fits the whole image, 1 stretches it and 2 crops it to fill.
+                if (v >= 0 && v <= 2) wallpaperFitMode = v;
+                SavePersonalizationSettings();
+                ApplyCustomWallpaper();
                 string[] fLbls = { StoreL("Tam", "Fit", "Tam", "Целиком", "Completo"), StoreL("Uzat", "Stretch", "Uzat", "Растянуть", "Estirar"), StoreL("Kəs", "Crop", "Kırp", "Обрезать", "Recortar") };
-                MotionPreviewP("Wallpaper Fit", fLbls[v], accent);
+                ShowPs5Toast("Wallpaper Fit", fLbls[v]);
             }, null);
 
             // --- Wallpaper Opacity ---
             var wpOpSteps = new int[] { 35, 60, 85, 100 };
-            addSettingOptions(StoreL("Divar Kağızı Parlaqlığı", "Wallpaper Brightness", "Duvar Kağıdı Parlaklığı", "Яркость обоев", "Brillo de Fondo"), StoreL("Susmaya görə 100% öz orijinal rəngi ilə görünür", "100% shows full original colors by default", "Varsayılan olarak %100 orijinal renklerle görünür", "По умолчанию 100% оригинальных цветов", "100% muestra los colores originales por defecto"), new string[] { "35%", "60%", "85%", "100%" }, () => Array.IndexOf(new[] { 35, 60, 85, 100 }, wallpaperOpacityPct), (v) => {
-                if (v >= 0 && v < wpOpSteps.Length) wallpaperOpacityPct = wpOpSteps[v];
-                SaveSettings();
-                var bgCard = cardsHost.Children.OfType<Border>().FirstOrDefault();
-                if (bgCard != null) ApplyCardBackdrop(bgCard);
-                MotionPreviewP("Divar Kağızı Parlaqlığı", "%" + wallpaperOpacityPct, accent);
+            addSettingOptions(StoreL("Divar Kağızı Parlaqlığı", "Wallpaper Brightness", "Duvar Kağıdı Parlaklığı", "Яркость обоев", "Brillo de Fondo"), StoreL("Susmaya görə 100% öz orijinal rəngi ilə görünür", "100% shows full original colors by default", "Varsayılan olarak %100 orijinal renklerle görünür", "По умолчанию 100% оригинальных цветов", "100% muestra los colores originales por defecto"), new string[] { "35%", "60%", "85%", "100%" }, () => Array.IndexOf(new[] { 35, 60, 85, 100 }, wallpaperOpacityPercent), (v) => {
+                if (v >= 0 && v < wpOpSteps.Length) wallpaperOpacityPercent = wpOpSteps[v];
+                SavePersonalizationSettings();
+                ApplyCustomWallpaper();
+                ShowPs5Toast("Divar Kağızı Parlaqlığı", "%" + wallpaperOpacityPercent);
             }, null);
 
             addSection(StoreL("Kitabxana & Başlanğıc", "Library Layout & Startup", "Kütüphane & Başlangıç", "Библиотека и запуск", "Biblioteca e Inicio"));
-            addSettingOptions(StoreL("Kitabxana Görünüşü", "Library View Mode", "Kütüphane Görünümü", "Вид библиотеки", "Vista de Biblioteca"), StoreL("Tək sətirli PS5 rafı və ya çoxsətirli Grid (Tor)", "Single-row PS5 Shelf or multi-row Grid view", "Tek satırlı PS5 rafı veya çok satırlı Izgara", "Однострочная полка PS5 или сетка Grid", "Estante PS5 o cuadrícula múltiple"), new string[] { StoreL("Raf (Shelf)", "Shelf", "Raf", "Полка", "Estante"), StoreL("Tor (Grid)", "Grid", "Izgara", "Сетка", "Cuadrícula") }, () => libraryViewMode == "GRID" ? 1 : 0, (v) => {
-                libraryViewMode = (v == 1) ? "GRID" : "SHELF";
-                SaveSettings();
-                string tab = CurrentLibraryCategory ?? "ALL";
-                // This re-runs the filter for the current library tab, so that the list is rebuilt
-                // in the new layout. A null category is treated as ALL, and any tab not listed
-                // here falls back to the marquee filter.
-                if (tab == "SWITCH") ApplySwitchFilter(); else if (tab == "NINTENDO_DS") ApplyNdsFilter(); else if (tab == "NINTENDO_64") Apply64Filter(); else if (tab == "GBA") ApplyGbaFilter(); else if (tab == "WII") ApplyWiiFilter(); else if (tab == "PLAYSTATION_PORTABLE") ApplyPspFilter(); else ApplyMarqueeFilter();
-                MotionPreviewP("Library View", libraryViewMode == "GRID" ? "Grid" : "Shelf", accent);
+            addSettingOptions(StoreL("Kitabxana Görünüşü", "Library View Mode", "Kütüphane Görünümü", "Вид библиотеки", "Vista de Biblioteca"), StoreL("Tək sətirli PS5 rafı və ya çoxsətirli Grid (Tor)", "Single-row PS5 Shelf or multi-row Grid view", "Tek satırlı PS5 rafı veya çok satırlı Izgara", "Однострочная полка PS5 или сетка Grid", "Estante PS5 o cuadrícula múltiple"), new string[] { StoreL("Raf (Shelf)", "Shelf", "Raf", "Полка", "Estante"), StoreL("Tor (Grid)", "Grid", "Izgara", "Сетка", "Cuadrícula") }, () => libraryGridMode ? 1 : 0, (v) => {
+                libraryGridMode = v == 1;
+                bookshelfMode = false;
+                SavePersonalizationSettings();
+                // This re-applies the layout and rebuilds the shelf for the current library tab,
+                // so that the list is shown in the new layout.
+                ApplyLibraryLayoutMode(); ApplyResponsiveLayout(); RebuildGameShelf();
+                ShowPs5Toast("Library View", libraryGridMode ? "Grid" : "Shelf");
             }, null);
 
-            addSettingOptions(StoreL("Oyun Kartı Ölçüsü", "Game Card Size", "Oyun Kartı Boyutu", "Размер карточек игр", "Tamaño de Tarjetas"), StoreL("Kitabxanadakı oyun kartlarının ölçüsü", "Tile dimensions across Shelf and Grid views", "Kütüphanedeki oyun kartlarının boyutu", "Размер плиток в полке и сетке", "Tamaño de tarjetas en biblioteca"), new string[] { StoreL("Kiçik", "Compact", "Küçük", "Компакт", "Compacto"), StoreL("Orta", "Normal", "Orta", "Обычный", "Normal"), StoreL("Böyük", "Large", "Büyük", "Крупный", "Grande") }, () => gameCardSizeIndex, (v) => {
+            addSettingOptions(StoreL("Oyun Kartı Ölçüsü", "Game Card Size", "Oyun Kartı Boyutu", "Размер карточек игр", "Tamaño de Tarjetas"), StoreL("Kitabxanadakı oyun kartlarının ölçüsü", "Tile dimensions across Shelf and Grid views", "Kütüphanedeki oyun kartlarının boyutu", "Размер плиток в полке и сетке", "Tamaño de tarjetas en biblioteca"), new string[] { StoreL("Kiçik", "Compact", "Küçük", "Компакт", "Compacto"), StoreL("Orta", "Normal", "Orta", "Обычный", "Normal"), StoreL("Böyük", "Large", "Büyük", "Крупный", "Grande") }, () => cardSizeMode, (v) => {
                 // Only indices 0..2 are stored, but the label lookup below indexes with v
                 // directly, so v must come from these three pills.
-                if (v >= 0 && v <= 2) gameCardSizeIndex = v;
-                SaveSettings();
-                string tab = CurrentLibraryCategory ?? "ALL";
-                if (tab == "SWITCH") ApplySwitchFilter(); else if (tab == "NINTENDO_DS") ApplyNdsFilter(); else if (tab == "NINTENDO_64") Apply64Filter(); else if (tab == "GBA") ApplyGbaFilter(); else if (tab == "WII") ApplyWiiFilter(); else if (tab == "PLAYSTATION_PORTABLE") ApplyPspFilter(); else ApplyMarqueeFilter();
+                if (v >= 0 && v <= 2) cardSizeMode = v;
+                SavePersonalizationSettings();
+                ApplyLibraryLayoutMode(); ApplyResponsiveLayout(); RebuildGameShelf();
                 string[] lbl = { StoreL("Kiçik", "Compact", "Küçük", "Компакт", "Compacto"), StoreL("Orta", "Normal", "Orta", "Обычный", "Normal"), StoreL("Böyük", "Large", "Büyük", "Крупный", "Grande") };
-                MotionPreviewP("Card Size", lbl[v], accent);
+                ShowPs5Toast("Card Size", lbl[v]);
             }, null);
 
-            addSettingToggle(StoreL("Zen Modu (Hero Banneri Gizlət)", "Zen Mode (Hide Hero Banner)", "Zen Modu (Hero Alanını Gizle)", "Режим Дзен (скрыть баннер)", "Modo Zen (Ocultar Banner)"), StoreL("Böyük yuxarı banneri gizlədib bütün ekranı oyunlara ayırır", "Hides top hero showcase to give full screen to your game library", "Üst vitrini gizleyip tüm ekranı oyunlara ayırır", "Скрывает верхний баннер, отдавая весь экран играм", "Oculta el banner superior para ver más juegos"), () => zenModeCollapsed, (v) => {
-                ToggleZenMode(v);
-                SaveSettings();
-                MotionPreviewP("Zen Mode", v ? accQualOn : accQualOff, accent);
+            addSettingToggle(StoreL("Zen Modu (Hero Banneri Gizlət)", "Zen Mode (Hide Hero Banner)", "Zen Modu (Hero Alanını Gizle)", "Режим Дзен (скрыть баннер)", "Modo Zen (Ocultar Banner)"), StoreL("Böyük yuxarı banneri gizlədib bütün ekranı oyunlara ayırır", "Hides top hero showcase to give full screen to your game library", "Üst vitrini gizleyip tüm ekranı oyunlara ayırır", "Скрывает верхний баннер, отдавая весь экран играм", "Oculta el banner superior para ver más juegos"), () => zenModeHideHero, (v) => {
+                zenModeHideHero = v;
+                ApplyLibraryLayoutMode(); RebuildGameShelf();
+                SavePersonalizationSettings();
+                ShowPs5Toast("Zen Mode", v ? accQualOn : accQualOff);
             }, null);
 
             var startCodes = new string[] { "ALL", "FAVORITES", "RECENT" };
-            addSettingOptions(StoreL("Açılış Bölməsi (Startup Tab)", "Startup Tab", "Başlangıç Sekmesi", "Стартовая вкладка", "Pestaña de Inicio"), StoreL("KairoBox açılanda hansı bölmə avtomatik açılsın", "Default library view when KairoBox launches", "KairoBox açıldığında otomatik açılacak bölüm", "Раздел по умолчанию при запуске KairoBox", "Vista predeterminada al abrir KairoBox"), new string[] { StoreL("Hamısı", "All", "Tümü", "Все", "Todos"), StoreL("Sevimlilər", "Favorites", "Favoriler", "Избранное", "Favoritos"), StoreL("Son Oynanan", "Recent", "Son Oynanan", "Недавние", "Recientes") }, () => Array.IndexOf(new[] { "ALL", "FAVORITES", "RECENT" }, startTabCode), (v) => {
-                if (v >= 0 && v <= 2) startTabCode = startCodes[v];
-                SaveSettings();
+            addSettingOptions(StoreL("Açılış Bölməsi (Startup Tab)", "Startup Tab", "Başlangıç Sekmesi", "Стартовая вкладка", "Pestaña de Inicio"), StoreL("KairoBox açılanda hansı bölmə avtomatik açılsın", "Default library view when KairoBox launches", "KairoBox açıldığında otomatik açılacak bölüm", "Раздел по умолчанию при запуске KairoBox", "Vista predeterminada al abrir KairoBox"), new string[] { StoreL("Hamısı", "All", "Tümü", "Все", "Todos"), StoreL("Sevimlilər", "Favorites", "Favoriler", "Избранное", "Favoritos"), StoreL("Son Oynanan", "Recent", "Son Oynanan", "Недавние", "Recientes") }, () => Array.IndexOf(new[] { "ALL", "FAVORITES", "RECENT" }, startupFilterMode), (v) => {
+                if (v >= 0 && v <= 2) startupFilterMode = startCodes[v];
+                SavePersonalizationSettings();
                 string[] startLabels = { StoreL("Hamısı", "All", "Tümü", "Все", "Todos"), StoreL("Sevimlilər", "Favorites", "Favoriler", "Избранное", "Favoritos"), StoreL("Son Oynanan", "Recent", "Son Oynanan", "Недавние", "Recientes") };
-                MotionPreviewP(StoreL("Açılış Bölməsi", "Startup Tab", "Başlangıç Sekmesi", "Стартовая вкладка", "Pestaña de Inicio"), startLabels[v], accent);
+                ShowPs5Toast(StoreL("Açılış Bölməsi", "Startup Tab", "Başlangıç Sekmesi", "Стартовая вкладка", "Pestaña de Inicio"), startLabels[v]);
             }, null);
 
             addSection(StoreL("İdarəetmə & Üst Panel", "Controls & System Bar", "Kontroller & Üst Çubuk", "Управление и системная панель", "Controles y Barra Superior"));
-            addSettingToggle(StoreL("Nintendo Düymə Dəyişimi (A↔B, X↔Y)", "Swap Nintendo Face Buttons (A↔B, X↔Y)", "Nintendo Tuş Değişimi (A↔B, X↔Y)", "Обмен кнопок Nintendo (A↔B, X↔Y)", "Intercambiar Botones Nintendo (A↔B, X↔Y)"), StoreL("PS5/Xbox pultunda GBA, SNES, NDS, N64 üçün A/B və X/Y yerini dəyiş", "Swaps A/B & X/Y layout when playing Nintendo consoles with PS/Xbox pad", "PS/Xbox kolunda Nintendo oyunları için A/B ve X/Y tuşlarını değiştir", "Меняет A/B и X/Y на геймпаде PS/Xbox для игр Nintendo", "Intercambia A/B y X/Y en mandos PS/Xbox para Nintendo"), () => nintendoSwap, (v) => {
-                nintendoSwap = v;
-                SaveSettings();
-                MotionPreviewP(StoreL("Nintendo Swap", "Nintendo Swap", "Nintendo Swap", "Обмен Nintendo", "Nintendo Swap"), v ? accQualOn : accQualOff, accent);
+            addSettingToggle(StoreL("Nintendo Düymə Dəyişimi (A↔B, X↔Y)", "Swap Nintendo Face Buttons (A↔B, X↔Y)", "Nintendo Tuş Değişimi (A↔B, X↔Y)", "Обмен кнопок Nintendo (A↔B, X↔Y)", "Intercambiar Botones Nintendo (A↔B, X↔Y)"), StoreL("PS5/Xbox pultunda GBA, SNES, NDS, N64 üçün A/B və X/Y yerini dəyiş", "Swaps A/B & X/Y layout when playing Nintendo consoles with PS/Xbox pad", "PS/Xbox kolunda Nintendo oyunları için A/B ve X/Y tuşlarını değiştir", "Меняет A/B и X/Y на геймпаде PS/Xbox для игр Nintendo", "Intercambia A/B y X/Y en mandos PS/Xbox para Nintendo"), () => swapNintendoFaceButtons, (v) => {
+                swapNintendoFaceButtons = v;
+                SavePersonalizationSettings();
+                ShowPs5Toast(StoreL("Nintendo Swap", "Nintendo Swap", "Nintendo Swap", "Обмен Nintendo", "Nintendo Swap"), v ? accQualOn : accQualOff);
             }, null);
 
             // --- Keyboard Profile Options ---
-            addSettingOptions(StoreL("Klaviatura Profili", "Keyboard Layout Profile", "Klavye Profili", "Профиль клавиатуры", "Perfil de Teclado"), StoreL("Standart Oxlar + Z/X və ya WASD + J/K/U/I/Q/E", "Standard Arrows + Z/X or WASD + J/K/U/I/Q/E comfort layout", "Standart Yön Tuşları + Z/X veya WASD + J/K/U/I/Q/E", "Стрелки + Z/X или раскладка WASD + J/K/U/I/Q/E", "Flechas + Z/X o distribución WASD + J/K/U/I/Q/E"), new string[] { "Arrows + Z/X", "WASD + J/K/U/I" }, () => Array.IndexOf(new[] { "ARROWS", "WASD" }, keyboardMode), (v) => {
-                string[] keyboardCodes = { "ARROWS", "WASD" };
-                if (v >= 0 && v <= 1) keyboardMode = keyboardCodes[v];
-                SaveSettings();
+            addSettingOptions(StoreL("Klaviatura Profili", "Keyboard Layout Profile", "Klavye Profili", "Профиль клавиатуры", "Perfil de Teclado"), StoreL("Standart Oxlar + Z/X və ya WASD + J/K/U/I/Q/E", "Standard Arrows + Z/X or WASD + J/K/U/I/Q/E comfort layout", "Standart Yön Tuşları + Z/X veya WASD + J/K/U/I/Q/E", "Стрелки + Z/X или раскладка WASD + J/K/U/I/Q/E", "Flechas + Z/X o distribución WASD + J/K/U/I/Q/E"), new string[] { "Arrows + Z/X", "WASD + J/K/U/I" }, () => wasdKeyProfile ? 1 : 0, (v) => {
+                if (v >= 0 && v <= 1) wasdKeyProfile = v == 1;
+                SavePersonalizationSettings();
                 string[] kLabels = { "Arrows + Z/X", "WASD + J/K/U/I" };
-                MotionPreviewP(StoreL("Klaviatura Profili", "Keyboard Profile", "Klavye Profili", "Профиль клавиатуры", "Perfil de Teclado"), kLabels[v], accent);
+                ShowPs5Toast(StoreL("Klaviatura Profili", "Keyboard Profile", "Klavye Profili", "Профиль клавиатуры", "Perfil de Teclado"), kLabels[v]);
             }, null);
 
             // --- Clock Format Options ---
-            addSettingOptions(StoreL("Üst Panel Saat Formatı", "Top Bar Clock Format", "Üst Çubuk Saat Formatı", "Формат часов", "Formato de Reloj"), StoreL("24 saatlıq (14:30) və ya 12 saatlıq (2:30 PM)", "24-hour (14:30) or 12-hour (2:30 PM) format", "24 saatlik (14:30) veya 12 saatlik (2:30 PM)", "24-часовой (14:30) или 12-часовой (2:30 PM)", "Formato de 24h (14:30) o 12h (2:30 PM)"), new string[] { "24h", "12h AM/PM" }, () => Array.IndexOf(new[] { "24H", "12H" }, clockFormat), (v) => {
-                string[] clockCodes = { "24H", "12H" };
-                if (v >= 0 && v <= 1) clockFormat = clockCodes[v];
-                SaveSettings();
-                UpdateTopProfile();
+            addSettingOptions(StoreL("Üst Panel Saat Formatı", "Top Bar Clock Format", "Üst Çubuk Saat Formatı", "Формат часов", "Formato de Reloj"), StoreL("24 saatlıq (14:30) və ya 12 saatlıq (2:30 PM)", "24-hour (14:30) or 12-hour (2:30 PM) format", "24 saatlik (14:30) veya 12 saatlik (2:30 PM)", "24-часовой (14:30) или 12-часовой (2:30 PM)", "Formato de 24h (14:30) o 12h (2:30 PM)"), new string[] { "24h", "12h AM/PM" }, () => clockUse12Hour ? 1 : 0, (v) => {
+                if (v >= 0 && v <= 1) clockUse12Hour = v == 1;
+                // Saving also redraws the top bar clock in the new format.
+                SavePersonalizationSettings();
                 string[] cLabels = { "24h", "12h AM/PM" };
-                MotionPreviewP(StoreL("Üst Panel Saat", "Top Bar Clock", "Üst Çubuk Saat", "Часы", "Reloj"), cLabels[v], accent);
+                ShowPs5Toast(StoreL("Üst Panel Saat", "Top Bar Clock", "Üst Çubuk Saat", "Часы", "Reloj"), cLabels[v]);
             }, null);
 
             addSettingToggle(StoreL("Batareya Göstəricisi (Noutbuk / Əl Konsolu)", "Battery Indicator (Laptop / Handheld)", "Pil Göstergesi (Laptop / El Konsolu)", "Индикатор батареи (Ноутбук / Портатив)", "Indicador de Batería (Portátil)"), StoreL("Batareyalı cihazlarda saatın yanında canlı faiz göstər (0% CPU)", "Shows live battery % & charging status next to clock (0% CPU)", "Pilli cihazlarda saatin yanında canlı yüzde gösterir", "Показывает заряд батареи рядом с часами (0% CPU)", "Muestra % de batería junto al reloj (0% CPU)"), () => showBatteryIndicator, (v) => {
                 showBatteryIndicator = v;
-                UpdateBatteryStatus();
-                SaveSettings();
-                MotionPreviewP(StoreL("Batareya Göstəricisi", "Battery Indicator", "Pil Göstergesi", "Индикатор батареи", "Indicador de Batería"), v ? accQualOn : accQualOff, accent);
+                UpdateBatteryIndicator();
+                SavePersonalizationSettings();
+                ShowPs5Toast(StoreL("Batareya Göstəricisi", "Battery Indicator", "Pil Göstergesi", "Индикатор батареи", "Indicador de Batería"), v ? accQualOn : accQualOff);
             }, null);
 
-            addSettingToggle(StoreL("⚡ Quick Resume (Qaldığın Saniyədən Davam)", "⚡ Quick Resume (Instant Auto-Checkpoint)", "⚡ Quick Resume (Kaldığın Yerden Devam)", "⚡ Quick Resume (Быстрый возврат)", "⚡ Quick Resume (Reanudar al instante)"), StoreL("Oyundan çıxanda son səhnəni avtomatik saxlayır və ana ekranda Activity Card göstərir", "Auto-checkpoints last frame on exit & shows 1-click Quick Resume cards on Home", "Çıkışta son kareyi kaydedip ana ekranda Quick Resume kartı gösterir", "Сохраняет последний кадр при выходе для быстрого запуска", "Guarda el último momento al salir para reanudar en 1 clic"), () => recentCache.AutoCheckpointResume, (v) => {
-                recentCache.AutoCheckpointResume = v;
-                SaveSettings();
-                if (v) { RefreshHomeIfHot(); }
-                MotionPreviewP("Quick Resume", v ? accQualOn : accQualOff, accent);
+            addSettingToggle(StoreL("⚡ Quick Resume (Qaldığın Saniyədən Davam)", "⚡ Quick Resume (Instant Auto-Checkpoint)", "⚡ Quick Resume (Kaldığın Yerden Devam)", "⚡ Quick Resume (Быстрый возврат)", "⚡ Quick Resume (Reanudar al instante)"), StoreL("Oyundan çıxanda son səhnəni avtomatik saxlayır və ana ekranda Activity Card göstərir", "Auto-checkpoints last frame on exit & shows 1-click Quick Resume cards on Home", "Çıkışta son kareyi kaydedip ana ekranda Quick Resume kartı gösterir", "Сохраняет последний кадр при выходе для быстрого запуска", "Guarda el último momento al salir para reanudar en 1 clic"), () => quickResumeEnabled, (v) => {
+                quickResumeEnabled = v;
+                SavePersonalizationSettings();
+                if (v) { UpdateHeroActivityCards(selectedGame); }
+                ShowPs5Toast("Quick Resume", v ? accQualOn : accQualOff);
             }, null);
 
-            addSettingToggle(StoreL("Oyun Kartı Önizləmə Musiqisi (PS5 BGM)", "Game Card Preview Music (PS5 BGM)", "Oyun Kartı Müziği (PS5 BGM)", "Музыка карточки игры (PS5 BGM)", "Música de Tarjeta (PS5 BGM)"), StoreL("Seçili oyunun özəl BGM musiqisi varsa ana ekranda yumşaq səsləndir", "Softly fades in per-game soundtrack audio on Home (set via Right-Click)", "Seçili oyunun müziği varsa ana ekranda yumuşak çalar", "Плавно играет музыку выбранной игры (ПКМ по игре)", "Reproduce música suave del juego seleccionado en Inicio"), () => gameCardMusicOn, (v) => {
-                gameCardMusicOn = v;
-                SaveSettings();
-                if (!v) StopBgMusic();
-                else if (libraryViewMode == "SHELF" && curIdx >= 0 && curIdx < filteredGames.Count) PlayGameMusic(filteredGames[curIdx]);
-                MotionPreviewP(StoreL("Oyun Kartı Musiqisi", "Game Card Music", "Oyun Kartı Müziği", "Музыка карточки", "Música de Tarjeta"), v ? accQualOn : accQualOff, accent);
+            addSettingToggle(StoreL("Oyun Kartı Önizləmə Musiqisi (PS5 BGM)", "Game Card Preview Music (PS5 BGM)", "Oyun Kartı Müziği (PS5 BGM)", "Музыка карточки игры (PS5 BGM)", "Música de Tarjeta (PS5 BGM)"), StoreL("Seçili oyunun özəl BGM musiqisi varsa ana ekranda yumşaq səsləndir", "Softly fades in per-game soundtrack audio on Home (set via Right-Click)", "Seçili oyunun müziği varsa ana ekranda yumuşak çalar", "Плавно играет музыку выбранной игры (ПКМ по игре)", "Reproduce música suave del juego seleccionado en Inicio"), () => cardPreviewMusicEnabled, (v) => {
+                cardPreviewMusicEnabled = v;
+                SavePersonalizationSettings();
+                if (!v) ConsoleSfx.StopCardPreviewMusic();
+                else if (selectedGame != null && !inGameplayView) ConsoleSfx.PlayCardPreviewMusic(LibraryHelper.FindGamePreviewAudio(baseDir, selectedGame.FilePath));
+                ShowPs5Toast(StoreL("Oyun Kartı Musiqisi", "Game Card Music", "Oyun Kartı Müziği", "Музыка карточки", "Música de Tarjeta"), v ? accQualOn : accQualOff);
             }, null);
 
-            addSettingToggle(StoreL("Pult Hotkey Komboları (TV / Divan Rejimi)", "Controller Hotkey Combos (Couch Mode)", "Koltuk Modu Pult Kısayolları", "Комбинации геймпада (ТВ-режим)", "Atajos de Mando (Modo Sofá)"), StoreL("Select+R1 (Save), Select+L1 (Load), Select+R2 (2× Turbo), Select+Start (Menyu), Select+Y (HUD)", "Select+R1 (Save), Select+L1 (Load), Select+R2 (2× Turbo), Select+Start (Menu), Select+Y (HUD)", "Select+R1 (Kaydet), Select+L1 (Yükle), Select+R2 (2× Turbo), Select+Start (Menü)", "Select+R1 (Save), Select+L1 (Load), Select+R2 (2× Turbo), Select+Start (Меню)", "Select+R1 (Guardar), Select+L1 (Cargar), Select+R2 (2× Turbo), Select+Start (Menú)"), () => controllerHotkeysOn, (v) => {
-                controllerHotkeysOn = v;
-                SaveSettings();
-                MotionPreviewP(StoreL("Pult Hotkeys", "Controller Hotkeys", "Pult Kısayolları", "Комбинации геймпада", "Atajos de Mando"), v ? accQualOn : accQualOff, accent);
+            addSettingToggle(StoreL("Pult Hotkey Komboları (TV / Divan Rejimi)", "Controller Hotkey Combos (Couch Mode)", "Koltuk Modu Pult Kısayolları", "Комбинации геймпада (ТВ-режим)", "Atajos de Mando (Modo Sofá)"), StoreL("Select+R1 (Save), Select+L1 (Load), Select+R2 (2× Turbo), Select+Start (Menyu), Select+Y (HUD)", "Select+R1 (Save), Select+L1 (Load), Select+R2 (2× Turbo), Select+Start (Menu), Select+Y (HUD)", "Select+R1 (Kaydet), Select+L1 (Yükle), Select+R2 (2× Turbo), Select+Start (Menü)", "Select+R1 (Save), Select+L1 (Load), Select+R2 (2× Turbo), Select+Start (Меню)", "Select+R1 (Guardar), Select+L1 (Cargar), Select+R2 (2× Turbo), Select+Start (Menú)"), () => gamepadHotkeysEnabled, (v) => {
+                gamepadHotkeysEnabled = v;
+                SavePersonalizationSettings();
+                ShowPs5Toast(StoreL("Pult Hotkeys", "Controller Hotkeys", "Pult Kısayolları", "Комбинации геймпада", "Atajos de Mando"), v ? accQualOn : accQualOff);
             }, null);
 
-            addSettingOptions(StoreL("Emulator İş Rejimi (Güc Profili)", "Emulator Power Mode", "Emülatör Güç Modu", "Режим производительности", "Modo de Energía"), StoreL("CPU prioriteti, daxili keyfiyyət, upscaler və Frame Gen profili", "Controls CPU priority, internal resolution, upscaler, Frame Gen & quiet mode", "CPU önceliği, çözünürlük, upscaler ve Frame Gen profili", "Приоритет CPU, разрешение, апскейлер и Frame Gen", "Prioridad de CPU, resolución, escalador y Frame Gen"), new string[] { StoreL("Səssiz", "Silent", "Sessiz", "Тихий", "Silencio"), StoreL("Standart", "Standard", "Standart", "Стандарт", "Estándar"), StoreL("Performans", "Performance", "Performans", "Производ.", "Rendim."), "Turbo" }, () => powerModeIdx, (v) => {
-                powerModeIdx = v;
-                SaveSettings();
+            addSettingOptions(StoreL("Emulator İş Rejimi (Güc Profili)", "Emulator Power Mode", "Emülatör Güç Modu", "Режим производительности", "Modo de Energía"), StoreL("CPU prioriteti, daxili keyfiyyət, upscaler və Frame Gen profili", "Controls CPU priority, internal resolution, upscaler, Frame Gen & quiet mode", "CPU önceliği, çözünürlük, upscaler ve Frame Gen profili", "Приоритет CPU, разрешение, апскейлер и Frame Gen", "Prioridad de CPU, resolución, escalador y Frame Gen"), new string[] { StoreL("Səssiz", "Silent", "Sessiz", "Тихий", "Silencio"), StoreL("Standart", "Standard", "Standart", "Стандарт", "Estándar"), StoreL("Performans", "Performance", "Performans", "Производ.", "Rendim."), "Turbo" }, () => emulatorPowerMode, (v) => {
+                emulatorPowerMode = v;
+                // Saving also applies the new power mode.
+                SavePersonalizationSettings();
             }, null);
 
             // This closes the last section (Controls & System Bar). Without it, the cards after
@@ -1455,14 +1349,14 @@ namespace LorvaRen
                 sideMenu.Children.Add(bdr);
             };
 
-            sideMenuActionBtn("\uE896", StoreL("İdxal", "Import", "İçe Aktar", "Импорт", "Importar"), () => ImportFlow());
-            sideMenuActionBtn("\uE74E", StoreL("Yedəkləmə (.pbx)", "Backup (.pbx)", "Yedekleme", "Резервная копия", "Copia (.pbx)"), () => BackupPowerMode());
-            sideMenuActionBtn("\uE897", StoreL("Bələdçi", "Guide", "Kılavuz", "Гид", "Guía"), () => OpenUsageGuideDialog());
-            sideMenuActionBtn("\uE734", StoreL("Kuboklar (RA)", "Trophies (RA)", "Kupalar (RA)", "Трофеи (RA)", "Trofeos (RA)"), () => OpenTrophiesPs3Dialog());
-            sideMenuActionBtn("\uE950", StoreL("BIOS (MD5)", "BIOS (MD5)", "BIOS (MD5)", "BIOS (MD5)", "BIOS (MD5)"), () => OpenBiosPs1Dialog());
-            sideMenuActionBtn("\uE7F4", StoreL("Nüvə Ayarları", "Core Settings", "Çekirdek", "Ядра", "Núcleos"), () => BootAIOptimize_Slot());
-            sideMenuActionBtn("\uE7FC", StoreL("HD Mühərriklər", "HD Engines", "HD Motorlar", "HD Движки", "Motores HD"), () => bootAIScaling());
-            sideMenuActionBtn("\uE895", StoreL("Yeniləmə", "Updates", "Güncelleme", "Обновления", "Actualizar"), () => Ps3AssetMaintenanceDialog(true));
+            sideMenuActionBtn("\uE896", StoreL("İdxal", "Import", "İçe Aktar", "Импорт", "Importar"), () => OpenDownloadsImporterDialog());
+            sideMenuActionBtn("\uE74E", StoreL("Yedəkləmə (.pbx)", "Backup (.pbx)", "Yedekleme", "Резервная копия", "Copia (.pbx)"), () => OpenBackupRestoreDialog());
+            sideMenuActionBtn("\uE897", StoreL("Bələdçi", "Guide", "Kılavuz", "Гид", "Guía"), () => OpenUserGuideDialog());
+            sideMenuActionBtn("\uE734", StoreL("Kuboklar (RA)", "Trophies (RA)", "Kupalar (RA)", "Трофеи (RA)", "Trofeos (RA)"), () => OpenRetroAchievementsDialog());
+            sideMenuActionBtn("\uE950", StoreL("BIOS (MD5)", "BIOS (MD5)", "BIOS (MD5)", "BIOS (MD5)", "BIOS (MD5)"), () => OpenBiosValidatorDialog());
+            sideMenuActionBtn("\uE7F4", StoreL("Nüvə Ayarları", "Core Settings", "Çekirdek", "Ядра", "Núcleos"), () => OpenCoreSettingsDialog());
+            sideMenuActionBtn("\uE7FC", StoreL("HD Mühərriklər", "HD Engines", "HD Motorlar", "HD Движки", "Motores HD"), () => OpenEngineManagerDialog());
+            sideMenuActionBtn("\uE895", StoreL("Yeniləmə", "Updates", "Güncelleme", "Обновления", "Actualizar"), () => OpenUpdateCheckerDialog());
 
             var sideScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = sideMenu };
             Grid.SetRow(sideScroll, 1);
@@ -1488,11 +1382,11 @@ namespace LorvaRen
             // give controller input back to whoever opened this dialog.
             var prevH = activeModalPadHandler;
             // Controller navigation mirrors the keyboard: UP/DOWN move through categories 0..4,
-            // and B closes the dialog.
+            // and BACK closes the dialog.
             Action<string> handleSetNav = (cmd) => {
                 if (cmd == "UP" && activeCatIdx[0] > 0) selectCategory(activeCatIdx[0] - 1);
                 else if (cmd == "DOWN" && activeCatIdx[0] < 4) selectCategory(activeCatIdx[0] + 1);
-                else if (cmd == "B") dlg.Close();
+                else if (cmd == "BACK") dlg.Close();
             };
             activeModalPadHandler = handleSetNav;
             // This restores the previous controller handler when the dialog closes, by any path.

@@ -29,7 +29,7 @@ namespace LorvaRen
                     {
                         bool isA = k == a;
                         btnRefs[k].Background = isA ? new SolidColorBrush(Color.FromArgb(255,22,25,34)) : Brushes.Transparent;
-                        btnRefs[k].BorderBrush = new SolidColorBrush(isA ? NintendoRed : System.Windows.Media.Colors.Transparent);
+                        btnRefs[k].BorderBrush = new SolidColorBrush(isA ? bar.NintendoRed : System.Windows.Media.Colors.Transparent);
                         TextBlock tbz = (TextBlock)btnRefs[k].Child;
                         tbz.Foreground = isA ? Brushes.White : new SolidColorBrush(Color.FromArgb(255,124,134,152));
                         tbz.FontWeight = isA ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal;
@@ -96,7 +96,7 @@ namespace LorvaRen
                 if (bar.activeModalPadHandler == handleCoreNav) bar.activeModalPadHandler = prevH;
             }
 
-            void ApplyAndSaveQuality()
+            public void ApplyAndSaveQuality()
             {
                 bar.ApplyCoreQualitySettings();
                 bar.SaveCoreQualitySettings();
@@ -286,7 +286,7 @@ namespace LorvaRen
                 syncNewToSection();
                 activeSecRef[0]++;
                 while (sectionGroups.Count <= activeSecRef[0]) sectionGroups.Add(new List<UIElement>());
-                TextBlock hdr = new TextBlock { FontFamily = FontDisplay, Text = secTitle.ToUpperInvariant(), FontSize = 10.5, FontWeight = System.Windows.FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromArgb(255,0,169,224)), Margin = new Thickness(2,6,0,8) };
+                TextBlock hdr = new TextBlock { FontFamily = owner.FontDisplay, Text = secTitle.ToUpperInvariant(), FontSize = 10.5, FontWeight = System.Windows.FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromArgb(255,0,169,224)), Margin = new Thickness(2,6,0,8) };
                 sp.Children.Add(hdr);
                 sectionGroups[activeSecRef[0]].Add(hdr);
                 // Moves the cursor past the header just added, so the next sync starts with the
@@ -328,7 +328,7 @@ namespace LorvaRen
                 DockPanel.SetDock(rightPanel, Dock.Right);
                 row.Children.Add(rightPanel);
                 StackPanel lbl = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0,0,12,0) };
-                lbl.Children.Add(new TextBlock { FontFamily = FontDisplay, Text = label, FontSize = 13, FontWeight = System.Windows.FontWeights.Bold, Foreground = Brushes.White });
+                lbl.Children.Add(new TextBlock { FontFamily = owner.FontDisplay, Text = label, FontSize = 13, FontWeight = System.Windows.FontWeights.Bold, Foreground = Brushes.White });
                 lbl.Children.Add(new TextBlock { Text = hint, FontSize = 11, Foreground = new SolidColorBrush(Color.FromArgb(255,134,150,178)), Margin = new Thickness(0,2,0,0) });
                 row.Children.Add(lbl);
                 card.Child = row;
@@ -350,7 +350,7 @@ namespace LorvaRen
                     {
                         bool isA = k == a;
                         btnRefs[k].Background = isA ? new SolidColorBrush(Color.FromArgb(255,22,25,34)) : Brushes.Transparent;
-                        btnRefs[k].BorderBrush = new SolidColorBrush(isA ? NintendoRed : System.Windows.Media.Colors.Transparent);
+                        btnRefs[k].BorderBrush = new SolidColorBrush(isA ? owner.NintendoRed : System.Windows.Media.Colors.Transparent);
                         TextBlock tbz = (TextBlock)btnRefs[k].Child;
                         tbz.Foreground = isA ? Brushes.White : new SolidColorBrush(Color.FromArgb(255,124,134,152));
                         tbz.FontWeight = isA ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal;
@@ -374,7 +374,7 @@ namespace LorvaRen
                 DockPanel.SetDock(rightPanel, Dock.Right);
                 row.Children.Add(rightPanel);
                 StackPanel lbl = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0,0,12,0) };
-                lbl.Children.Add(new TextBlock { FontFamily = FontDisplay, Text = label, FontSize = 13, FontWeight = System.Windows.FontWeights.Bold, Foreground = Brushes.White });
+                lbl.Children.Add(new TextBlock { FontFamily = owner.FontDisplay, Text = label, FontSize = 13, FontWeight = System.Windows.FontWeights.Bold, Foreground = Brushes.White });
                 lbl.Children.Add(new TextBlock { Text = hint, FontSize = 11, Foreground = new SolidColorBrush(Color.FromArgb(255,134,150,178)), Margin = new Thickness(0,2,0,0) });
                 row.Children.Add(lbl);
                 card.Child = row;

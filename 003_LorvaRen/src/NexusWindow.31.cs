@@ -22,10 +22,10 @@ namespace LorvaRen
             /// file and each ✕ deletes it, and both redraw the row afterwards. getActivePath gives
             /// the current selection, and onSelectFile stores a new one, with "" meaning none.
             /// </summary>
-            private void soundsChoose(string subFolder, WrapPanel chipsPanel, Func<string> getActivePath, Action<string> onSelectFile)
+            public void soundsChoose(string subFolder, WrapPanel chipsPanel, Func<string> getActivePath, Action<string> onSelectFile)
             {
                 chipsPanel.Children.Clear();
-                string dir = Path.Combine(bbm.baseDir, "saves", "media_library", subFolder);
+                string dir = Path.Combine(owner.baseDir, "saves", "media_library", subFolder);
                 // The library folder may not exist yet. If creating it fails, GetFiles below also
                 // fails, and the row ends up empty and collapsed rather than throwing.
                 try { Directory.CreateDirectory(dir); } catch { }
@@ -96,7 +96,7 @@ namespace LorvaRen
                         Padding = new Thickness(9, 4, 8, 4),
                         Margin = new Thickness(0, 4, 6, 0),
                         Background = new SolidColorBrush(isAct ? Color.FromArgb(255, 24, 16, 18) : Color.FromArgb(255, 12, 15, 22)),
-                        BorderBrush = new SolidColorBrush(isAct ? NintendoRed : Color.FromArgb(255, 32, 38, 50)),
+                        BorderBrush = new SolidColorBrush(isAct ? owner.NintendoRed : Color.FromArgb(255, 32, 38, 50)),
                         BorderThickness = new Thickness(1),
                         Cursor = Cursors.Hand,
                         Child = inner
@@ -135,7 +135,7 @@ namespace LorvaRen
                 }
             }
 
-            private void openCustomBootSoundPickerFlow()
+            public void openCustomBootSoundPickerFlow()
             {
                 OpenFileDialog dlg = new OpenFileDialog
                 {
@@ -152,7 +152,7 @@ namespace LorvaRen
                 // anything is copied or saved, so the current boot sound stays as it is.
                 if (!ConsoleSfx.ProbeAudioDurationSeconds(dlg.FileName, out dur) || dur <= 0.05)
                 {
-                    bbm.ShowPs5Toast(StoreL("Səs oxunmadı", "Invalid Audio", "Ses okunamadı", "Ошибка аудио", "Audio inválido"), StoreL("Dəstəklənən MP3 / WAV faylı seçin", "Please select a valid MP3 or WAV file", "Geçerli bir MP3 veya WAV dosyası seçin", "Выберите корректный MP3 или WAV файл", "Elige un archivo MP3 o WAV válido"));
+                    owner.ShowPs5Toast(StoreL("Səs oxunmadı", "Invalid Audio", "Ses okunamadı", "Ошибка аудио", "Audio inválido"), StoreL("Dəstəklənən MP3 / WAV faylı seçin", "Please select a valid MP3 or WAV file", "Geçerli bir MP3 veya WAV dosyası seçin", "Выберите корректный MP3 или WAV файл", "Elige un archivo MP3 o WAV válido"));
                     return;
                 }
 
@@ -163,14 +163,14 @@ namespace LorvaRen
                     // sounds from overlapping when the preview below starts.
                     ConsoleSfx.StopCustomBootSound();
                     string copiedPath = copyToMediaLibrary(dlg.FileName, "sounds");
-                    bbm.customBootSoundPath = copiedPath;
-                    bbm.bootSoundEnabled = true;
-                    bbm.SavePersonalizationSettings();
+                    owner.customBootSoundPath = copiedPath;
+                    owner.bootSoundEnabled = true;
+                    owner.SavePersonalizationSettings();
                     // The invariant culture keeps the decimal point as "." whatever the user's
                     // locale. For example, a 3.04 s clip with a 5 s limit shows as "x.mp3 (3.0s)
                     // •  Limit: 5s". The label shows the name of the picked source file, not the
                     // name of the library copy.
-                    bootSfxSub.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} ({1:0.0}s)  •  {2}: {3}s", Path.GetFileName(dlg.FileName), dur, StoreL("Limit", "Limit", "Limit", "Лимит", "Límite"), bbm.customBootSoundLimitSeconds);
+                    bootSfxSub.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} ({1:0.0}s)  •  {2}: {3}s", Path.GetFileName(dlg.FileName), dur, StoreL("Limit", "Limit", "Limit", "Лимит", "Límite"), owner.customBootSoundLimitSeconds);
                     foreach (Action refresh in refreshAllSettingPills) { refresh(); }
                     // The new sound is previewed only after the settings are saved and the pills
                     // are refreshed, so what plays matches what was stored.
@@ -178,33 +178,33 @@ namespace LorvaRen
                 }
                 catch (Exception ex)
                 {
-                    bbm.ShowPs5Toast(StoreL("Səs dəyişdirilmədi", "Audio Copy Failed", "Ses değiştirilemedi", "Ошибка сохранения", "Error al guardar"), ex.Message);
+                    owner.ShowPs5Toast(StoreL("Səs dəyişdirilmədi", "Audio Copy Failed", "Ses değiştirilemedi", "Ошибка сохранения", "Error al guardar"), ex.Message);
                 }
             }
 
             private void handleSoundReset()
             {
                 ConsoleSfx.StopCustomBootSound();
-                bbm.customBootSoundPath = "";
-                bbm.SavePersonalizationSettings();
+                owner.customBootSoundPath = "";
+                owner.SavePersonalizationSettings();
                 // Stopping playback before the path is cleared means the preview below plays the
                 // default sound, not the custom one that was just dropped.
                 bootSfxSub.Text = getBootSfxSubText();
                 ConsoleSfx.PlayBoot(true);
             }
 
-            private void bootSfxPopulateSaved()
+            public void bootSfxPopulateSaved()
             {
                 // This uses bdt as the selection setter for sound chips, in the same way the video
                 // and image versions below use bdv and bdx.
-                refreshMediaChips("sounds", bootSfxSavedWrap, () => bbm.customBootSoundPath, bdt);
+                refreshMediaChips("sounds", bootSfxSavedWrap, () => owner.customBootSoundPath, bdt);
             }
 
             private int bootSfxLimitPresetIdx()
             {
                 // A stored limit that is not one of the presets falls back to index 1, so the
                 // picker always has a valid item to show.
-                int i = Array.IndexOf(bootLimitPresets, bbm.customBootSoundLimitSeconds);
+                int i = Array.IndexOf(bootLimitPresets, owner.customBootSoundLimitSeconds);
                 return i < 0 ? 1 : i;
             }
 
@@ -212,8 +212,8 @@ namespace LorvaRen
             {
                 // The index is clamped to the preset array, so any out-of-range index picks the
                 // first or last preset.
-                bbm.customBootSoundLimitSeconds = bootLimitPresets[Math.Max(0, Math.Min(bootLimitPresets.Length - 1, idx))];
-                bbm.SavePersonalizationSettings();
+                owner.customBootSoundLimitSeconds = bootLimitPresets[Math.Max(0, Math.Min(bootLimitPresets.Length - 1, idx))];
+                owner.SavePersonalizationSettings();
                 bootSfxSub.Text = getBootSfxSubText();
             }
 
@@ -221,12 +221,12 @@ namespace LorvaRen
             {
                 // Only index 1 turns continuing after the limit on. Every other index turns it
                 // off.
-                bbm.customBootSoundContinueAfterLimit = idx == 1;
-                bbm.SavePersonalizationSettings();
+                owner.customBootSoundContinueAfterLimit = idx == 1;
+                owner.SavePersonalizationSettings();
                 bootSfxSub.Text = getBootSfxSubText();
             }
 
-            private void openCustomBootVideoPickerFlow()
+            public void openCustomBootVideoPickerFlow()
             {
                 OpenFileDialog dlg = new OpenFileDialog
                 {
@@ -241,19 +241,19 @@ namespace LorvaRen
                 // blocks it.
                 if (ConsoleSfx.ProbeAudioDurationSeconds(dlg.FileName, out dur) && dur > MaxCustomBootVideoSeconds)
                 {
-                    bbm.ShowPs5Toast(StoreL("Müddət limiti (Maks. 1 dəq / 60s)", "Too Long (Max 1 min / 60s)", "Süre Limiti (Maks. 1 dk / 60sn)", "Лимит времени (Макс. 1 мин)", "Demasiado largo (Máx. 1 min)"), string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0}s > 60.0s", dur));
+                    owner.ShowPs5Toast(StoreL("Müddət limiti (Maks. 1 dəq / 60s)", "Too Long (Max 1 min / 60s)", "Süre Limiti (Maks. 1 dk / 60sn)", "Лимит времени (Макс. 1 мин)", "Demasiado largo (Máx. 1 min)"), string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0}s > 60.0s", dur));
                     return;
                 }
 
                 try
                 {
                     string copiedPath = copyToMediaLibrary(dlg.FileName, "videos");
-                    bbm.customBootVideoPath = copiedPath;
+                    owner.customBootVideoPath = copiedPath;
                     // A startup video and a startup image are exclusive. Picking a video clears
                     // the image, and the image picker clears the video in the same way.
-                    bbm.customBootImagePath = "";
-                    bbm.bootSplashEnabled = true;
-                    bbm.SavePersonalizationSettings();
+                    owner.customBootImagePath = "";
+                    owner.bootSplashEnabled = true;
+                    owner.SavePersonalizationSettings();
                     // A duration of 0.2 s or less, including a failed probe, is treated as
                     // unknown. In that case the label shows the file name with "Active" instead of
                     // a time.
@@ -261,11 +261,11 @@ namespace LorvaRen
                         ? string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} ({1:0.0}s)", Path.GetFileName(dlg.FileName), dur)
                         : Path.GetFileName(dlg.FileName) + "  •  " + StoreL("Aktivdir", "Active", "Aktif", "Активно", "Activo");
                     foreach (Action refresh in refreshAllSettingPills) { refresh(); }
-                    bbm.ShowBootSplashOverlay(true);
+                    owner.ShowBootSplashOverlay(true);
                 }
                 catch (Exception ex)
                 {
-                    bbm.ShowPs5Toast(StoreL("Video yüklənmədi", "Video Copy Failed", "Video yüklenemedi", "Ошибка видео", "Error al guardar"), ex.Message);
+                    owner.ShowPs5Toast(StoreL("Video yüklənmədi", "Video Copy Failed", "Video yüklenemedi", "Ошибка видео", "Error al guardar"), ex.Message);
                 }
             }
 
@@ -273,17 +273,17 @@ namespace LorvaRen
             {
                 // Only the video path is cleared. bootSplashEnabled is left as it is, so the
                 // built-in splash takes the video's place.
-                bbm.customBootVideoPath = "";
-                bbm.SavePersonalizationSettings();
+                owner.customBootVideoPath = "";
+                owner.SavePersonalizationSettings();
                 bootVidSub.Text = StoreL("Daxili PS5 animasiyası aktivdir • Öz açılış videonuzu seçə bilərsiniz (maks. 1 dəq)", "Built-in PS5 splash • Pick your own MP4/WMV/MOV/AVI (max 1 min)", "Dahili PS5 açılışı aktif • Kendi videonuzu seçin (maks. 1 dk)", "Встроенная заставка • Выберите своё видео (макс. 1 мин)", "Intro integrada • Elige tu video (máx. 1 min)");
             }
 
-            private void bootVidPopulateSaved()
+            public void bootVidPopulateSaved()
             {
-                refreshMediaChips("videos", bootVidSavedWrap, () => bbm.customBootVideoPath, bdv);
+                refreshMediaChips("videos", bootVidSavedWrap, () => owner.customBootVideoPath, bdv);
             }
 
-            private void openCustomBootImagePickerFlow()
+            public void openCustomBootImagePickerFlow()
             {
                 OpenFileDialog dlg = new OpenFileDialog
                 {
@@ -295,33 +295,33 @@ namespace LorvaRen
                 try
                 {
                     string copiedPath = copyToMediaLibrary(dlg.FileName, "images");
-                    bbm.customBootImagePath = copiedPath;
-                    bbm.customBootVideoPath = "";
-                    bbm.bootSplashEnabled = true;
-                    bbm.SavePersonalizationSettings();
+                    owner.customBootImagePath = copiedPath;
+                    owner.customBootVideoPath = "";
+                    owner.bootSplashEnabled = true;
+                    owner.SavePersonalizationSettings();
                     bootImgSub.Text = Path.GetFileName(dlg.FileName) + "  •  " + StoreL("Aktivdir", "Active", "Aktif", "Активно", "Activo");
                     // The image picker has just cleared the custom video, so the video card is
                     // reset to its built-in splash text to match.
                     bootVidSub.Text = StoreL("Daxili PS5 animasiyası aktivdir • Öz açılış videonuzu seçə bilərsiniz (maks. 1 dəq)", "Built-in PS5 splash • Pick your own MP4/WMV/MOV/AVI (max 1 min)", "Dahili PS5 açılışı aktif • Kendi videonuzu seçin (maks. 1 dk)", "Встроенная заставка • Выберите своё видео (макс. 1 мин)", "Intro integrada • Elige tu video (máx. 1 min)");
                     foreach (Action refresh in refreshAllSettingPills) { refresh(); }
-                    bbm.ShowBootSplashOverlay(true);
+                    owner.ShowBootSplashOverlay(true);
                 }
                 catch (Exception ex)
                 {
-                    bbm.ShowPs5Toast(StoreL("Şəkil yüklənmədi", "Image Copy Failed", "Görsel yüklenemedi", "Ошибка фото", "Error al guardar"), ex.Message);
+                    owner.ShowPs5Toast(StoreL("Şəkil yüklənmədi", "Image Copy Failed", "Görsel yüklenemedi", "Ошибка фото", "Error al guardar"), ex.Message);
                 }
             }
 
             private void handleImageReset()
             {
-                bbm.customBootImagePath = "";
-                bbm.SavePersonalizationSettings();
+                owner.customBootImagePath = "";
+                owner.SavePersonalizationSettings();
                 bootImgSub.Text = getBootImgSubText();
             }
 
-            private void bootImgPopulateSaved()
+            public void bootImgPopulateSaved()
             {
-                refreshMediaChips("images", bootImgSavedWrap, () => bbm.customBootImagePath, bdx);
+                refreshMediaChips("images", bootImgSavedWrap, () => owner.customBootImagePath, bdx);
             }
 
             /// <summary>
@@ -363,7 +363,7 @@ namespace LorvaRen
                 dp.Children.Add(actions);
 
                 StackPanel lbl = new StackPanel { VerticalAlignment=VerticalAlignment.Center };
-                lbl.Children.Add(new TextBlock { FontFamily=FontDisplay,Text=cardCtx.cardTitle,FontSize=13,FontWeight=FontWeights.Bold,Foreground=Brushes.White });
+                lbl.Children.Add(new TextBlock { FontFamily=owner.FontDisplay,Text=cardCtx.cardTitle,FontSize=13,FontWeight=FontWeights.Bold,Foreground=Brushes.White });
                 lbl.Children.Add(cardCtx.cSub);
                 dp.Children.Add(lbl);
                 card.Child=dp;
@@ -374,7 +374,7 @@ namespace LorvaRen
             {
                 // The index is not range-checked here, so callers must pass a valid index into
                 // volSteps.
-                bbm.sfxVolumePercent = volSteps[idx];
+                owner.sfxVolumePercent = volSteps[idx];
             }
 
             private void paintAccentSwatches()
@@ -383,13 +383,13 @@ namespace LorvaRen
                 {
                     // At most one ring is highlighted. A CUSTOM accent does not match any preset
                     // name, so every ring is cleared.
-                    bool isSel = bbm.accentPreset == presets[i].Item1;
+                    bool isSel = owner.accentPreset == presets[i].Item1;
                     swRings[i].BorderBrush = isSel ? new SolidColorBrush(presets[i].Item4) : Brushes.Transparent;
                     swRings[i].Effect = isSel ? new DropShadowEffect { Color = presets[i].Item3, BlurRadius = 10, ShadowDepth = 0, Opacity = 0.65 } : null;
                 }
             }
 
-            private void onHexTextChanged(object s, TextChangedEventArgs e)
+            public void onHexTextChanged(object s, TextChangedEventArgs e)
             {
                 string hex = (tbHex.Text ?? "").Trim();
                 Color parsed;
@@ -399,88 +399,88 @@ namespace LorvaRen
 
                 // Stored colours are always in the form "#" plus upper-case hex, whether or not
                 // the user typed the leading "#". For example, "ff8800" is stored as "#FF8800".
-                bbm.customAccentHex = hex.StartsWith("#") ? hex.ToUpperInvariant() : "#" + hex.ToUpperInvariant();
-                bbm.accentPreset = "CUSTOM";
+                owner.customAccentHex = hex.StartsWith("#") ? hex.ToUpperInvariant() : "#" + hex.ToUpperInvariant();
+                owner.accentPreset = "CUSTOM";
                 hexWrap.BorderBrush = new SolidColorBrush(parsed);
-                bbm.SavePersonalizationSettings();
+                owner.SavePersonalizationSettings();
                 // The theme brushes must be updated before the tabs, the shelf and the swatches
                 // are rebuilt, so the rebuilt elements pick up the new colour.
-                bbm.ApplyThemeBrushes();
-                bbm.RebuildNavTabs();
-                bbm.RebuildGameShelf();
+                owner.ApplyThemeBrushes();
+                owner.RebuildNavTabs();
+                owner.RebuildGameShelf();
                 paintSwatches();
                 foreach (Action refresh in refreshAllSettingPills) { refresh(); }
             }
 
-            private void onUserNameTextChanged(object s, TextChangedEventArgs e)
+            public void onUserNameTextChanged(object s, TextChangedEventArgs e)
             {
                 // The name is saved on every keystroke. The greeting gate is synced right away, so
                 // the voice card enables or disables while the user types.
-                bbm.userDisplayName = tbUser.Text.Trim();
-                bbm.SavePersonalizationSettings();
-                bbm.RefreshProfileAvatarUI();
+                owner.userDisplayName = tbUser.Text.Trim();
+                owner.SavePersonalizationSettings();
+                owner.RefreshProfileAvatarUI();
                 if (syncVoiceGreetGate != null) { syncVoiceGreetGate(); }
             }
 
             private void onUserNameGotFocus(object s, RoutedEventArgs e)
             {
-                tbWrap.BorderBrush = new SolidColorBrush(bbm.GetAccentGlowColor());
+                tbWrap.BorderBrush = new SolidColorBrush(owner.GetAccentGlowColor());
             }
 
-            private void onUserNameLostFocus(object s, RoutedEventArgs e)
+            public void onUserNameLostFocus(object s, RoutedEventArgs e)
             {
                 tbWrap.BorderBrush = new SolidColorBrush(Color.FromArgb(55, 255, 255, 255));
-                if (!string.IsNullOrWhiteSpace(bbm.userDisplayName))
+                if (!string.IsNullOrWhiteSpace(owner.userDisplayName))
                 {
                     // The voice greeting is prewarmed only when focus leaves the box, not on each
                     // keystroke, so the greeting is not regenerated for every partial name.
-                    ConsoleSfx.PrewarmVoiceGreetingCache(bbm.baseDir, bbm.userDisplayName, Loc.Current);
+                    ConsoleSfx.PrewarmVoiceGreetingCache(owner.baseDir, owner.userDisplayName, Loc.Current);
                 }
             }
 
-            private void paintVoiceGender()
+            public void paintVoiceGender()
             {
-                vgGenderTxt.Text = ConsoleSfx.GetVoicePersonaLabel(Loc.Current, bbm.bootVoiceGender);
+                vgGenderTxt.Text = ConsoleSfx.GetVoicePersonaLabel(Loc.Current, owner.bootVoiceGender);
             }
 
-            private void onVoiceGenderClick(object s, MouseButtonEventArgs e)
+            public void onVoiceGenderClick(object s, MouseButtonEventArgs e)
             {
                 // The voice setting cycles through the values 0, 1 and 2, then wraps back to 0.
-                bbm.bootVoiceGender = (bbm.bootVoiceGender + 1) % 3;
-                bbm.SavePersonalizationSettings();
+                owner.bootVoiceGender = (owner.bootVoiceGender + 1) % 3;
+                owner.SavePersonalizationSettings();
                 paintVgGender();
                 // The greeting is spoken straight away so the user hears the newly chosen voice.
-                bbm.TrySpeakStartupVoiceGreeting(true);
+                owner.TrySpeakStartupVoiceGreeting(true);
             }
 
             private void paintVoiceGreetToggle()
             {
-                bool isOn = bbm.bootVoiceGreetingEnabled;
-                Color accent = bbm.GetAccentPrimaryColor();
+                bool isOn = owner.bootVoiceGreetingEnabled;
+                Color accent = owner.GetAccentPrimaryColor();
                 vgTogglePill.Background = new SolidColorBrush(isOn ? Color.FromArgb(235, accent.R, accent.G, accent.B) : Color.FromArgb(255, 24, 30, 44));
-                vgTogglePill.BorderBrush = new SolidColorBrush(isOn ? bbm.GetAccentGlowColor() : Color.FromArgb(65, 255, 255, 255));
+                vgTogglePill.BorderBrush = new SolidColorBrush(isOn ? owner.GetAccentGlowColor() : Color.FromArgb(65, 255, 255, 255));
                 vgToggleTxt.Foreground = isOn ? Brushes.White : new SolidColorBrush(Color.FromArgb(255, 150, 165, 192));
                 vgToggleTxt.Text = isOn ? StoreL("Aktiv", "ON", "Açık", "ВКЛ", "ON") : StoreL("Bağlı", "OFF", "Kapalı", "ВЫКЛ", "OFF");
             }
 
             private void onVoiceGreetToggleClick(object s, MouseButtonEventArgs e)
             {
-                bbm.bootVoiceGreetingEnabled = !bbm.bootVoiceGreetingEnabled;
-                bbm.SavePersonalizationSettings();
+                owner.bootVoiceGreetingEnabled = !owner.bootVoiceGreetingEnabled;
+                owner.SavePersonalizationSettings();
                 paintVgToggle();
-                ConsoleSfx.PlayConfirm(bbm.host);
+                ConsoleSfx.PlayConfirm(owner.host);
             }
 
-            private void syncVoiceGreetCard()
+            public void syncVoiceGreetCard()
             {
                 // The card turns on only when the name is still non-blank after
                 // SanitizeSpokenUserName. A name made only of characters that get stripped leaves
                 // the greeting disabled.
-                bool hasName = !string.IsNullOrWhiteSpace(ConsoleSfx.SanitizeSpokenUserName(bbm.userDisplayName));
+                bool hasName = !string.IsNullOrWhiteSpace(ConsoleSfx.SanitizeSpokenUserName(owner.userDisplayName));
                 voiceGreetCard.IsEnabled = hasName;
                 voiceGreetCard.Opacity = hasName ? 1 : 0.45;
                 voiceGreetSub.Text = hasName
-                    ? "«" + ConsoleSfx.GetGreetingDisplaySentence(bbm.userDisplayName, Loc.Current) + "»"
+                    ? "«" + ConsoleSfx.GetGreetingDisplaySentence(owner.userDisplayName, Loc.Current) + "»"
                     : StoreL("İstifadəçi adı yazıldıqdan sonra aktivləşir", "Activates once a username is entered above", "Yukarıya kullanıcı adı yazıldıktan sonra aktifleşir", "Активируется после ввода имени пользователя", "Se activa al escribir un nombre de usuario");
                 paintVgToggle();
             }
@@ -489,7 +489,7 @@ namespace LorvaRen
             {
                 // A lock counts as set only when a non-blank password hash is stored. Both buttons
                 // are null-checked because they may not have been created yet when this runs.
-                bool hasPw = !string.IsNullOrWhiteSpace(bbm.appPasswordHash);
+                bool hasPw = !string.IsNullOrWhiteSpace(owner.appPasswordHash);
                 lockSub.Text = hasPw
                     ? StoreL("Şifrə aktivdir • Açılışda tələb olunur", "Password active • Required on launch", "Şifre aktif • Açılışta istenir", "Пароль включён • Запрашивается при запуске", "Contraseña activa • Requerida al iniciar")
                     : StoreL("Şifrə təyin edilməyib • İstəsəniz kilid qoya bilərsiniz", "No password set • Optional app lock", "Şifre ayarlanmadı • İsteğe bağlı kilit", "Пароль не задан • Необязательная блокировка", "Sin contraseña • Bloqueo opcional");
@@ -498,12 +498,12 @@ namespace LorvaRen
                 if (btnLockNow != null) { btnLockNow.Visibility = hasPw ? Visibility.Visible : Visibility.Collapsed; }
             }
 
-            private void openPasswordModal(bool isRemoveOnly)
+            public void openPasswordModal(bool isRemoveOnly)
             {
                 jc modal = new jc();
                 modal.beq = this;
                 modal.isRemoveOnly = isRemoveOnly;
-                modal.hasPw = !string.IsNullOrWhiteSpace(bbm.appPasswordHash);
+                modal.hasPw = !string.IsNullOrWhiteSpace(owner.appPasswordHash);
                 // The dialog height follows the fields it shows. Remove-only has the
                 // current-password field alone, at 230. Change has current, new and confirm, at
                 // 330. Setting a first password has new and confirm, at 280.
@@ -544,7 +544,7 @@ namespace LorvaRen
 
                 // The error line starts out collapsed, so it takes up no space until there is a
                 // message to show.
-                modal.pErr = new TextBlock { FontSize = 11, Foreground = new SolidColorBrush(NintendoRed), Margin = new Thickness(0, 0, 0, 8), Visibility = Visibility.Collapsed };
+                modal.pErr = new TextBlock { FontSize = 11, Foreground = new SolidColorBrush(owner.NintendoRed), Margin = new Thickness(0, 0, 0, 8), Visibility = Visibility.Collapsed };
                 modal.pSp.Children.Add(modal.pErr);
 
                 StackPanel btnRow = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
@@ -571,7 +571,7 @@ namespace LorvaRen
                 // The settings dialog is closed before the lock overlay is shown, so the overlay
                 // is not left behind an open settings window.
                 dlg.Close();
-                bbm.ShowAppLockOverlay();
+                owner.ShowAppLockOverlay();
             }
 
             private void onRemovePasswordClick()
@@ -581,20 +581,20 @@ namespace LorvaRen
 
             private void paintAvatarButtons()
             {
-                Color glow = bbm.GetAccentGlowColor();
+                Color glow = owner.GetAccentGlowColor();
                 foreach (Tuple<int, Border> av in avBtns)
                 {
-                    bool isSel = bbm.profileAvatarId == av.Item1;
+                    bool isSel = owner.profileAvatarId == av.Item1;
                     av.Item2.BorderBrush = isSel ? new SolidColorBrush(glow) : new SolidColorBrush(Color.FromArgb(45, 255, 255, 255));
                     av.Item2.Background = isSel ? new SolidColorBrush(Color.FromArgb(65, glow.R, glow.G, glow.B)) : new SolidColorBrush(Color.FromArgb(255, 10, 14, 24));
                 }
             }
 
-            private void onPickCustomAvatarClick()
+            public void onPickCustomAvatarClick()
             {
                 // The avatar buttons are repainted only when picking an avatar succeeds. A
                 // cancelled pick leaves the current highlight as it was.
-                if (bbm.PickCustomProfileAvatar()) { paintAvs(); }
+                if (owner.PickCustomProfileAvatar()) { paintAvs(); }
             }
         }
     }

@@ -177,9 +177,9 @@ namespace LorvaRen
                 foreach (BiosCheckResult res in allResults)
                 {
                     // Every result lands in exactly one bucket, so the three counts always add up
-                    // to the number of cards. ValidMd5 and Present both count as ready; any status
+                    // to the number of cards. OK and UnknownHash both count as ready; any status
                     // other than those and MissingRequired is counted as optional.
-                    if (res.Status == BiosStatus.ValidMd5 || res.Status == BiosStatus.Present) readyCount++;
+                    if (res.Status == BiosStatus.OK || res.Status == BiosStatus.UnknownHash) readyCount++;
                     else if (res.Status == BiosStatus.MissingRequired) missingCount++;
                     else hleCount++;
                 }
@@ -210,14 +210,14 @@ namespace LorvaRen
                     string statusLabel;
 
                     // These colours match the KPI dots, so a card's badge shares the hue of the
-                    // bucket it was counted in; Present uses a slightly different green from
-                    // ValidMd5 but is still counted as ready.
-                    if (capturedResult.Status == BiosStatus.ValidMd5)
+                    // bucket it was counted in; UnknownHash uses a slightly different green from
+                    // OK but is still counted as ready.
+                    if (capturedResult.Status == BiosStatus.OK)
                     {
                         statusColor = Color.FromArgb(0xFF, 0x22, 0xC5, 0x5E);
                         statusLabel = StoreL("MD5 TƏSDİQLƏNDİ", "MD5 VERIFIED", "MD5 DOĞRULANDI", "MD5 ПОДТВЕРЖДЁН", "MD5 VERIFICADO");
                     }
-                    else if (capturedResult.Status == BiosStatus.Present)
+                    else if (capturedResult.Status == BiosStatus.UnknownHash)
                     {
                         statusColor = Color.FromArgb(0xFF, 0x34, 0xD3, 0x99);
                         statusLabel = StoreL("MÖVCUDDUR", "PRESENT", "MEVCUT", "НАЙДЕН", "PRESENTE");

@@ -9,9 +9,9 @@ namespace LorvaRen
     public partial class NexusWindow : Window
     {
         /// <summary>
-        /// Builds and shows the modal core-settings dialog. Every control writes straight into
-        /// NvController._args as it changes, so there is no apply or cancel step; closing only
-        /// restores the previous handlers.
+        /// Builds and shows the modal core-settings dialog. Every control writes the core* settings
+        /// and applies and saves them (core_settings.cfg) as it changes, so there is no apply or
+        /// cancel step; closing only restores the previous handlers.
         /// </summary>
         private void OpenCoreSettingsDialog()
         {
@@ -30,6 +30,7 @@ namespace LorvaRen
                 Background = Brushes.Black, BorderBrush = new SolidColorBrush(Color.FromArgb(255,24,28,36)), BorderThickness = new Thickness(1), Padding = new Thickness(22, 18, 22, 18)
             };
             var sp = new StackPanel();
+            var q = new iq { bar = this, dlg = dlg, sp = sp, coreHeadFont = head };
             var dlgHeader = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
             // Dragging the header moves the window, since WindowStyle.None removes the system
             // title bar.
@@ -132,7 +133,7 @@ namespace LorvaRen
                 sp.Children.Add(new TextBlock { FontFamily = new FontFamily("Segoe UI Variable Text, Segoe UI"), FontSize=11.5, FontWeight=FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromArgb(255,184,192,205)), Text=t, Margin=new Thickness(0,0,0,6) });
                 // Passing a callback makes every checkbox card clickable; the note argument is not
                 // shown.
-                sp.Children.Add(makeCoreToggle(isOn, v => onSet(v), null!));
+                sp.Children.Add(makeCoreToggle(isOn, v => { onSet(v); q.ApplyAndSaveQuality(); }, null!));
             };
 
             Action<string, string, string[], Func<int>, Action<int>> argCombo = (t, note, vals, getIdx, setIdx) =>
@@ -173,6 +174,7 @@ namespace LorvaRen
                     // An empty value array would divide by zero here.
                     int next = (getIdx() + 1) % vals!.Length;
                     setIdx(next);
+                    q.ApplyAndSaveQuality();
                     Refresh();
                 };
                 row.Children.Add(btn);
@@ -199,21 +201,20 @@ namespace LorvaRen
             // The stored resolution is clamped to 0..3 to match the four labels, so an
             // out-of-range setting shows as the nearest end. The first click then writes that
             // clamped value plus one.
-            argCombo(StoreL("3D Daxili Çözünürlük", "3D Internal Resolution", "3D İç Çözünürlük", "Внутреннее 3D разрешение", "Resolución Interna 3D"), "PSP • Dreamcast • N64", new[] { "1x Native", "2x HD", "3x 1080p", "4x 4K" }, () => Math.Max(0,Math.Min(3,NvController._args.PSPResolution)), v => NvController._args.PSPResolution = v);
+            argCombo(StoreL("3D Daxili Çözünürlük", "3D Internal Resolution", "3D İç Çözünürlük", "Внутреннее 3D разрешение", "Resolución Interna 3D"), "PSP • Dreamcast • N64", new[] { "1x Native", "2x HD", "3x 1080p", "4x 4K" }, GetResolutionScaleIndex, SetResolutionScaleIndex);
 
-            var ndsVals = new[] { "top-bottom", "left-right", "hybrid-top", "top" };
+            q.ndsVals = new[] { "top-bottom", "left-right", "hybrid-top", "top" };
             // Layouts are stored as strings and shown by position: ndsVals and the label array
-            // must stay in the same order. A null setting counts as "top-bottom", and an unknown
-            // string shows as index 0.
-            argCombo(StoreL("Nintendo DS Ekran Düzülüşü", "Nintendo DS Screen Layout", "Nintendo DS Ekran Düzeni", "Расположение экранов NDS", "Diseño de Pantallas NDS"), "melonDS Dual-Screen", new[] { StoreL("Alt-Üst", "Vertical", "Dikey", "Вертикал.", "Vertical"), StoreL("Yan-Yana", "Side", "Yan Yana", "Рядом", "Lado"), "Hybrid", StoreL("Tək", "Single", "Tek", "Один", "Única") }, () => { int i = Array.IndexOf(ndsVals, NvController._args.NdsScreenLayout ?? "top-bottom"); return i < 0 ? 0 : i; }, v => NvController._args.NdsScreenLayout = ndsVals[v]);
+            // must stay in the same order. An unknown or null setting shows as index 0.
+            argCombo(StoreL("Nintendo DS Ekran Düzülüşü", "Nintendo DS Screen Layout", "Nintendo DS Ekran Düzeni", "Расположение экранов NDS", "Diseño de Pantallas NDS"), "melonDS Dual-Screen", new[] { StoreL("Alt-Üst", "Vertical", "Dikey", "Вертикал.", "Vertical"), StoreL("Yan-Yana", "Side", "Yan Yana", "Рядом", "Lado"), "Hybrid", StoreL("Tək", "Single", "Tek", "Один", "Única") }, q.GetNdsLayoutIndex, q.SetNdsLayout);
 
-            argCheck(StoreL("PS1 HD 3D & Təmiz Tekstura", "PS1 HD 3D & Clean Textures", "PS1 HD 3D & Temiz Doku", "PS1 HD 3D и чёткие текстуры", "PS1 HD 3D y Texturas Limpias"), "PCSX-ReARMed Enhanced + No Dither", () => NvController._args.EnablePs1Hacks, v => NvController._args.EnablePs1Hacks = v);
+            argCheck(StoreL("PS1 HD 3D & Təmiz Tekstura", "PS1 HD 3D & Clean Textures", "PS1 HD 3D & Temiz Doku", "PS1 HD 3D и чёткие текстуры", "PS1 HD 3D y Texturas Limpias"), "PCSX-ReARMed Enhanced + No Dither", GetPs1Enhanced, SetPs1Enhanced);
             // The two-entry arrays map boolean settings to indices: index 1 means true, index 0
             // means false.
-            argCombo(StoreL("Geniş Ekran (16:9 Widescreen Hack)", "Widescreen Hack (16:9)", "Geniş Ekran (16:9)", "Широкий экран (16:9)", "Pantalla Ancha (16:9)"), "Dreamcast • Nintendo 64", new[] { "4:3 Native", "16:9 Wide" }, () => NvController._args.Widescreen ? 1 : 0, v => NvController._args.Widescreen = v == 1);
+            argCombo(StoreL("Geniş Ekran (16:9 Widescreen Hack)", "Widescreen Hack (16:9)", "Geniş Ekran (16:9)", "Широкий экран (16:9)", "Pantalla Ancha (16:9)"), "Dreamcast • Nintendo 64", new[] { "4:3 Native", "16:9 Wide" }, GetWidescreenIndex, SetWidescreenIndex);
 
-            argCombo(StoreL("GBA Orijinal LCD Rəng Korreksiyası", "GBA Authentic LCD Color", "GBA Orijinal LCD Renk", "Цветокоррекция LCD GBA", "Color LCD Auténtico GBA"), "mGBA Color Correction", new[] { StoreL("Canlı", "Vibrant", "Canlı", "Яркие", "Vivo"), "LCD" }, () => NvController._args.GbaColorCorrection ? 1 : 0, v => NvController._args.GbaColorCorrection = v == 1);
-            argCheck(StoreL("Kontroller Vibrasiyası (XInput Rumble)", "Controller Vibration (Rumble)", "Kontrolcü Titreşimi (Rumble)", "Вибрация геймпада (Rumble)", "Vibración de Mando (Rumble)"), "PS1 DualShock • N64 Rumble Pak • GBA", () => NvController._args.Rumble, v => NvController._args.Rumble = v);
+            argCombo(StoreL("GBA Orijinal LCD Rəng Korreksiyası", "GBA Authentic LCD Color", "GBA Orijinal LCD Renk", "Цветокоррекция LCD GBA", "Color LCD Auténtico GBA"), "mGBA Color Correction", new[] { StoreL("Canlı", "Vibrant", "Canlı", "Яркие", "Vivo"), "LCD" }, GetGbaColorCorrectionIndex, SetGbaColorCorrectionIndex);
+            argCheck(StoreL("Kontroller Vibrasiyası (XInput Rumble)", "Controller Vibration (Rumble)", "Kontrolcü Titreşimi (Rumble)", "Вибрация геймпада (Rumble)", "Vibración de Mando (Rumble)"), "PS1 DualShock • N64 Rumble Pak • GBA", GetRumbleEnabled, SetRumbleEnabled);
 
             // Escape and Enter both just close the dialog, because every change has already been
             // applied.
@@ -226,7 +227,7 @@ namespace LorvaRen
             {
                 // The pad's back and A buttons close the dialog the same way the keyboard does;
                 // other navigation is ignored.
-                if (t == "NAV:BACK" || t == "NAV:A") dlg.Close();
+                if (t == "BACK" || t == "OK") dlg.Close();
             };
             activeModalPadHandler = handleCoreNav;
             // Restores the previous pad handler only if ours is still installed, so a nested

@@ -61,6 +61,9 @@ namespace LorvaRen
                     return c != 0 ? c : string.Compare(a.Title, b.Title, StringComparison.OrdinalIgnoreCase);
                 });
 
+            // The pad's Left/Right walk the cards in this order (MovePadFocusHorizontal).
+            padShelfOrder = visible;
+
             // Console shelf headers (bookshelf mode): each shelf gets a
             // brand-colored label header and a collapsible body; `bookshelfTarget`
             // maps a console tag to its body panel for placement below.

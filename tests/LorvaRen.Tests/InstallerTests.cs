@@ -15,6 +15,6 @@ public class InstallerTests
         using var zip = new ZipArchive(stream);
         var names = zip.Entries.Select(e => e.FullName).ToList();
         Assert.Contains("Uninstall.exe", names);
-        Assert.Contains("RenlaFen.dll", names);
+        Assert.Contains("RenlaFen.exe", names);
     }
 }
