@@ -13,6 +13,10 @@ namespace KairoBox
 
 namespace LorvaRen
 {
+    /// <summary>
+    /// Set by BiosValidator; the BIOS dialog counts OK and UnknownHash (a file found whose MD5 is
+    /// not on the known list) as ready.
+    /// </summary>
     public enum BiosStatus { OK, UnknownHash, MissingRequired, MissingOptional }
 
     /// <summary>
@@ -46,7 +50,7 @@ namespace LorvaRen
     public sealed class IdentitySummary
     {
         public int Xp;
-        public int Level = 1;
+        public int Level;
         public int XpInLevel;
         public string RankName = "";
         public int UnlockedCount;
