@@ -417,52 +417,39 @@ namespace LorvaRen
         {
             public static void Play(byte[] wav, int deviceId)
             {
-                int len = wav.Length - 44, hs = Marshal.SizeOf(typeof(WAVEHDR));
+                int len = wav.Length - 44, hs = Marshal.SizeOf(typeof(Win32.WAVEHDR));
                 IntPtr data = Marshal.AllocHGlobal(len), hdr = Marshal.AllocHGlobal(hs), hwo = IntPtr.Zero;
                 try
                 {
                     Marshal.Copy(wav, 44, data, len);
-                    WAVEFORMATEX fmt = new WAVEFORMATEX { wFormatTag = 1, nChannels = 1, nSamplesPerSec = Rate, nAvgBytesPerSec = Rate * 2, nBlockAlign = 2, wBitsPerSample = 16 };
-                    if (waveOutOpen(out hwo, deviceId, ref fmt, IntPtr.Zero, IntPtr.Zero, 0) != 0) hwo = IntPtr.Zero;
-                    if (hwo == IntPtr.Zero && deviceId != -1 && waveOutOpen(out hwo, -1, ref fmt, IntPtr.Zero, IntPtr.Zero, 0) != 0) hwo = IntPtr.Zero;
+                    Win32.WAVEFORMATEX fmt = new Win32.WAVEFORMATEX { wFormatTag = 1, nChannels = 1, nSamplesPerSec = Rate, nAvgBytesPerSec = Rate * 2, nBlockAlign = 2, wBitsPerSample = 16 };
+                    if (Win32.waveOutOpen(out hwo, deviceId, ref fmt, IntPtr.Zero, IntPtr.Zero, 0) != 0) hwo = IntPtr.Zero;
+                    if (hwo == IntPtr.Zero && deviceId != -1 && Win32.waveOutOpen(out hwo, -1, ref fmt, IntPtr.Zero, IntPtr.Zero, 0) != 0) hwo = IntPtr.Zero;
                     if (hwo == IntPtr.Zero) throw new IOException("No waveOut device");
-                    Marshal.StructureToPtr(new WAVEHDR { lpData = data, dwBufferLength = (uint)len }, hdr, false);
-                    waveOutPrepareHeader(hwo, hdr, hs);
-                    waveOutWrite(hwo, hdr, hs);
+                    Marshal.StructureToPtr(new Win32.WAVEHDR { lpData = data, dwBufferLength = (uint)len }, hdr, false);
+                    Win32.waveOutPrepareHeader(hwo, hdr, hs);
+                    Win32.waveOutWrite(hwo, hdr, hs);
                 }
                 catch
                 {
-                    if (hwo != IntPtr.Zero) waveOutClose(hwo);
+                    if (hwo != IntPtr.Zero) Win32.waveOutClose(hwo);
                     Marshal.FreeHGlobal(hdr); Marshal.FreeHGlobal(data);
                     throw;
                 }
                 IntPtr h = hwo;
-                int flagsOff = Marshal.OffsetOf(typeof(WAVEHDR), "dwFlags").ToInt32();
+                int flagsOff = Marshal.OffsetOf(typeof(Win32.WAVEHDR), "dwFlags").ToInt32();
                 int waitMs = len * 1000 / (Rate * 2) + 2000;
                 ThreadPool.QueueUserWorkItem(delegate
                 {
                     for (int w = 0; w < waitMs && (Marshal.ReadInt32(hdr, flagsOff) & WHDR_DONE) == 0; w += 20) Thread.Sleep(20);
-                    waveOutReset(h);
-                    waveOutUnprepareHeader(h, hdr, hs);
-                    waveOutClose(h);
+                    Win32.waveOutReset(h);
+                    Win32.waveOutUnprepareHeader(h, hdr, hs);
+                    Win32.waveOutClose(h);
                     Marshal.FreeHGlobal(hdr); Marshal.FreeHGlobal(data);
                 });
             }
 
             private const int WHDR_DONE = 1;
-
-            [StructLayout(LayoutKind.Sequential, Pack = 2)]
-            private struct WAVEFORMATEX { public short wFormatTag; public short nChannels; public int nSamplesPerSec; public int nAvgBytesPerSec; public short nBlockAlign; public short wBitsPerSample; public short cbSize; }
-
-            [StructLayout(LayoutKind.Sequential)]
-            private struct WAVEHDR { public IntPtr lpData; public uint dwBufferLength; public uint dwBytesRecorded; public IntPtr dwUser; public uint dwFlags; public uint dwLoops; public IntPtr lpNext; public IntPtr reserved; }
-
-            [DllImport("winmm.dll")] private static extern int waveOutOpen(out IntPtr hwo, int deviceId, ref WAVEFORMATEX fmt, IntPtr callback, IntPtr instance, int flags);
-            [DllImport("winmm.dll")] private static extern int waveOutPrepareHeader(IntPtr hwo, IntPtr hdr, int size);
-            [DllImport("winmm.dll")] private static extern int waveOutWrite(IntPtr hwo, IntPtr hdr, int size);
-            [DllImport("winmm.dll")] private static extern int waveOutUnprepareHeader(IntPtr hwo, IntPtr hdr, int size);
-            [DllImport("winmm.dll")] private static extern int waveOutReset(IntPtr hwo);
-            [DllImport("winmm.dll")] private static extern int waveOutClose(IntPtr hwo);
         }
     }
 }

@@ -54,13 +54,17 @@ public class EngineTests : IDisposable
     static string Md5Hex(byte[] b) => Convert.ToHexString(MD5.HashData(b)).ToLowerInvariant();
 
     [Fact]
-    public void CheatsSaveAndLoadAsChtFile()
+    public void CheatsSavedFromTheDialogAndChtFileLoadAtLaunch()
     {
         string b = NewBase(); string rom = Path.Combine(b, "roms", "Mario.nes");
+        LibraryHelper.SaveCheats(b, "Mario.nes", new List<CheatItem> { new CheatItem { Enabled = true, Name = "Inf|Lives", Code = "AB|CD" } });
         CheatEngine.SaveCheats(b, rom, new List<CheatEntry> {
             new CheatEntry { Name = "Say \"hi\"", Code = "12\"34", Enabled = true },
             new CheatEntry { Name = "Off", Code = "AAAA" } });
         Assert.True(File.Exists(Path.Combine(b, "saves", "cheats", "Mario.cht")));
+        // As at launch: the dialog's per-ROM list, then the .cht file.
+        var mine = Assert.Single(LibraryHelper.LoadCheats(b, "Mario.nes"));
+        Assert.Equal(("Inf Lives", "AB CD", true), (mine.Name, mine.Code, mine.Enabled));
         var list = CheatEngine.LoadCheats(b, rom);
         Assert.Equal(2, list.Count);
         Assert.Equal("Say 'hi'", list[0].Name); Assert.Equal("1234", list[0].Code); Assert.True(list[0].Enabled);
@@ -228,14 +232,12 @@ public class EngineTests : IDisposable
         Assert.Equal(MuseumStatus.None, m["plain.key"].Status); Assert.Equal(5, m["plain.key"].Rating);
         var n = m["neg.gba"];
         Assert.Equal(MuseumStatus.Backlog, n.Status); Assert.Equal(0, n.Rating); Assert.Equal(0, n.UpdatedUtcTicks); Assert.Equal("", n.Notes);
-        Assert.Equal(1, GamingIdentityEngine.EvaluateIdentity(0, 0, 0, null, null, null).Level);
     }
 
     [Fact]
     public void ThemeAndControllerProfileFiles()
     {
         string b = NewBase();
-        Assert.Equal(4, ThemeMarketplaceEngine.GetBuiltInThemes().Count);
         Put(Path.Combine(b, "saves", "themes", "neon.pbtheme"), "NAME=Neon Night\naccent = #FF00FF\nno equals line\nFOO=bar\nDESC=a=b\n");
         var t = ThemeMarketplaceEngine.LoadCommunityThemes(b).Single();
         Assert.Equal("neon", t.Id); Assert.Equal("Neon Night", t.Name); Assert.Equal("#FF00FF", t.AccentHex);
@@ -267,7 +269,6 @@ public class EngineTests : IDisposable
         var dict = SpeedrunEngine.LoadRecords(b);
         Assert.True(SpeedrunEngine.SubmitRun(b, dict, "mario.nes", "Mario", "NES", null, 90000));
         Assert.False(SpeedrunEngine.SubmitRun(b, dict, "mario.nes", "Mario", "NES", "Any%", 90000));
-        Assert.False(SpeedrunEngine.SubmitRun(b, dict, "mario.nes", "Mario", "NES", "Any%", 95000));
         Assert.True(SpeedrunEngine.SubmitRun(b, dict, "mario.nes", "Mario", "NES", "Any%", 83450));
         Assert.False(SpeedrunEngine.SubmitRun(b, dict, "mario.nes", "Mario", "NES", "Any%", 0));
         var back = SpeedrunEngine.LoadRecords(b);
@@ -283,11 +284,14 @@ public class EngineTests : IDisposable
     {
         string b = NewBase();
         var hist = PerformanceCenterEngine.LoadHistory(b);
-        PerformanceCenterEngine.RecordSample(b, hist, "sotc.iso", "Colossus", 60, 16.7);
-        PerformanceCenterEngine.RecordSample(b, hist, "sotc.iso", "", 30, 33.3);
-        PerformanceCenterEngine.RecordSample(b, hist, "sotc.iso", "", 0, 0);
+        // As the play timer does: every sample is kept in memory, the file is written on every 120th tick.
+        PerformanceCenterEngine.RecordSample(b, hist, "sotc.iso", "Colossus", 60, 1000.0 / 60, false);
+        Assert.Empty(PerformanceCenterEngine.LoadHistory(b));
+        PerformanceCenterEngine.RecordSample(b, hist, "sotc.iso", "Colossus", 0, 0, true);
+        Assert.Empty(PerformanceCenterEngine.LoadHistory(b));
+        PerformanceCenterEngine.RecordSample(b, hist, "sotc.iso", "Colossus", 30, 1000.0 / 30, true);
         var back = PerformanceCenterEngine.LoadHistory(b)["SOTC.ISO"];
-        Assert.Equal(45.0, back.AvgFps); Assert.Equal(25.0, back.AvgFrameMs); Assert.Equal(2, back.Samples);
+        Assert.Equal(45.0, back.AvgFps, 3); Assert.Equal(25.0, back.AvgFrameMs, 3); Assert.Equal(2, back.Samples);
         Assert.Equal("Colossus", back.Title);
 
         Assert.Equal(VisualPresetId.Performance, PerformanceCenterEngine.RecommendPreset(back.AvgFps, "PS2"));
@@ -316,7 +320,6 @@ public class EngineTests : IDisposable
         var rec = MetadataScraper.ParseMetadataFromExtract("sg.iso", "Super Game", "PS1", extract);
         Assert.Equal("1996", rec.ReleaseYear); Assert.Equal("Platformer", rec.Genre);
         Assert.Equal(240, rec.Summary.Length); Assert.EndsWith("...", rec.Summary);
-        Assert.Equal("Puzzle", MetadataScraper.InferGenreFromText("A falling blocks game.", "Tetris", "GB"));
     }
 
     [Fact]

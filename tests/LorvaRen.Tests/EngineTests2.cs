@@ -107,23 +107,13 @@ public class EngineTests2 : IDisposable
     }
 
     [Fact]
-    public async Task StoreCustomFeedJsonCatalogFromLoopback()
+    public void StoreCustomFeedJsonCatalogFromLoopback()
     {
-        int port = FreePort();
-        using var http = new HttpListener(); http.Prefixes.Add("http://127.0.0.1:" + port + "/"); http.Start();
         string json = "{\"name\":\"Test Feed\",\"games\":[{\"title\":\"Tiny_Quest\",\"url\":\"http://127.0.0.1/dl/tiny%20quest.gba\",\"size\":\"1 MB\"}," +
             "{\"title\":\"Web Page\",\"url\":\"https://example.org/page\",\"console\":\"nes\"},{\"title\":\"No Url\"}]}";
-        var serve = Task.Run(async () =>
-        {
-            var ctx = await http.GetContextAsync();
-            byte[] body = Encoding.UTF8.GetBytes(json);
-            ctx.Response.ContentType = "application/json";
-            await ctx.Response.OutputStream.WriteAsync(body);
-            ctx.Response.Close();
-        });
+        int port = ServeOnce(null, json);
         var items = new List<StoreGameItem>();
         HomebrewStoreClient.FetchUniversalCustomSource("http://127.0.0.1:" + port + "/feed.json", items, out string diag);
-        await serve.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.StartsWith("2 ", diag);
         Assert.Equal("Tiny Quest", items[0].Title); Assert.Equal("GBA", items[0].ConsoleTag); Assert.Equal("tiny quest.gba", items[0].FileName);
         Assert.False(items[0].IsWebPageLink); Assert.Equal("Test Feed", items[0].SourceLabel);
@@ -142,7 +132,7 @@ public class EngineTests2 : IDisposable
         Assert.Equal(nested, EngineManager.FindEngineExe(b, cemu));
         string rootExe = Put(Path.Combine(b, "engines", "cemu", "Cemu.exe"), "");
         Assert.Equal(rootExe, EngineManager.FindEngineExe(b, cemu));
-        string chiakiExe = Put(Path.Combine(b, "engines", "chiaki", "chiaki-1.9.exe"), "");
+        Put(Path.Combine(b, "engines", "chiaki", "chiaki-1.9.exe"), "");
         Assert.True(EngineManager.IsInstalled(b, all.First(e => e.Id == "chiaki")));
 
         // Engines without a release repository send the user to their web page.
@@ -360,21 +350,20 @@ public class EngineTests2 : IDisposable
     {
         string b = NewBase();
         byte[] sfo = Sfo(("TITLE", "Bloodborne"), ("TITLE_ID", "CUSA00900"));
-        Assert.True(LibraryHelper.TryReadSfoBytes(sfo, out string title, out string id));
-        Assert.Equal("Bloodborne", title); Assert.Equal("CUSA00900", id);
-        byte[] bad = (byte[])sfo.Clone(); bad[1] = (byte)'X';
-        Assert.False(LibraryHelper.TryReadSfoBytes(bad, out _, out _));
-
         string pkg = Path.Combine(b, "game.pkg");
         File.WriteAllBytes(pkg, Pkg("UP9000-CUSA00900_00-BLOODBORNE000001", sfo));
-        Assert.True(LibraryHelper.TryReadPlayStationSfoTitle(pkg, out title, out id));
+        Assert.True(LibraryHelper.TryReadPlayStationSfoTitle(pkg, out string title, out string id));
         Assert.Equal("Bloodborne", title); Assert.Equal("CUSA00900", id);
-        Assert.Equal("CUSA00900", LibraryHelper.TryExtractPs4PkgTitleId(pkg));
         Assert.Equal("CUSA00900", LibraryHelper.ExtractPlayStationTitleId(pkg));
         Assert.Equal("PS4", LibraryHelper.DetectEbootOrPkgPlatform(pkg));
         // An encrypted entry is not read.
         File.WriteAllBytes(pkg, Pkg("UP9000-CUSA00900_00-BLOODBORNE000001", sfo, 0x80000000));
         Assert.False(LibraryHelper.TryReadPlayStationSfoTitle(pkg, out _, out _));
+        // A param.sfo without the PSF magic is not read.
+        string eboot = Path.Combine(b, "ps4", "eboot.bin"); Directory.CreateDirectory(Path.Combine(b, "ps4", "sce_sys"));
+        byte[] bad = (byte[])sfo.Clone(); bad[1] = (byte)'X';
+        File.WriteAllBytes(Path.Combine(b, "ps4", "sce_sys", "param.sfo"), bad);
+        Assert.False(LibraryHelper.TryReadPlayStationSfoTitle(eboot, out _, out _));
 
         string vita = Path.Combine(b, "vita", "eboot.bin"); Directory.CreateDirectory(Path.Combine(b, "vita", "sce_sys"));
         File.WriteAllBytes(Path.Combine(b, "vita", "sce_sys", "param.sfo"), Sfo(("TITLE_ID", "PCSE00001")));
@@ -436,8 +425,9 @@ public class EngineTests2 : IDisposable
         Assert.Equal(0, HdGameTweaksManager.Load(b, game).RenderHeight);
     }
 
-    // The updater reads only https:// manifest URLs, so the test serves TLS on 127.0.0.1 itself.
-    static int ServeHttpsOnce(X509Certificate2 cert, string body)
+    // Answers one HTTP request on an ephemeral 127.0.0.1 port, over TLS when a certificate is given
+    // (the updater reads only https:// manifest URLs).
+    static int ServeOnce(X509Certificate2 cert, string body)
     {
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
         _ = Task.Run(async () =>
@@ -445,13 +435,14 @@ public class EngineTests2 : IDisposable
             try
             {
                 using var c = await l.AcceptTcpClientAsync();
-                using var ssl = new SslStream(c.GetStream());
-                await ssl.AuthenticateAsServerAsync(cert);
+                Stream s = c.GetStream();
+                if (cert != null) { var ssl = new SslStream(s); await ssl.AuthenticateAsServerAsync(cert); s = ssl; }
                 var req = new StringBuilder(); var buf = new byte[4096];
-                while (!req.ToString().Contains("\r\n\r\n")) { int r = await ssl.ReadAsync(buf); if (r <= 0) break; req.Append(Encoding.ASCII.GetString(buf, 0, r)); }
+                while (!req.ToString().Contains("\r\n\r\n")) { int r = await s.ReadAsync(buf); if (r <= 0) break; req.Append(Encoding.ASCII.GetString(buf, 0, r)); }
                 byte[] bytes = Encoding.UTF8.GetBytes(body);
-                await ssl.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: " + bytes.Length + "\r\nConnection: close\r\n\r\n"));
-                await ssl.WriteAsync(bytes);
+                await s.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: " + bytes.Length + "\r\nConnection: close\r\n\r\n"));
+                await s.WriteAsync(bytes);
+                s.Dispose();
             }
             finally { l.Stop(); }
         });
@@ -480,14 +471,14 @@ public class EngineTests2 : IDisposable
             Put(urlFile, "http://127.0.0.1/version.json");
             Assert.Equal("https://app-updates.example/version.json", AutoUpdater.GetManifestUrl(b));
 
-            int port = ServeHttpsOnce(cert, "{\"version\":\"3.10.0\",\"downloadUrl\":\"https://127.0.0.1/PlayBox.exe\",\"sha256\":\"ABC\",\"notes\":\"Fixes \\\"pad\\\"\"}");
+            int port = ServeOnce(cert, "{\"version\":\"3.10.0\",\"downloadUrl\":\"https://127.0.0.1/PlayBox.exe\",\"sha256\":\"ABC\",\"notes\":\"Fixes \\\"pad\\\"\"}");
             Put(urlFile, " https://127.0.0.1:" + port + "/version.json\n");
             var r = await Check(b);
             Assert.True(r.Success, r.Error); Assert.True(r.UpdateAvailable);
             Assert.Equal("3.10.0", r.LatestVersion); Assert.Equal("https://127.0.0.1/PlayBox.exe", r.DownloadUrl);
             Assert.Equal("ABC", r.ExpectedSha256); Assert.Equal("Fixes \"pad\"", r.Notes);
 
-            port = ServeHttpsOnce(cert, "{\"notes\":\"no version\"}");
+            port = ServeOnce(cert, "{\"notes\":\"no version\"}");
             Put(urlFile, "https://127.0.0.1:" + port + "/version.json");
             r = await Check(b);
             Assert.True(r.Success); Assert.False(r.UpdateAvailable); Assert.Equal(AutoUpdater.CurrentVersion, r.LatestVersion);

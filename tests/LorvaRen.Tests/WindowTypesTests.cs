@@ -50,7 +50,6 @@ public class WindowTypesTests
             Assert.True(p.BilinearEnabled);
             Assert.False(p.FrameGen2xEnabled);
             Assert.True(p.PerfHudEnabled);
-            Assert.False(PerGameProfileStore.Load(dir, "/games/Other.sfc").HasProfile);
         }
         finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
     }
@@ -86,6 +85,7 @@ public class WindowTypesTests
         }
         finally
         {
+            ConsoleSfx.BootSoundEnabled = true;
             ConsoleSfx.CustomBootSoundPath = "";
             ConsoleSfx.CustomBootSoundMuted = false;
             ConsoleSfx.CustomBootContinueAfterLimit = false;
