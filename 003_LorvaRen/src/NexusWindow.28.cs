@@ -595,10 +595,7 @@ namespace LorvaRen
                 SavePersonalizationSettings();
             }, null);
 
-            addSettingOptions(StoreL("Açılış Mahnısı Səsi", "Startup Song Audio", "Açılış Şarkısı Sesi", "Звук песни запуска", "Audio de Canción de Inicio"), StoreL("Özəl açılış mahnısı səsli yoxsa səssiz açılsın", "Play custom startup song with sound or muted", "Özel açılış şarkısı sesli mi sessiz mi açılsın", "Воспроизводить музыку запуска со звуком или без звука", "Reproducir canción de inicio con sonido o silenciada"), new string[] { StoreL("Səsli", "With Sound", "Sesli", "Со звуком", "Con sonido"), StoreL("Səssiz", "Muted", "Sessiz", "Без звука", "Silenciado") }, () => customBootSoundMuted ? 1 : 0, (v) => {
-                customBootSoundMuted = v == 1;
-                SavePersonalizationSettings();
-            }, null);
+            addSettingOptions(StoreL("Açılış Mahnısı Səsi", "Startup Song Audio", "Açılış Şarkısı Sesi", "Звук песни запуска", "Audio de Canción de Inicio"), StoreL("Özəl açılış mahnısı səsli yoxsa səssiz açılsın", "Play custom startup song with sound or muted", "Özel açılış şarkısı sesli mi sessiz mi açılsın", "Воспроизводить музыку запуска со звуком или без звука", "Reproducir canción de inicio con sonido o silenciada"), new string[] { StoreL("Səsli", "With Sound", "Sesli", "Со звуком", "Con sonido"), StoreL("Səssiz", "Muted", "Sessiz", "Без звука", "Silenciado") }, GetBootSoundMutedIndex, SetBootSoundMutedIndex, null);
 
             addSettingToggle(StoreL("Menyu Səsləri (UI SFX)", "Menu Navigation Sounds", "Menü Sesleri (UI SFX)", "Звуки навигации меню", "Sonidos de Menú"), StoreL("Oyun kartı, tab dəyişmə, açılış və geri dönüş səsləri", "Soft glass clicks on game select, tabs, confirm & back", "Kart seçimi, sekme geçişi, onay ve geri sesleri", "Мягкие звуки при выборе игр, вкладок и кнопок", "Sonidos suaves al navegar por juegos y pestañas"), () => menuSfxEnabled, (v) => {
                 menuSfxEnabled = v;

@@ -557,6 +557,10 @@ namespace LorvaRen
 
                 frame.Child = modal.pSp;
                 modal.pwDlg.Content = frame;
+                // The pad's BACK and OK act on this modal, not on the settings dialog behind it.
+                Action<string> prevPad = owner.activeModalPadHandler;
+                owner.activeModalPadHandler = cmd => { if (cmd == "BACK") modal.bes(); else if (cmd == "OK") modal.bet(); };
+                modal.pwDlg.Closed += (s, e) => owner.activeModalPadHandler = prevPad;
                 // The dialog is modal, so this call returns only after the dialog has been closed.
                 modal.pwDlg.ShowDialog();
             }

@@ -160,7 +160,6 @@ namespace LorvaRen
             {
                 try { Directory.CreateDirectory(themesDir); Process.Start("explorer.exe", "\"" + themesDir + "\""); } catch { }
             }));
-            actions.Children.Add(DialogButton(StoreL("Yenilə", "Refresh", "Yenile", "Обновить", "Actualizar"), () => rebuild()));
             DockTop(body, actions);
             body.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = listSp });
 
@@ -205,8 +204,7 @@ namespace LorvaRen
 
         /// <summary>
         /// Edits the controller profile of one scope: this game, its console or GLOBAL, the keys
-        /// ResolveProfile looks up at launch in that order. Saving also re-applies swap and rumble
-        /// when the edited game is the one running.
+        /// ResolveProfile looks up at launch in that order.
         /// </summary>
         private void OpenControllerStudioDialog(GameEntry game)
         {
@@ -260,21 +258,12 @@ namespace LorvaRen
             cbScope.SelectionChanged += (s, e) => load();
             cbScope.SelectedIndex = 0;
 
-            Action applyToRunning = () =>
-            {
-                if (runningGame == null || host == null) return;
-                ControllerProfileDef p = ControllerStudioEngine.ResolveProfile(controllerProfiles, LibraryHelper.GetGameStatKey(runningGame.FilePath), runningGame.ConsoleTag);
-                host.SwapNintendoFaceButtons = p.SwapAB;
-                host.RumbleEnabled = p.Rumble;
-                if (!p.Rumble) host.StopAllRumble();
-            };
             WrapPanel actions = new WrapPanel();
             actions.Children.Add(DialogButton(StoreL("Yadda Saxla", "Save", "Kaydet", "Сохранить", "Guardar"), () =>
             {
                 string key = scopeKey();
                 controllerProfiles[key] = new ControllerProfileDef { ScopeKey = key, DevicePreset = cbPreset.SelectedItem as string ?? "Auto (Detected)", SwapAB = chkSwap.IsChecked == true, Rumble = chkRumble.IsChecked == true, DeadzonePercent = (int)slDz.Value };
                 ControllerStudioEngine.SaveProfiles(baseDir, controllerProfiles);
-                applyToRunning();
                 load();
                 ShowPs5Toast("Controller Studio", scopes[Math.Max(0, cbScope.SelectedIndex)].Value, true);
             }));
@@ -282,7 +271,6 @@ namespace LorvaRen
             {
                 if (!controllerProfiles.Remove(scopeKey())) return;
                 ControllerStudioEngine.SaveProfiles(baseDir, controllerProfiles);
-                applyToRunning();
                 load();
             }));
             sp.Children.Add(actions);
@@ -295,10 +283,10 @@ namespace LorvaRen
         // ==========================
 
         /// <summary>
-        /// Lists game files and archives in Downloads (or a picked folder), newest first, and
-        /// imports the ticked ones through LibraryHelper.ImportGameOrArchive: copied or moved into
-        /// roms\ (archives extracted there) or linked where they are. The work runs on the pool;
-        /// the library is rescanned when it ends.
+        /// Lists game files and archives in Downloads, newest first, and imports the ticked ones
+        /// through LibraryHelper.ImportGameOrArchive: copied or moved into roms\ (archives
+        /// extracted there) or linked where they are. The work runs on the pool; the library is
+        /// rescanned when it ends.
         /// </summary>
         private void OpenDownloadsImporterDialog()
         {
@@ -309,8 +297,7 @@ namespace LorvaRen
             StackPanel listSp = new StackPanel();
 
             StackPanel top = new StackPanel();
-            TextBlock lblFolder = DialogText(folder, 12.5, Brushes.White);
-            top.Children.Add(lblFolder);
+            top.Children.Add(DialogText(folder, 12.5, Brushes.White));
             ComboBox cbMode = new ComboBox { Margin = new Thickness(0, 4, 0, 8), Width = 320, HorizontalAlignment = HorizontalAlignment.Left };
             cbMode.Items.Add(StoreL("Kitabxanaya kopyala (roms)", "Copy into library (roms)", "Kütüphaneye kopyala (roms)", "Копировать в библиотеку (roms)", "Copiar a la biblioteca (roms)"));
             cbMode.Items.Add(StoreL("Kitabxanaya köçür (roms)", "Move into library (roms)", "Kütüphaneye taşı (roms)", "Переместить в библиотеку (roms)", "Mover a la biblioteca (roms)"));
@@ -323,7 +310,6 @@ namespace LorvaRen
             {
                 rows.Clear();
                 listSp.Children.Clear();
-                lblFolder.Text = folder;
                 foreach (LibraryHelper.ImportCandidate c in LibraryHelper.ScanImportCandidates(folder))
                 {
                     CheckBox cb = new CheckBox
@@ -337,17 +323,8 @@ namespace LorvaRen
                 status.Text = rows.Count + StoreL(" fayl tapıldı", " files found", " dosya bulundu", " файлов найдено", " archivos encontrados");
             };
 
-            WrapPanel actions = new WrapPanel();
-            Button btnImport = new Button { Content = StoreL("Seçilənləri İdxal Et", "Import Selected", "Seçilenleri İçe Aktar", "Импортировать выбранные", "Importar seleccionados"), Height = 32, Margin = new Thickness(0, 0, 8, 8), FontWeight = FontWeights.SemiBold };
-            actions.Children.Add(btnImport);
-            actions.Children.Add(DialogButton(StoreL("Başqa Qovluq…", "Other Folder…", "Başka Klasör…", "Другая папка…", "Otra carpeta…"), () =>
-            {
-                string picked = LibraryHelper.ShowFolderPicker(new System.Windows.Interop.WindowInteropHelper(dlg).Handle, Loc.T("Dlg_PickFolder"));
-                if (string.IsNullOrEmpty(picked) || !Directory.Exists(picked)) return;
-                folder = picked;
-                rescan();
-            }));
-            top.Children.Add(actions);
+            Button btnImport = new Button { Content = StoreL("Seçilənləri İdxal Et", "Import Selected", "Seçilenleri İçe Aktar", "Импортировать выбранные", "Importar seleccionados"), Height = 32, Margin = new Thickness(0, 0, 8, 8), FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Left };
+            top.Children.Add(btnImport);
             top.Children.Add(status);
             DockTop(body, DialogCard(top));
             body.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = listSp });
