@@ -556,7 +556,7 @@ namespace LorvaRen {
 
                 bool f1Down = (GetAsyncKeyState(VK_F1) & 0x8000) != 0;
                 if (f1Down && !ps4PrevF1) {
-                    this.Dispatcher.BeginInvoke((Action)(() => ToggleHdQuickOverlayWindow()));
+                    this.Dispatcher.BeginInvoke((Action)(() => ToggleOverlayMenu()));
                 }
                 ps4PrevF1 = f1Down;
 
