@@ -417,12 +417,13 @@ namespace LorvaRen
 
         private void LoadThemePreference()
         {
-            // Personalization and the other settings load first. The theme file below then decides
-            // isDarkMode unless it is missing or unreadable.
+            // Core settings load first: loading personalization applies the power mode, which saves
+            // core_settings.cfg, so the saved core settings must already be in place. The theme file
+            // below then decides isDarkMode unless it is missing or unreadable.
+            LoadCoreQualitySettings();
             LoadPersonalizationSettings();
             LoadHdLaunchMode();
             LoadLibrarySortMode();
-            LoadCoreQualitySettings();
 
             try
             {
