@@ -149,13 +149,7 @@ namespace LorvaRen
                         LoadThemePreference();
                         this.gameStats = LibraryHelper.LoadStats(baseDir);
                         LoadCollections();
-                        ApplyThemeBrushes();
-                        ApplyCustomWallpaper();
-                        ApplyLibraryLayoutMode();
-                        RefreshProfileAvatarUI();
-                        ScanGamesAndLoadRealCovers();
-                        RebuildNavTabs();
-                        RebuildGameShelf();
+                        RedrawFromLoadedSettings();
                         lblMsg.Foreground = new SolidColorBrush(Color.FromArgb(255,92,226,160));
                         lblMsg.Text = "✓ " + n + " " + StoreL("fayl bərpa olundu!", "files restored!", "dosya geri yüklendi!", "файлов восстановлено!", "archivos restaurados!");
                     }
@@ -180,6 +174,21 @@ namespace LorvaRen
             root.Child = sp;
             dlg.Content = root;
             dlg.ShowDialog();
+        }
+
+        /// <summary>
+        /// Redraws the window from the settings, stats and collections just loaded (at start and
+        /// after a restore): brushes and layout first, then the scan and the shelf.
+        /// </summary>
+        private void RedrawFromLoadedSettings()
+        {
+            ApplyThemeBrushes();
+            ApplyCustomWallpaper();
+            ApplyLibraryLayoutMode();
+            RefreshProfileAvatarUI();
+            ScanGamesAndLoadRealCovers();
+            RebuildNavTabs();
+            RebuildGameShelf();
         }
     }
 }

@@ -49,7 +49,8 @@ namespace LorvaRen
             body = new DockPanel();
             DockPanel head = new DockPanel { Margin = new Thickness(0, 0, 0, 14) };
             head.MouseLeftButtonDown += (s, e) => { try { dlg.DragMove(); } catch { } };
-            Button btnClose = new Button { Content = "✕", Width = 34, Height = 30, Background = Brushes.Transparent, Foreground = Brushes.White, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
+            Button btnClose = CreateDarkCaptionCloseBtn();
+            btnClose.Height = 30;
             btnClose.Click += (s, e) => dlg.Close();
             DockPanel.SetDock(btnClose, Dock.Right);
             head.Children.Add(btnClose);
