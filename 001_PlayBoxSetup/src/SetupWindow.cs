@@ -121,7 +121,7 @@ namespace PlayBoxSetup
                     // Running copies are killed first so their open executables and DLLs can be
                     // overwritten; failures to kill or a slow exit are ignored and may surface
                     // later as extraction errors.
-                    foreach (var proc in Process.GetProcessesByName("PlayBox"))
+                    foreach (var proc in Process.GetProcessesByName("RenlaFen"))
                     {
                         try { proc.Kill(); proc.WaitForExit(500); } catch { }
                     }

@@ -50,6 +50,12 @@ namespace PlayBoxUninstall
             }
             catch { }
 
+            // Every earlier step swallows its errors, so this message appears even if some steps
+            // failed.
+            MessageBox.Show("KairoBox uğurla silindi.", "KairoBox Uninstall", MessageBoxButton.OK, MessageBoxImage.Information);
+
+            // The cleanup runs last, once this window is closed, from a folder outside the install
+            // folder, so neither this process nor cmd's working directory keeps the folder in use.
             try
             {
                 // 5) Quraşdırma qovluğunu silmək üçün arxa planda təmizləmə əmri başlat
@@ -58,6 +64,7 @@ namespace PlayBoxUninstall
                 psi.CreateNoWindow = true;
                 psi.UseShellExecute = false;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
+                psi.WorkingDirectory = Path.GetTempPath();
                 // The path goes in through an environment variable that cmd expands, so it is
                 // never parsed as part of the command text. EnvironmentVariables requires
                 // UseShellExecute to be false.
@@ -65,10 +72,6 @@ namespace PlayBoxUninstall
                 Process.Start(psi);
             }
             catch { }
-
-            // Every earlier step swallows its errors, so this message appears even if some steps
-            // failed.
-            MessageBox.Show("KairoBox uğurla silindi.", "KairoBox Uninstall", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 }
