@@ -182,7 +182,7 @@ namespace LorvaRen
             int distinctOwned = byConsoleCount != null ? byConsoleCount.Count : 0;
             // This is an exact key lookup, so whether "ps2" matches depends on the comparer of the
             // dictionary the caller passes in.
-            bool hdUsed = byConsoleCount != null && (byConsoleCount.ContainsKey("PS2") || byConsoleCount.ContainsKey("PS3") || byConsoleCount.ContainsKey("PS4") || byConsoleCount.ContainsKey("WIIU") || byConsoleCount.ContainsKey("SWITCH") || byConsoleCount.ContainsKey("XBOX360"));
+            bool hdUsed = byConsoleCount != null && (byConsoleCount.ContainsKey("PS2") || byConsoleCount.ContainsKey("PS3") || byConsoleCount.ContainsKey("PS4") || byConsoleCount.ContainsKey("WIIU") || byConsoleCount.ContainsKey("SWITCH") || byConsoleCount.ContainsKey("X360"));
             int completedCount = 0; int curatedCount = 0;
             if (museum != null)
             {

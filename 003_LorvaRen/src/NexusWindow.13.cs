@@ -309,7 +309,9 @@ namespace LorvaRen
             {
                 string launchProfileStat = LibraryHelper.GetGameStatKey(selectedGame.FilePath);
                 ControllerProfileDef launchProfile = ControllerStudioEngine.ResolveProfile(controllerProfiles, launchProfileStat, selectedGame.ConsoleTag);
-                if (host != null && launchProfile != null)
+                // A profile counts only when one was saved for the game, its console or GLOBAL;
+                // otherwise the swap and rumble settings stand.
+                if (host != null && controllerProfiles.ContainsValue(launchProfile))
                 {
                     host.SwapNintendoFaceButtons = launchProfile.SwapAB;
                     host.RumbleEnabled = launchProfile.Rumble;
@@ -447,7 +449,7 @@ namespace LorvaRen
             }
             // Unpausing happens on every path through here, so resuming an already loaded game
             // also continues it.
-            host.IsPaused = false; ConsoleSfx.PlayLaunch(host); UpdateToolBtnLabel(btnStagePause, "\uE769", ""); hdExplicitBezelEnabled = false; inGameplayView = true; SyncVSyncHook();
+            host.IsPaused = false; ConsoleSfx.PlayLaunch(host); UpdateToolBtnLabel(btnStagePause, "\uE769", ""); hdExplicitBezelEnabled = false; inGameplayView = true; if (frameGen2xEnabled) frameGenTimer.Start(); SyncVSyncHook();
             launcherView.Visibility = Visibility.Collapsed; gameplayView.Visibility = Visibility.Visible; UpdateConsoleBezelOverlay(); UpdateDiscordPresenceForCurrentState();
             txtStageTitle.Text = runningGame.Title; txtStageTitle.ToolTip = runningGame.Title;
             NotifyStage(Loc.T("Msg_StageHint"));

@@ -249,7 +249,7 @@ namespace LorvaRen
             // A null console tag becomes empty, so none of the console-specific items are added
             // for it.
             string cTag = (game.ConsoleTag ?? "").ToUpperInvariant();
-            if (cTag == "PS4" || cTag == "PS3" || cTag == "PS2" || cTag == "PSP" || cTag == "SWI" || cTag == "X360" || cTag == "WIIU")
+            if (cTag == "PS4" || cTag == "PS3" || cTag == "PS2" || cTag == "PSP" || cTag == "SWITCH" || cTag == "X360" || cTag == "WIIU")
             {
                 MenuItem hdTweaksItem = new MenuItem();
                 hdTweaksItem.Header = Loc.L("HD Oyun Tənzimləmələri (Çözünürlük / FPS / Dil)...", "HD Game Tweaks (Resolution / FPS / Language)...", "HD Oyun Ayarları (Çözünürlük / FPS / Dil)...", "Настройки HD-игры (Разрешение / FPS / Язык)...", "Ajustes HD (Resolución / FPS / Idioma)...");
@@ -546,6 +546,10 @@ namespace LorvaRen
                     "<Grid><Grid.ColumnDefinitions><ColumnDefinition Width='18'/><ColumnDefinition Width='*'/></Grid.ColumnDefinitions>" +
                     "<Ellipse x:Name='dot' Grid.Column='0' Width='7' Height='7' Fill='" + f11Accent + "' VerticalAlignment='Center' HorizontalAlignment='Left' Visibility='Collapsed'/>" +
                     "<ContentPresenter Grid.Column='1' ContentSource='Header' VerticalAlignment='Center' RecognizesAccessKey='True'/>" +
+                    // A header item's children open in this popup beside it, in the menu's own look.
+                    "<Popup x:Name='PART_Popup' Placement='Right' AllowsTransparency='True' Focusable='False' IsOpen='{Binding IsSubmenuOpen, RelativeSource={RelativeSource TemplatedParent}}'>" +
+                    "<Border CornerRadius='12' Background='" + f11Bg + "' BorderBrush='" + f11Border + "' BorderThickness='1' Padding='6'>" +
+                    "<StackPanel IsItemsHost='True' KeyboardNavigation.DirectionalNavigation='Cycle'/></Border></Popup>" +
                     "</Grid></Border>" +
                     "<ControlTemplate.Triggers>" +
                     "<Trigger Property='IsChecked' Value='True'><Setter TargetName='dot' Property='Visibility' Value='Visible'/></Trigger>" +

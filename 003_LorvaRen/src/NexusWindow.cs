@@ -897,15 +897,16 @@ namespace LorvaRen
             // Every scroll change, from wheel, drag, button or scrubber, repositions the scrubber
             // thumb.
             this.shelfScroller.ScrollChanged += new ScrollChangedEventHandler(delegate (object s, ScrollChangedEventArgs e) { this.UpdateConsoleScrubberThumb(); });
+            // Any press clears the last drag, so grid and bookshelf clicks are not taken for one.
             // A press in carousel mode stops any running smooth scroll, so the drag starts from
             // where the shelf is now. The start point is taken relative to the window, so it stays
             // stable while the content moves.
             this.shelfScroller.PreviewMouseLeftButtonDown += delegate (object s, MouseButtonEventArgs e)
             {
+                this.shelfDragMoved = false;
                 if (this.IsEffectiveGridMode) return;
                 this.isSmoothAnimating = false;
                 this.isDraggingShelf = true;
-                this.shelfDragMoved = false;
                 this.shelfDragStartPt = e.GetPosition(this);
                 this.shelfDragStartOffset = this.shelfScroller.HorizontalOffset;
             };

@@ -256,7 +256,8 @@ namespace LorvaRen
         /// <summary>
         /// shadPS4's user\config.json (the file ConsoleLanguageManager edits): FSR and its RCAS
         /// sharpening follow super resolution, sharp pixels (scalerMode 1) keep RCAS on and
-        /// smoothing (2) turns it off; 2x frame generation raises the vblank rate to 120 Hz. The
+        /// smoothing (2) turns it off; the vblank rate is the game's HD tweak rate, or 120 Hz with 2x
+        /// frame generation, and a tweak height sets the internal resolution. The
         /// console language is the stored one, or English (US) when this game lacks the Turkish
         /// pack. A per-game custom_configs\CUSAxxxxx.json overrides config.json, so the keys it
         /// already holds are updated too. gameParentDir is registered by the caller itself.
@@ -266,21 +267,24 @@ namespace LorvaRen
             try
             {
                 string user = Path.Combine(engineDir, "user");
-                string[] gpu = {
+                HdGameTweakProfile tweak = HdGameTweaksManager.Load(baseDir, gameFilePath);
+                List<string> gpu = new List<string> {
                     "fsr_enabled", superRes ? "true" : "false",
                     "rcas_enabled", (scalerMode == 1 || (superRes && scalerMode != 2)) ? "true" : "false",
-                    "vblank_frequency", frameGen2x ? "120" : "60"
+                    "vblank_frequency", frameGen2x ? "120" : tweak.TargetHz.ToString()
                 };
+                // The game's HD tweak height renders at 16:9; 0 (Auto) leaves shadPS4's own size.
+                if (tweak.RenderHeight > 0) gpu.AddRange(new[] { "internal_screen_width", ((tweak.RenderHeight * 16 + 8) / 9).ToString(), "internal_screen_height", tweak.RenderHeight.ToString() });
                 string lang = ConsoleLanguageManager.ResolveSafeOrbisLanguageForGame(baseDir, gameFilePath).ToString();
                 string global = Path.Combine(user, "config.json");
-                SetJsonKeys(global, "GPU", true, gpu);
+                SetJsonKeys(global, "GPU", true, gpu.ToArray());
                 SetJsonKeys(global, "General", true, "console_language", lang);
 
                 Match tid = Regex.Match(gameFilePath ?? "", "CUSA\\d{5}", RegexOptions.IgnoreCase);
                 string custom = tid.Success ? Path.Combine(user, "custom_configs", tid.Value.ToUpperInvariant() + ".json") : null;
                 if (custom != null && File.Exists(custom))
                 {
-                    SetJsonKeys(custom, "GPU", false, gpu);
+                    SetJsonKeys(custom, "GPU", false, gpu.ToArray());
                     SetJsonKeys(custom, "General", false, "console_language", lang);
                 }
             }

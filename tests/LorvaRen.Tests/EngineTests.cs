@@ -212,7 +212,7 @@ public class EngineTests : IDisposable
         Assert.Equal("Mario / Bros", e.Title); Assert.Equal("a|b\nc", e.Notes); Assert.Equal(42, e.UpdatedUtcTicks);
 
         var id = GamingIdentityEngine.EvaluateIdentity(3600, 10, 3,
-            new Dictionary<string, int> { ["NES"] = 5, ["GBA"] = 3, ["PS2"] = 2 },
+            new Dictionary<string, int> { ["NES"] = 5, ["GBA"] = 3, ["X360"] = 2 },
             new Dictionary<string, long> { ["NES"] = 3600 }, back);
         // 405 play XP plus 600 for the seven unlocked achievements.
         Assert.Equal(1005, id.Xp); Assert.Equal(7, id.Level); Assert.Equal(105, id.XpInLevel);

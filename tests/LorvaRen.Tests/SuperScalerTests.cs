@@ -99,16 +99,18 @@ public class SuperScalerTests : IDisposable
     }
 
     [Fact]
-    public void Ps4ConfigUpdatesGlobalAndExistingPerGameKeysWithTheStoredLanguage()
+    public void Ps4ConfigUpdatesGlobalAndExistingPerGameKeysWithTheStoredLanguageAndHdTweaks()
     {
+        string game = Path.Combine("roms", "CUSA12345", "eboot.bin");
+        HdGameTweaksManager.Save(P("base"), game, new HdGameTweakProfile { RenderHeight = 720, TargetHz = 30 });
         Directory.CreateDirectory(P("user", "custom_configs"));
         Directory.CreateDirectory(P("base", "saves"));
         File.WriteAllText(P("base", "saves", "console_lang.cfg"), "8");
         File.WriteAllText(P("user", "config.json"), "{\n    \"General\": {\n        \"console_language\": 1,\n        \"log_type\": \"sync\"\n    },\n    \"GPU\": {\n        \"fsr_enabled\": true\n    }\n}\n");
         File.WriteAllText(P("user", "custom_configs", "CUSA12345.json"), "{ \"GPU\": { \"fsr_enabled\": true } }");
-        scaler.EnsureOptimalPs4Config(dir, false, null, P("base"), false, 2, Path.Combine("roms", "CUSA12345", "eboot.bin"));
+        scaler.EnsureOptimalPs4Config(dir, false, null, P("base"), false, 2, game);
 
-        Assert.Equal("{\n    \"General\": {\n        \"console_language\": 8,\n        \"log_type\": \"sync\"\n    },\n    \"GPU\": {\n    \"vblank_frequency\": 60,\n    \"rcas_enabled\": false,\n        \"fsr_enabled\": false\n    }\n}\n",
+        Assert.Equal("{\n    \"General\": {\n        \"console_language\": 8,\n        \"log_type\": \"sync\"\n    },\n    \"GPU\": {\n    \"internal_screen_height\": 720,\n    \"internal_screen_width\": 1280,\n    \"vblank_frequency\": 30,\n    \"rcas_enabled\": false,\n        \"fsr_enabled\": false\n    }\n}\n",
             File.ReadAllText(P("user", "config.json")));
         Assert.Equal("{ \"GPU\": { \"fsr_enabled\": false } }", File.ReadAllText(P("user", "custom_configs", "CUSA12345.json")));
     }
