@@ -298,6 +298,18 @@ namespace LorvaRen
             catch (Exception ex) { MessageBox.Show(ex.Message, "KairoBox", MessageBoxButton.OK, MessageBoxImage.Exclamation); }
         }
 
+        /// <summary>
+        /// The per-ROM cheats, then the game's database cheats (none without a game), as the one
+        /// list host.ApplyCheats takes; the launch and the cheat dialog both apply it.
+        /// </summary>
+        private List<KeyValuePair<bool, string>> MergeCheats(List<CheatItem> romCheats, GameEntry game)
+        {
+            List<KeyValuePair<bool, string>> all = new List<KeyValuePair<bool, string>>();
+            foreach (CheatItem ci in romCheats) all.Add(new KeyValuePair<bool, string>(ci.Enabled, ci.Code));
+            if (game != null) foreach (CheatEntry ce in CheatEngine.LoadCheats(baseDir, game.FilePath)) all.Add(new KeyValuePair<bool, string>(ce.Enabled, ce.Code));
+            return all;
+        }
+
         private void LaunchOrResumeSelectedGame()
         {
             if (selectedGame == null) return;
@@ -433,11 +445,7 @@ namespace LorvaRen
                 RetroAchievementsClient.QueryGameAsync(romDir, romFull, raCb);
                 // Per-ROM cheats come first, then database cheats; both are merged into one list
                 // sent to the host in a single call, and only when non-empty.
-                List<CheatItem> prf = LibraryHelper.LoadCheats(baseDir, host.LoadedRomName);
-                List<CheatEntry> dbf = CheatEngine.LoadCheats(baseDir, selectedGame.FilePath);
-                List<KeyValuePair<bool, string>> allCheats = new List<KeyValuePair<bool, string>>();
-                foreach (CheatItem ci in prf) allCheats.Add(new KeyValuePair<bool, string>(ci.Enabled, ci.Code));
-                foreach (CheatEntry ce in dbf) allCheats.Add(new KeyValuePair<bool, string>(ce.Enabled, ce.Code));
+                List<KeyValuePair<bool, string>> allCheats = MergeCheats(LibraryHelper.LoadCheats(baseDir, host.LoadedRomName), selectedGame);
                 if (allCheats.Count > 0) host.ApplyCheats(allCheats);
                 ApplySavedGameProfile(selectedGame.FilePath);
             }

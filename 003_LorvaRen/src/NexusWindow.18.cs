@@ -150,13 +150,10 @@ namespace LorvaRen
                 // passed to the host with its enabled flag, disabled ones included, and the notice
                 // counts only the enabled ones.
                 LibraryHelper.SaveCheats(baseDir, romName, cheats);
-                List<System.Collections.Generic.KeyValuePair<bool, string>> pairs = new List<System.Collections.Generic.KeyValuePair<bool, string>>();
-                int activeCount = 0;
-                foreach (CheatItem ci in cheats) { pairs.Add(new System.Collections.Generic.KeyValuePair<bool, string>(ci.Enabled, ci.Code)); if (ci.Enabled) activeCount++; }
+                int activeCount = cheats.Count(ci => ci.Enabled);
                 // The core's cheats are reset by ApplyCheats, so the game's database cheats go
                 // along as at launch.
-                if (runningGame != null) foreach (CheatEntry ce in CheatEngine.LoadCheats(baseDir, runningGame.FilePath)) pairs.Add(new System.Collections.Generic.KeyValuePair<bool, string>(ce.Enabled, ce.Code));
-                host.ApplyCheats(pairs);
+                host.ApplyCheats(MergeCheats(cheats, runningGame));
                 NotifyStage(Loc.F("Msg_CheatsApplied", activeCount));
                 // Closing the dialog without this button discards every change made in the dialog,
                 // because the list is a fresh copy loaded when the dialog opened.
