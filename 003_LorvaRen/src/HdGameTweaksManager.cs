@@ -17,7 +17,8 @@ namespace LorvaRen
 
     public static class HdGameTweaksManager
     {
-        private static string GetPath(string baseDir, string gameFilePath)
+        /// <summary>The game's file name key, also used by PerGameProfileStore.</summary>
+        internal static string GetFileKey(string gameFilePath)
         {
             // Missing file paths share one "default" profile. Unlike the vault name, disallowed
             // characters become underscores, so key length is kept.
@@ -28,9 +29,14 @@ namespace LorvaRen
                 if (char.IsLetterOrDigit(c) || c == '_' || c == '-') sb.Append(c);
                 else sb.Append('_');
             }
+            return sb.ToString();
+        }
+
+        private static string GetPath(string baseDir, string gameFilePath)
+        {
             string dir = Path.Combine(baseDir, "saves", "hd_tweaks");
             Directory.CreateDirectory(dir);
-            return Path.Combine(dir, sb.ToString() + ".cfg");
+            return Path.Combine(dir, GetFileKey(gameFilePath) + ".cfg");
         }
 
         /// <summary>

@@ -28,13 +28,8 @@ namespace LorvaRen
     {
         private static string GetPath(string baseDir, string gameFilePath)
         {
-            // Same key as the hd_tweaks files: the game's stat key with disallowed characters as
-            // underscores.
-            string key = string.IsNullOrEmpty(gameFilePath) ? "default" : LibraryHelper.GetGameStatKey(gameFilePath);
-            var sb = new StringBuilder();
-            foreach (char c in key)
-                sb.Append(char.IsLetterOrDigit(c) || c == '_' || c == '-' ? c : '_');
-            return Path.Combine(baseDir, "saves", "game_profiles", sb.ToString() + ".cfg");
+            // Same key as the hd_tweaks files.
+            return Path.Combine(baseDir, "saves", "game_profiles", HdGameTweaksManager.GetFileKey(gameFilePath) + ".cfg");
         }
 
         /// <summary>
