@@ -116,13 +116,15 @@ namespace LorvaRen
         /// versioned snapshot under saves\snapshots\. Only the newest maxKeep are kept.</summary>
         public static string CreateVersionSnapshot(string baseDir, int maxKeep = 8)
         {
+            lastSnapshotFailed = false;
+            string zip = "";
             try
             {
                 string dir = SnapshotsDir(baseDir);
                 Directory.CreateDirectory(dir);
                 // Names use local time to the second, so two snapshots within one second overwrite
                 // each other via the delete below.
-                string zip = Path.Combine(dir, "PlayBox_SaveSnap_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".zip");
+                zip = Path.Combine(dir, "PlayBox_SaveSnap_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".zip");
                 if (File.Exists(zip)) File.Delete(zip);
 
                 int count = 0;
@@ -177,8 +179,17 @@ namespace LorvaRen
                 }
                 return zip;
             }
-            catch { return ""; }
+            catch
+            {
+                lastSnapshotFailed = true;
+                if (zip.Length > 0) { try { File.Delete(zip); } catch { } }
+                return "";
+            }
         }
+
+        // Set when the last CreateVersionSnapshot call failed, as opposed to having nothing to save.
+        [ThreadStatic]
+        private static bool lastSnapshotFailed;
 
         public static List<SaveSnapshotInfo> ListSnapshots(string baseDir)
         {
@@ -253,6 +264,7 @@ namespace LorvaRen
             {
                 // Rollback point first.
                 CreateVersionSnapshot(baseDir, 8);
+                if (lastSnapshotFailed) return false;
 
                 string localDir = Path.Combine(baseDir, "saves");
                 string cloudDir = CloudSavesDir(cloudRoot);
