@@ -729,10 +729,10 @@ namespace LorvaRen
 
                 string linkText = StripHtml(a.Groups[2].Value);
                 // Link text is used as the title unless it is at most two characters or just
-                // "Download". GetFileNameWithoutExtension strips a trailing ".zip"-like suffix
+                // "Download". A trailing copy of the file's extension, such as ".zip", is stripped
                 // from text that repeats the file name.
                 string gameTitle = !string.IsNullOrEmpty(linkText) && linkText.Length > 2 && !linkText.Equals("Download", StringComparison.OrdinalIgnoreCase)
-                    ? Path.GetFileNameWithoutExtension(linkText)
+                    ? (linkText.EndsWith(ext, StringComparison.OrdinalIgnoreCase) ? linkText.Substring(0, linkText.Length - ext.Length) : linkText)
                     : Path.GetFileNameWithoutExtension(fileName);
                 string gameConsole = InferConsoleTag(path + " " + fileName, ext);
                 if (gameConsole == "ROM") gameConsole = "GBA";
