@@ -275,12 +275,12 @@ namespace LorvaRen
             // When the status query could not be loaded the buffer is assumed complete rather than
             // failing every call.
             uint st = glCheckFramebufferStatus != null ? (uint)glCheckFramebufferStatus(GL_FRAMEBUFFER) : GL_FRAMEBUFFER_COMPLETE;
-            // The size is recorded even on failure, so a retry with the same or a smaller size
-            // returns true without rebuilding.
+            // An incomplete buffer is released on failure, so a retry with any size rebuilds it.
             fboW = w; fboH = h;
             if (st != GL_FRAMEBUFFER_COMPLETE)
             {
                 LastError = "FBO incomplete 0x" + st.ToString("X");
+                DestroyFbo();
                 return false;
             }
             return true;
