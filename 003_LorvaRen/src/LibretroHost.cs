@@ -223,7 +223,7 @@ namespace LorvaRen
         private void DrainCoreCmd()
         {
             System.Action a = Interlocked.Exchange(ref pendingCoreCmd, null);
-            if (a != null) { try { a(); } finally { coreCmdDone.Set(); } }
+            if (a != null) { try { a(); } catch { } finally { coreCmdDone.Set(); } }
         }
 
         // Make the emulator's OpenGL context current on the core thread while touching emulator objects
@@ -707,6 +707,8 @@ namespace LorvaRen
                             }
                             catch { }
 
+                            if (p1 && !p2 && (ConnectedPadLabel == "XInput Pad 1") && !isSony) continue;
+
                             bool[] dst = p1 ? PadButtonsP2 : PadButtons;
                             short[] ana = p1 ? PadAnalogP2 : PadAnalogP1;
                             bool psHome = false;
@@ -1001,6 +1003,8 @@ namespace LorvaRen
                 retro_run = GetProc<proc_retro_run>("retro_run");
                 retro_load_game = GetProc<proc_retro_load_game>("retro_load_game");
                 retro_unload_game = GetProc<proc_retro_unload_game>("retro_unload_game");
+                retro_get_memory_data = GetProc<proc_retro_get_memory_data>("retro_get_memory_data");
+                retro_get_memory_size = GetProc<proc_retro_get_memory_size>("retro_get_memory_size");
 
                 PixelFormat = 0;
                 retro_set_environment(cbEnvironment);
@@ -1030,6 +1034,7 @@ namespace LorvaRen
 
                         string romFileName = Path.GetFileName(effectiveRomPath);
                         currentSramFilePath = Path.Combine(baseDir, "saves", romFileName + ".srm");
+                        LoadBatterySramInternal();
 
                         IsGameRunning = true;
                         // Step 340 frames (~5.7s) past the boot splash.
@@ -1081,7 +1086,7 @@ namespace LorvaRen
             // Full load/unload must run on the core thread — it owns run-phase side effects
             string err = "";
             bool res = false;
-            RunOnCoreThread(() => { res = LoadCoreAndRomCore(dllPath, rawRomPath, out err); });
+            RunOnCoreThread(() => { try { res = LoadCoreAndRomCore(dllPath, rawRomPath, out err); } catch (Exception ex) { err = ex.Message; } });
             errorMsg = err;
             return res;
         }
