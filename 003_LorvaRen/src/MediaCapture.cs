@@ -354,9 +354,8 @@ namespace LorvaRen
 
             int scale = srcW <= 320 ? 3 : (srcW <= 512 ? 2 : 1);
 
-            // The recording size is rounded down to even values. The recorder encodes each frame
-            // only at the exact scaled size or at the source size, so an odd product falls back to
-            // the source size in the encoder.
+            // The recording size is rounded down to even values. The recorder crops the odd
+            // scaled frame by one pixel so every frame matches the declared size.
             int recW = (srcW * scale) & ~1;
             int recH = (srcH * scale) & ~1;
 
@@ -672,7 +671,11 @@ namespace LorvaRen
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                isRecording = false;
+                LastSavedPath = "";
+            }
         }
 
         // =====================================================================
@@ -680,19 +683,27 @@ namespace LorvaRen
         // =====================================================================
         private static byte[] EncodeFrameToJpegQuick(int[] srcPixels, int srcW, int srcH, int targetW, int targetH, int quality)
         {
-            // The integer scale is derived from the target width. Upscaling happens only when both
-            // dimensions are exact multiples of the source; otherwise the frame is encoded at the
-            // source size, even if that differs from the size declared in the AVI header.
-            int localScale = Math.Max(1, targetW / Math.Max(1, srcW));
-            int[] upscaled = (localScale > 1 && srcW * localScale == targetW && srcH * localScale == targetH)
+            // The integer scale is derived from the target width. Upscaling happens only when the
+            // scaled source matches the target or exceeds it by the one pixel lost to rounding down
+            // to even; that extra pixel is cropped, so the frame has the size declared in the AVI
+            // header. Any other source is encoded at its own size.
+            int localScale = Math.Max(1, (targetW + 1) / Math.Max(1, srcW));
+            int padW = srcW * localScale - targetW;
+            int padH = srcH * localScale - targetH;
+            bool fits = padW >= 0 && padW <= 1 && padH >= 0 && padH <= 1;
+            int[] upscaled = (localScale > 1 && fits)
                                 ? UpscaleNearestNeighbor(srcPixels, srcW, srcH, localScale)
                                 : srcPixels;
-            int encW = (upscaled == srcPixels) ? srcW : targetW;
-            int encH = (upscaled == srcPixels) ? srcH : targetH;
+            int upW = (upscaled == srcPixels) ? srcW : srcW * localScale;
+            int upH = (upscaled == srcPixels) ? srcH : srcH * localScale;
+            int encW = fits ? targetW : upW;
+            int encH = fits ? targetH : upH;
 
             // Bgr32 ignores the top byte of each int, so alpha values in the game buffer have no
             // effect on the JPEG.
-            BitmapSource src = BitmapSource.Create(encW, encH, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null, upscaled, encW * 4);
+            BitmapSource src = BitmapSource.Create(upW, upH, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null, upscaled, upW * 4);
+            if (encW != upW || encH != upH)
+                src = new CroppedBitmap(src, new Int32Rect(0, 0, encW, encH));
             JpegBitmapEncoder enc = new JpegBitmapEncoder { QualityLevel = quality };
             enc.Frames.Add(BitmapFrame.Create(src));
 
@@ -705,23 +716,7 @@ namespace LorvaRen
 
         private static byte[] EncodeFrameToJpeg(int[] srcPixels, int srcW, int srcH, int targetW, int targetH)
         {
-            int localScale = Math.Max(1, targetW / Math.Max(1, srcW));
-            int[] upscaled = (localScale > 1 && srcW * localScale == targetW && srcH * localScale == targetH)
-                                ? UpscaleNearestNeighbor(srcPixels, srcW, srcH, localScale)
-                                : srcPixels;
-            int encW = (upscaled == srcPixels) ? srcW : targetW;
-            int encH = (upscaled == srcPixels) ? srcH : targetH;
-
-            BitmapSource src = BitmapSource.Create(encW, encH, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null, upscaled, encW * 4);
-            JpegBitmapEncoder enc = new JpegBitmapEncoder();
-            enc.QualityLevel = 92;
-            enc.Frames.Add(BitmapFrame.Create(src));
-
-            using (MemoryStream ms = new MemoryStream(32768))
-            {
-                enc.Save(ms);
-                return ms.ToArray();
-            }
+            return EncodeFrameToJpegQuick(srcPixels, srcW, srcH, targetW, targetH, 92);
         }
 
         private static unsafe int[] UpscaleNearestNeighbor(int[] src, int srcW, int srcH, int scale)
