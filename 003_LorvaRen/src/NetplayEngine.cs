@@ -62,6 +62,7 @@ namespace LorvaRen
             // Closes any earlier session first. stopFlag is cleared only afterwards so the new
             // thread can run.
             Stop();
+            if (netThread != null && netThread != Thread.CurrentThread) netThread.Join();
             stopFlag = false;
             IsHost = true;
             IsActive = true;
@@ -103,6 +104,7 @@ namespace LorvaRen
         public void JoinHost(string hostIp, int port)
         {
             Stop();
+            if (netThread != null && netThread != Thread.CurrentThread) netThread.Join();
             stopFlag = false;
             IsHost = false;
             IsActive = true;
