@@ -639,9 +639,12 @@ namespace LorvaRen
             gameplayView.Visibility = Visibility.Visible;
             UpdateConsoleBezelOverlay();
             UpdateDiscordPresenceForCurrentState();
-            // game is dereferenced here without a null check, unlike the guarded uses above.
-            txtStageTitle.Text = game.Title;
-            txtStageTitle.ToolTip = game.Title;
+            // game is null-checked here, like the guarded uses above.
+            if (game != null)
+            {
+                txtStageTitle.Text = game.Title;
+                txtStageTitle.ToolTip = game.Title;
+            }
             UpdateStageBarForHardwareMode(true);
             StartHdTelemetryAndShowHud();
             txtStageFps.Text = engineBadge + " • " + superScaler.UpscalerShortName;
