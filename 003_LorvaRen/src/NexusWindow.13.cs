@@ -99,7 +99,7 @@ namespace LorvaRen
                         // state file starting with the archive stem is scanned and the text before
                         // ".slot" or ".auto." is kept as an extra stem. Example: "Game.zip" with
                         // "Game (Disc 1).bin.slot2.state" present adds "Game (Disc 1).bin".
-                        foreach (string sp in Directory.GetFiles(savesDir, bareStem + ".*.state"))
+                        foreach (string sp in Directory.GetFiles(savesDir, bareStem + "*.state"))
                         {
                             string n = Path.GetFileName(sp) ?? "";
                             int cut = n.IndexOf(".slot", StringComparison.OrdinalIgnoreCase);
