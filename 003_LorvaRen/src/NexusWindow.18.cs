@@ -280,7 +280,9 @@ namespace LorvaRen
             {
                 TileMode = System.Windows.Media.TileMode.Tile,
                 Viewport = new System.Windows.Rect(0, 0, 4, pitch),
-                ViewportUnits = System.Windows.Media.BrushMappingMode.Absolute
+                ViewportUnits = System.Windows.Media.BrushMappingMode.Absolute,
+                Viewbox = new System.Windows.Rect(0, 0, 4, pitch),
+                ViewboxUnits = System.Windows.Media.BrushMappingMode.Absolute
             };
             tileBrush.Freeze();
             sharedCrtCanvas.Background = tileBrush;
