@@ -48,7 +48,7 @@ public partial class NexusWindow : Window {
         // A playlist takes the console of its first entry, detected recursively. An unreadable or
         // empty playlist, or one whose first line is blank, counts as PS1. Only the first line is
         // followed, so each nested playlist adds one level of recursion.
-        if (ext == ".m3u") { try { string[] lines = File.ReadAllLines(filePath); if (lines.Length > 0 && !string.IsNullOrWhiteSpace(lines[0])) return DetectConsoleTag(lines[0].Trim()); } catch { } return "PS1"; }
+        if (ext == ".m3u") { try { string[] lines = File.ReadAllLines(filePath); if (lines.Length > 0 && !string.IsNullOrWhiteSpace(lines[0])) return DetectConsoleTag(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(filePath)) ?? "", lines[0].Trim())); } catch { } return "PS1"; }
         // Only zips recognised as arcade archives are tagged ARC here; other zips go on to
         // inner-file resolution below.
         if (ext == ".zip" && LibraryHelper.IsArcadeZipArchive(filePath)) return "ARC";
