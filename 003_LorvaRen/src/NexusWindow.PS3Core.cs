@@ -136,6 +136,7 @@ namespace LorvaRen
                 sp.Children.Add(makeCoreToggle(isOn, v => { onSet(v); q.ApplyAndSaveQuality(); }, null!));
             };
 
+            Action? grpSetterBefore = _grpFocusSetter; Action? grpClearerBefore = _grpFocusClearer;
             Action<string, string, string[], Func<int>, Action<int>> argCombo = (t, note, vals, getIdx, setIdx) =>
             {
                 bool focused = false;
@@ -187,15 +188,13 @@ namespace LorvaRen
                 btn.MouseEnter += onHov;
                 btn.MouseLeave += onVac;
                 // Each combo replaces the shared group focus setter and clearer, so after
-                // building, the last combo created holds them. Each captures the values it
-                // replaced and puts them back on close, and because Closed handlers run in the
-                // order they were added, the first combo's restore runs first and the last one's
-                // restore runs last, leaving the value that was set before the dialog opened.
-                Action? prevC = _grpFocusSetter; Action? prevX = _grpFocusClearer;
+                // building, the last combo created holds them. Each puts back on close the
+                // values captured once before any combo was built, so whatever order the Closed
+                // handlers run in, the value that was set before the dialog opened remains.
                 _grpFocusSetter  = setC; _grpFocusClearer  = clrC;
                 // Unhooks the hover handlers on close as well, so the button no longer refers to
                 // this combo's focus state.
-                dlg.Closed += (ss, ee) => { _grpFocusSetter = prevC; _grpFocusClearer = prevX; btn.MouseEnter -= onHov; btn.MouseLeave -= onVac; };
+                dlg.Closed += (ss, ee) => { _grpFocusSetter = grpSetterBefore; _grpFocusClearer = grpClearerBefore; btn.MouseEnter -= onHov; btn.MouseLeave -= onVac; };
             };
 
             // The stored resolution is clamped to 0..3 to match the four labels, so an
