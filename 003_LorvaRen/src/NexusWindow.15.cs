@@ -167,7 +167,7 @@ namespace LorvaRen
                     try
                     {
                         var bmpThumb = new BitmapImage();
-                        bmpThumb.BeginInit(); bmpThumb.CacheOption = BitmapCacheOption.OnLoad; bmpThumb.UriSource = new Uri(pngPath, UriKind.Absolute); bmpThumb.EndInit(); bmpThumb.Freeze();
+                        bmpThumb.BeginInit(); bmpThumb.CacheOption = BitmapCacheOption.OnLoad; bmpThumb.CreateOptions = BitmapCreateOptions.IgnoreImageCache; bmpThumb.UriSource = new Uri(pngPath, UriKind.Absolute); bmpThumb.EndInit(); bmpThumb.Freeze();
                         m.Icon = new System.Windows.Controls.Image { Source = bmpThumb, Width = 36, Height = 26, Stretch = System.Windows.Media.Stretch.UniformToFill };
                     }
                     catch { }

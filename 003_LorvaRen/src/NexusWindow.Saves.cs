@@ -144,6 +144,7 @@ namespace LorvaRen
                             // lets a later save in this same dialog overwrite the png while the
                             // old preview is still shown.
                             bi.CacheOption = BitmapCacheOption.OnLoad;
+                            bi.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
                             bi.UriSource = new Uri(pngPath, UriKind.Absolute);
                             bi.EndInit();
                             imgBorder.Child = new System.Windows.Controls.Image { Source = bi, Stretch = Stretch.UniformToFill };

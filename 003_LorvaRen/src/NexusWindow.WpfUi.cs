@@ -267,6 +267,7 @@ namespace LorvaRen
                                         // open. DecodePixelWidth limits each decoded frame to 300
                                         // px wide, keeping memory small for large screenshots.
                                         bhu.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                                        bhu.CreateOptions = System.Windows.Media.Imaging.BitmapCreateOptions.IgnoreImageCache;
                                         bhu.DecodePixelWidth = 300;
                                         bhu.UriSource = new Uri(sp, UriKind.Absolute);
                                         bhu.EndInit();
