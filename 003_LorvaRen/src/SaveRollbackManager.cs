@@ -23,9 +23,9 @@ namespace LorvaRen
             if (con == "PS4")
             {
                 // Takes the first CUSA or PPSA id plus five digits found anywhere in the file
-                // path, uppercased; with no match, titleId is empty and the title-specific checks
-                // are skipped.
+                // path, uppercased; with no match, titleId is empty and no folder is resolved.
                 string titleId = Regex.Match(game.FilePath, @"(CUSA\d{5}|PPSA\d{5})", RegexOptions.IgnoreCase).Value.ToUpperInvariant();
+                if (string.IsNullOrEmpty(titleId)) return null;
                 string ps4Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "KairoBox", "ps4_home", "1000", "savedata");
                 // Title CUSA00223 is redirected to the CUSA00004 folder, but only when that folder
                 // exists; otherwise it falls through to the generic title lookup.
