@@ -134,6 +134,16 @@ public class EngineTests : IDisposable
         }
         Assert.Equal(1, CloudSync.RestoreSnapshot(b, zip));
         Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(b), "outside.srm")));
+
+        // A save that can't be read stops the sync before it pulls anything, and leaves no
+        // partial snapshot behind.
+        string cloud = NewBase();
+        string locked = Put(Path.Combine(b, "saves", "a.srm"), "local");
+        Put(Path.Combine(CloudSync.CloudSavesDir(cloud), "in.srm"), "cloud");
+        using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.False(CloudSync.SyncNow(b, cloud, out _, out _));
+        Assert.Empty(CloudSync.ListSnapshots(b));
+        Assert.Equal("y", File.ReadAllText(Path.Combine(b, "saves", "in.srm")));
     }
 
     [Fact]
