@@ -8,7 +8,7 @@ public class InstallerTests
     public void InstallerCarriesPayloadWithUninstallerAndMainProgram()
     {
         string dir = Path.GetDirectoryName(typeof(InstallerTests).Assembly.Location);
-        string setup = Path.GetFullPath(Path.Combine(dir, "../../../../../001_PlayBoxSetup/bin", Environment.GetEnvironmentVariable("Configuration") ?? "Debug", "PlayBoxSetup.exe"));
+        string setup = Path.GetFullPath(Path.Combine(dir, "../../../../../PlayBoxSetup/bin", Environment.GetEnvironmentVariable("Configuration") ?? "Debug", "PlayBoxSetup.exe"));
         var asm = Assembly.LoadFile(setup);
         using var stream = asm.GetManifestResourceStream("PlayBoxPayload.zip");
         Assert.NotNull(stream);
