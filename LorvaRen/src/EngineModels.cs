@@ -1,4 +1,4 @@
-// NexusWindow.8.cs names the language enum KairoBox.AppLang; every other file uses it bare.
+// NexusWindow.LibraryActions.cs names the language enum KairoBox.AppLang; every other file uses it bare.
 global using AppLang = KairoBox.AppLang;
 using System.Collections.Generic;
 

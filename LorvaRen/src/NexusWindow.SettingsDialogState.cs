@@ -38,7 +38,7 @@ namespace LorvaRen
         }
 
         /// <summary>
-        /// Closure state of OpenSettingsDialog (NexusWindow.28.cs), which creates it and calls its
+        /// Closure state of OpenSettingsDialog (NexusWindow.SettingsDialog.cs), which creates it and calls its
         /// media pickers, chips, accent, name, voice and password handlers.
         /// </summary>
         private sealed partial class iv
