@@ -30,7 +30,7 @@ namespace LorvaRen
                 Background = Brushes.Black, BorderBrush = new SolidColorBrush(Color.FromArgb(255,24,28,36)), BorderThickness = new Thickness(1), Padding = new Thickness(22, 18, 22, 18)
             };
             var sp = new StackPanel();
-            var q = new iq { bar = this, dlg = dlg, sp = sp, coreHeadFont = head };
+            var q = new CoreSettingsDialogState { owner = this, dlg = dlg, sp = sp, coreHeadFont = head };
             var dlgHeader = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
             // Dragging the header moves the window, since WindowStyle.None removes the system
             // title bar.

@@ -29,7 +29,7 @@ namespace LorvaRen
                 Foreground = Brushes.White,
                 FontFamily = FontBody
             };
-            var ctx = new iv { owner = this, dlg = dlg };
+            var ctx = new SettingsDialogState { owner = this, dlg = dlg };
 
             var outerBorder = new Border { BorderBrush = new SolidColorBrush(Color.FromArgb(255, 30, 38, 54)), BorderThickness = new Thickness(1), Padding = new Thickness(0) };
             var dualGrid = new Grid();
@@ -632,17 +632,17 @@ namespace LorvaRen
                 };
 
                 // The card's Choose refuses sounds longer than 1.5 s; Default previews the built-in one.
-                var cardCtx = new jb { ben = ctx, cardTitle = title, defaultSub = sub, saveBaseName = kind, setPath = applyPath, previewAct = preview, cSub = subTxt };
+                var cardCtx = new SoundCardState { settings = ctx, cardTitle = title, defaultSub = sub, saveBaseName = kind, setPath = applyPath, previewAct = preview, cSub = subTxt };
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 actions.Children.Add(makeGlassChip("\uE8D6", StoreL("Səs Seç", "Choose", "Ses Seç", "Выбрать", "Elegir"), () => {
-                    cardCtx.beo();
+                    cardCtx.ChooseSound();
                     refreshPicker();
                 }));
                 var previewChip = makeGlassChip("\uE768", StoreL("Dinlə", "Play", "Dinle", "Звук", "Oír"), preview);
                 previewChip.Margin = new Thickness(6, 0, 0, 0);
                 actions.Children.Add(previewChip);
                 var resetChip = makeGlassChip("\uE711", StoreL("Sıfırla", "Default", "Sıfırla", "Сброс", "Restablecer"), () => {
-                    cardCtx.bep();
+                    cardCtx.ResetSound();
                     refreshPicker();
                 });
                 resetChip.Margin = new Thickness(6, 0, 0, 0);

@@ -15,7 +15,7 @@ namespace LorvaRen
     /* =================================================================== */
     public partial class NexusWindow : Window
     {
-        private sealed partial class iv
+        private sealed partial class SettingsDialogState
         {
             /// <summary>
             /// Rebuilds the saved-media chip row for one library subfolder. Each chip selects its
@@ -195,9 +195,9 @@ namespace LorvaRen
 
             public void bootSfxPopulateSaved()
             {
-                // This uses bdt as the selection setter for sound chips, in the same way the video
-                // and image versions below use bdv and bdx.
-                refreshMediaChips("sounds", bootSfxSavedWrap, () => owner.customBootSoundPath, bdt);
+                // This uses SelectBootSound as the selection setter for sound chips, in the same way the video
+                // and image versions below use SelectBootVideo and SelectBootImage.
+                refreshMediaChips("sounds", bootSfxSavedWrap, () => owner.customBootSoundPath, SelectBootSound);
             }
 
             private int bootSfxLimitPresetIdx()
@@ -280,7 +280,7 @@ namespace LorvaRen
 
             public void bootVidPopulateSaved()
             {
-                refreshMediaChips("videos", bootVidSavedWrap, () => owner.customBootVideoPath, bdv);
+                refreshMediaChips("videos", bootVidSavedWrap, () => owner.customBootVideoPath, SelectBootVideo);
             }
 
             public void openCustomBootImagePickerFlow()
@@ -321,19 +321,19 @@ namespace LorvaRen
 
             public void bootImgPopulateSaved()
             {
-                refreshMediaChips("images", bootImgSavedWrap, () => owner.customBootImagePath, bdx);
+                refreshMediaChips("images", bootImgSavedWrap, () => owner.customBootImagePath, SelectBootImage);
             }
 
             /// <summary>
-            /// Builds one custom-sound card and adds it to sp. The jb context holds the card's
-            /// state so that the Choose and Default chip handlers (beo and bep) can reach setPath,
+            /// Builds one custom-sound card and adds it to sp. The SoundCardState context holds the card's
+            /// state so that the Choose and Default chip handlers (ChooseSound and ResetSound) can reach setPath,
             /// previewAct and the subtitle block. getPath is read only once, here, to set the first
             /// subtitle.
             /// </summary>
             private void buildCustomSoundCard(string cardTitle, string defaultSub, string saveBaseName, Func<string> getPath, Action<string> setPath, Action previewAct)
             {
-                jb cardCtx = new jb();
-                cardCtx.ben = this;
+                SoundCardState cardCtx = new SoundCardState();
+                cardCtx.settings = this;
                 cardCtx.cardTitle = cardTitle;
                 cardCtx.defaultSub = defaultSub;
                 cardCtx.saveBaseName = saveBaseName;
@@ -352,8 +352,8 @@ namespace LorvaRen
                 };
 
                 StackPanel actions = new StackPanel { Orientation=Orientation.Horizontal, VerticalAlignment=VerticalAlignment.Center };
-                actions.Children.Add(makeGlassChip("\uE8D6", StoreL("Səs Seç", "Choose", "Ses Seç", "Выбрать", "Elegir"), cardCtx.beo));
-                Border resBtn = makeGlassChip("\uE711", StoreL("Sıfırla", "Default", "Sıfırla", "Сброс", "Restablecer"), cardCtx.bep);
+                actions.Children.Add(makeGlassChip("\uE8D6", StoreL("Səs Seç", "Choose", "Ses Seç", "Выбрать", "Elegir"), cardCtx.ChooseSound));
+                Border resBtn = makeGlassChip("\uE711", StoreL("Sıfırla", "Default", "Sıfırla", "Сброс", "Restablecer"), cardCtx.ResetSound);
                 resBtn.Margin=new Thickness(6,0,0,0);
                 actions.Children.Add(resBtn);
                 // The actions panel must be docked right and added before the label panel. The
@@ -500,8 +500,8 @@ namespace LorvaRen
 
             public void openPasswordModal(bool isRemoveOnly)
             {
-                jc modal = new jc();
-                modal.beq = this;
+                PasswordModalState modal = new PasswordModalState();
+                modal.settings = this;
                 modal.isRemoveOnly = isRemoveOnly;
                 modal.hasPw = !string.IsNullOrWhiteSpace(owner.appPasswordHash);
                 // The dialog height follows the fields it shows. Remove-only has the
@@ -534,9 +534,9 @@ namespace LorvaRen
                     Margin = new Thickness(0, 0, 0, 12)
                 });
 
-                Func<string, PasswordBox> makePwField = modal.ber;
+                Func<string, PasswordBox> makePwField = modal.AddPasswordField;
                 // The current-password field appears only when a password exists. Remove-only mode
-                // leaves out both new-password fields, and the handlers in jc must accept null for
+                // leaves out both new-password fields, and the handlers in PasswordModalState must accept null for
                 // any field not shown.
                 modal.pbCur = modal.hasPw ? makePwField(StoreL("Cari şifrə", "Current password", "Mevcut şifre", "Текущий пароль", "Contraseña actual")) : null;
                 modal.pbNew = !modal.isRemoveOnly ? makePwField(StoreL("Yeni şifrə", "New password", "Yeni şifre", "Новый пароль", "Nueva contraseña")) : null;
@@ -548,8 +548,8 @@ namespace LorvaRen
                 modal.pSp.Children.Add(modal.pErr);
 
                 StackPanel btnRow = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-                Border cancelBtn = makeGlassChip("", StoreL("Ləğv et", "Cancel", "İptal", "Отмена", "Cancelar"), modal.bes);
-                Border okBtn = makeGlassChip("", modal.isRemoveOnly ? StoreL("Sil", "Remove", "Kaldır", "Удалить", "Quitar") : StoreL("Yadda saxla", "Save", "Kaydet", "Сохранить", "Guardar"), modal.bet);
+                Border cancelBtn = makeGlassChip("", StoreL("Ləğv et", "Cancel", "İptal", "Отмена", "Cancelar"), modal.Cancel);
+                Border okBtn = makeGlassChip("", modal.isRemoveOnly ? StoreL("Sil", "Remove", "Kaldır", "Удалить", "Quitar") : StoreL("Yadda saxla", "Save", "Kaydet", "Сохранить", "Guardar"), modal.Confirm);
                 okBtn.Margin = new Thickness(8, 0, 0, 0);
                 btnRow.Children.Add(cancelBtn);
                 btnRow.Children.Add(okBtn);
@@ -559,7 +559,7 @@ namespace LorvaRen
                 modal.pwDlg.Content = frame;
                 // The pad's BACK and OK act on this modal, not on the settings dialog behind it.
                 Action<string> prevPad = owner.activeModalPadHandler;
-                owner.activeModalPadHandler = cmd => { if (cmd == "BACK") modal.bes(); else if (cmd == "OK") modal.bet(); };
+                owner.activeModalPadHandler = cmd => { if (cmd == "BACK") modal.Cancel(); else if (cmd == "OK") modal.Confirm(); };
                 modal.pwDlg.Closed += (s, e) => owner.activeModalPadHandler = prevPad;
                 // The dialog is modal, so this call returns only after the dialog has been closed.
                 modal.pwDlg.ShowDialog();

@@ -11,7 +11,7 @@ namespace LorvaRen
 {
     public partial class NexusWindow : Window
     {
-        private sealed partial class iq
+        private sealed partial class CoreSettingsDialogState
         {
             public void AddSegmentRow(string label, string hint, string[] opts, Func<int> getIdx, Action<int> onPick)
             {
@@ -29,7 +29,7 @@ namespace LorvaRen
                     {
                         bool isA = k == a;
                         btnRefs[k].Background = isA ? new SolidColorBrush(Color.FromArgb(255,22,25,34)) : Brushes.Transparent;
-                        btnRefs[k].BorderBrush = new SolidColorBrush(isA ? bar.NintendoRed : System.Windows.Media.Colors.Transparent);
+                        btnRefs[k].BorderBrush = new SolidColorBrush(isA ? owner.NintendoRed : System.Windows.Media.Colors.Transparent);
                         TextBlock tbz = (TextBlock)btnRefs[k].Child;
                         tbz.Foreground = isA ? Brushes.White : new SolidColorBrush(Color.FromArgb(255,124,134,152));
                         tbz.FontWeight = isA ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal;
@@ -47,7 +47,7 @@ namespace LorvaRen
                     b.MouseLeave += delegate { if (getIdx() != capIdx) b.Background = Brushes.Transparent; };
                     // onPick runs before apply and save, and paint runs after them, so the
                     // highlight matches what was stored.
-                    b.MouseLeftButtonUp += delegate { onPick(capIdx); bar.ApplyCoreQualitySettings(); bar.SaveCoreQualitySettings(); paint(); ConsoleSfx.PlayTick(bar.host); };
+                    b.MouseLeftButtonUp += delegate { onPick(capIdx); owner.ApplyCoreQualitySettings(); owner.SaveCoreQualitySettings(); paint(); ConsoleSfx.PlayTick(owner.host); };
                     btnRefs.Add(b); segRow.Children.Add(b);
                 }
                 paint();
@@ -67,7 +67,7 @@ namespace LorvaRen
             {
                 // IndexOf gives -1 when the stored layout is not in ndsVals. Max turns that into
                 // 0, so the first segment is shown as selected.
-                return Math.Max(0, Array.IndexOf(ndsVals, bar.coreNdsLayout));
+                return Math.Max(0, Array.IndexOf(ndsVals, owner.coreNdsLayout));
             }
 
             public void SetNdsLayout(int idx)
@@ -75,7 +75,7 @@ namespace LorvaRen
                 // idx must be a valid index into ndsVals, or this throws. The segment buttons only
                 // pass 0 to opts.Length - 1, which fits only if opts and ndsVals are the same
                 // length.
-                bar.coreNdsLayout = ndsVals[idx];
+                owner.coreNdsLayout = ndsVals[idx];
             }
 
             public void OnDialogKeyDown(object s, System.Windows.Input.KeyEventArgs e)
@@ -93,17 +93,17 @@ namespace LorvaRen
             {
                 // Restores the previous pad handler only if this dialog's handler is still active,
                 // so a handler installed since then is not overwritten.
-                if (bar.activeModalPadHandler == handleCoreNav) bar.activeModalPadHandler = prevH;
+                if (owner.activeModalPadHandler == handleCoreNav) owner.activeModalPadHandler = prevH;
             }
 
             public void ApplyAndSaveQuality()
             {
-                bar.ApplyCoreQualitySettings();
-                bar.SaveCoreQualitySettings();
+                owner.ApplyCoreQualitySettings();
+                owner.SaveCoreQualitySettings();
             }
         }
 
-        private sealed partial class iv
+        private sealed partial class SettingsDialogState
         {
             public Window dlg;
             public System.Windows.Controls.TextBox tbSetSearch;

@@ -26,9 +26,9 @@ namespace LorvaRen
         /// <summary>
         /// Closure state of OpenCoreSettingsDialog (NexusWindow.PS3Core.cs).
         /// </summary>
-        private sealed partial class iq
+        private sealed partial class CoreSettingsDialogState
         {
-            public NexusWindow bar;
+            public NexusWindow owner;
             public Window dlg;
             public StackPanel sp;
             public string[] ndsVals;
@@ -41,20 +41,20 @@ namespace LorvaRen
         /// Closure state of OpenSettingsDialog (NexusWindow.SettingsDialog.cs), which creates it and calls its
         /// media pickers, chips, accent, name, voice and password handlers.
         /// </summary>
-        private sealed partial class iv
+        private sealed partial class SettingsDialogState
         {
             private const double MaxCustomBootVideoSeconds = 60;
 
             // Selection setters of the saved-media chips: boot sound, video and image. An empty
             // path (the active chip was deleted) falls back to the built-in media.
-            private void bdt(string path)
+            private void SelectBootSound(string path)
             {
                 owner.customBootSoundPath = path;
                 owner.SavePersonalizationSettings();
                 bootSfxSub.Text = getBootSfxSubText();
             }
 
-            private void bdv(string path)
+            private void SelectBootVideo(string path)
             {
                 if (string.IsNullOrEmpty(path)) { handleVideoReset(); return; }
                 owner.customBootVideoPath = path;
@@ -62,7 +62,7 @@ namespace LorvaRen
                 bootVidSub.Text = Path.GetFileName(path) + "  •  " + StoreL("Maks. 1 dəq (60s)", "Max 1 min (60s)", "Maks. 1 dk (60sn)", "Макс. 1 мин (60с)", "Máx. 1 min (60s)");
             }
 
-            private void bdx(string path)
+            private void SelectBootImage(string path)
             {
                 owner.customBootImagePath = path;
                 owner.SavePersonalizationSettings();
@@ -71,12 +71,12 @@ namespace LorvaRen
         }
 
         /// <summary>
-        /// State of one short UI sound card (click or tab sound): beo picks a file, bep goes back
+        /// State of one short UI sound card (click or tab sound): ChooseSound picks a file, ResetSound goes back
         /// to the built-in sound.
         /// </summary>
-        private sealed class jb
+        private sealed class SoundCardState
         {
-            public iv ben;
+            public SettingsDialogState settings;
             public string cardTitle;
             public string defaultSub;
             public string saveBaseName;
@@ -84,7 +84,7 @@ namespace LorvaRen
             public Action previewAct;
             public TextBlock cSub;
 
-            public void beo()
+            public void ChooseSound()
             {
                 OpenFileDialog dlg = new OpenFileDialog { Title = cardTitle, Filter = "Audio Files (*.mp3;*.wav;*.m4a;*.wma)|*.mp3;*.wav;*.m4a;*.wma" };
                 if (!dlg.ShowDialog().GetValueOrDefault() || !File.Exists(dlg.FileName)) { return; }
@@ -92,26 +92,26 @@ namespace LorvaRen
                 double dur;
                 if (!ConsoleSfx.ProbeAudioDurationSeconds(dlg.FileName, out dur) || dur <= 0.05 || dur > 1.5)
                 {
-                    ben.owner.ShowPs5Toast(StoreL("Səs uyğun deyil (Maks. 1.5 san)", "Sound Not Accepted (Max 1.5s)", "Ses uygun değil (Maks. 1.5sn)", "Звук не подходит (Макс. 1.5 сек)", "Sonido no válido (Máx. 1.5s)"), string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}  •  {1:0.0}s", Path.GetFileName(dlg.FileName), dur), false);
+                    settings.owner.ShowPs5Toast(StoreL("Səs uyğun deyil (Maks. 1.5 san)", "Sound Not Accepted (Max 1.5s)", "Ses uygun değil (Maks. 1.5sn)", "Звук не подходит (Макс. 1.5 сек)", "Sonido no válido (Máx. 1.5s)"), string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}  •  {1:0.0}s", Path.GetFileName(dlg.FileName), dur), false);
                     return;
                 }
                 try
                 {
-                    setPath(ben.copyToMediaLibrary(dlg.FileName, saveBaseName));
-                    ben.owner.SavePersonalizationSettings();
+                    setPath(settings.copyToMediaLibrary(dlg.FileName, saveBaseName));
+                    settings.owner.SavePersonalizationSettings();
                     cSub.Text = Path.GetFileName(dlg.FileName) + "  •  " + StoreL("Maks. 1.5 san", "Max 1.5s", "Maks. 1.5sn", "Макс. 1.5 сек", "Máx. 1.5s");
                     previewAct();
                 }
                 catch (Exception ex)
                 {
-                    ben.owner.ShowPs5Toast(StoreL("Səs dəyişdirilmədi", "Audio Copy Failed", "Ses değiştirilemedi", "Ошибка сохранения", "Error al guardar"), ex.Message, false);
+                    settings.owner.ShowPs5Toast(StoreL("Səs dəyişdirilmədi", "Audio Copy Failed", "Ses değiştirilemedi", "Ошибка сохранения", "Error al guardar"), ex.Message, false);
                 }
             }
 
-            public void bep()
+            public void ResetSound()
             {
                 setPath("");
-                ben.owner.SavePersonalizationSettings();
+                settings.owner.SavePersonalizationSettings();
                 cSub.Text = defaultSub;
                 previewAct();
             }
@@ -121,9 +121,9 @@ namespace LorvaRen
         /// The app-lock password modal: sets a first password, changes it after the current one is
         /// given, or removes it (isRemoveOnly), all through SetAppPassword and VerifyAppPassword.
         /// </summary>
-        private sealed class jc
+        private sealed class PasswordModalState
         {
-            public iv beq;
+            public SettingsDialogState settings;
             public bool isRemoveOnly;
             public bool hasPw;
             public Window pwDlg;
@@ -134,7 +134,7 @@ namespace LorvaRen
             public TextBlock pErr;
 
             // Adds a captioned password box to the modal and returns it.
-            public PasswordBox ber(string caption)
+            public PasswordBox AddPasswordField(string caption)
             {
                 pSp.Children.Add(new TextBlock { Text = caption, FontSize = 11, Foreground = new SolidColorBrush(Color.FromArgb(255, 134, 150, 178)), Margin = new Thickness(0, 0, 0, 4) });
                 PasswordBox pb = new PasswordBox { Height = 30, Background = new SolidColorBrush(Color.FromArgb(255, 9, 13, 22)), Foreground = Brushes.White, CaretBrush = Brushes.White, BorderBrush = new SolidColorBrush(Color.FromArgb(55, 255, 255, 255)), VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(8, 0, 8, 0), Margin = new Thickness(0, 0, 0, 10) };
@@ -142,14 +142,14 @@ namespace LorvaRen
                 return pb;
             }
 
-            public void bes()
+            public void Cancel()
             {
                 pwDlg.Close();
             }
 
-            public void bet()
+            public void Confirm()
             {
-                NexusWindow w = beq.owner;
+                NexusWindow w = settings.owner;
                 if (hasPw && !w.VerifyAppPassword(pbCur.Password)) { ShowError(StoreL("Cari şifrə yanlışdır", "Current password is wrong", "Mevcut şifre yanlış", "Неверный текущий пароль", "La contraseña actual es incorrecta")); return; }
                 if (isRemoveOnly) { w.SetAppPassword(""); pwDlg.Close(); return; }
                 if (string.IsNullOrEmpty(pbNew.Password)) { ShowError(StoreL("Yeni şifrəni yazın", "Enter a new password", "Yeni şifreyi yazın", "Введите новый пароль", "Escribe una nueva contraseña")); return; }
