@@ -248,8 +248,7 @@ namespace LorvaRen
                 string act;
                 if (host == null || !host.HardwareGamepadConnected) act = "";
                 else act = host.ConnectedPadLabel ?? "";
-                string acc = act;
-                ControllerBridge.SyncStandaloneControllerProfiles(baseDir, controllerProfiles, acc, forceOverwrite: true);
+                ControllerBridge.SyncStandaloneControllerProfiles(baseDir, controllerProfiles, act, forceOverwrite: true);
                 listeningSlot = -1;
                 listeningVisualIdx = -1;
                 refreshAllCaps();

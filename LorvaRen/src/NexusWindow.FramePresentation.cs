@@ -266,7 +266,6 @@ namespace LorvaRen
         {
             int w = rawW;
             int h = rawH;
-            int[] finalPixels = srcPixels;
 
             if (writeableBmp == null || writeableBmp.PixelWidth != w || writeableBmp.PixelHeight != h)
             {
@@ -276,7 +275,7 @@ namespace LorvaRen
 
             writeableBmp.Lock();
             int pixelCount = w * h;
-            fixed (int* pSrc = finalPixels)
+            fixed (int* pSrc = srcPixels)
             {
                 long* pSrc64 = (long*)pSrc;
                 long* pDest64 = (long*)writeableBmp.BackBuffer.ToPointer();

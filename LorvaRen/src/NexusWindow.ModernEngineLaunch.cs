@@ -379,9 +379,8 @@ namespace LorvaRen
                     }
                     var pendingHdGame = game;
                     ShowPs5Toast(autoSpec.Name, Loc.L("Mühərrik avtomatik endirilir... Bitən kimi oyun açılacaq", "Auto-downloading engine... Game will launch automatically", "Motor otomatik indiriliyor... Bitince oyun açılacak", "Автозагрузка движка... Игра запустится автоматически", "Descargando motor... El juego iniciará automáticamente"), isInfo: true);
-                    var installRoot = baseDir;
                     var autoSpecHd = autoSpec;
-                    EngineManager.InstallFromGitHubAsync(installRoot, autoSpecHd,
+                    EngineManager.InstallFromGitHubAsync(baseDir, autoSpecHd,
                         (pct, msg) => {
                             this.Dispatcher.BeginInvoke(new Action(() => {
                                 if (txtFooterFps != null) txtFooterFps.Text = autoSpecHd.Name + ": " + pct.ToString() + "%";

@@ -43,7 +43,7 @@ namespace LorvaRen
             // A null or undersized frame returns 0, and callers cannot tell that 0 from a real
             // hash.
             if (pixels == null || w <= 0 || h <= 0 || pixels.Length < w * h) return 0L;
-            long hash = unchecked((long)1469598103934665603L);
+            long hash = unchecked(1469598103934665603L);
             int y0 = h / 2;
             // At most about 24 rows and 32 columns are sampled. For example, with 240 rows
             // starting at row 120, the row step is (240-120)/24 = 5.
@@ -249,8 +249,7 @@ namespace LorvaRen
                     string seg = Regex.Unescape(m.Groups[1].Value);
                     sb.Append(seg);
                 }
-                string outText = sb.ToString().Trim();
-                return outText;
+                return sb.ToString().Trim();
             }
         }
     }
