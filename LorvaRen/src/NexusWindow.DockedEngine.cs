@@ -502,8 +502,8 @@ namespace LorvaRen
                 Int32 y = Math.Max(0, (Int32)Math.Round(pt.Y * dpiY));
                 // Width and height are clamped to at least 64 pixels, so a collapsed or
                 // not-yet-measured host never sizes the child to zero.
-                Int32 width = Math.Max(64, (Int32)Math.Round((double)cinemaViewportHost.ActualWidth * dpiX));
-                Int32 height = Math.Max(64, (Int32)Math.Round((double)cinemaViewportHost.ActualHeight * dpiY));
+                Int32 width = Math.Max(64, (Int32)Math.Round(cinemaViewportHost.ActualWidth * dpiX));
+                Int32 height = Math.Max(64, (Int32)Math.Round(cinemaViewportHost.ActualHeight * dpiY));
 
                 // SWP_NOZORDER | SWP_NOACTIVATE | SWP_FRAMECHANGED | SWP_SHOWWINDOW
                 Win32.SetWindowPos(dockedEngineHwnd, IntPtr.Zero, x, y, width, height, 0x0074u);
@@ -543,7 +543,7 @@ namespace LorvaRen
             ProcessStartInfo procStart = new ProcessStartInfo(exePath);
             procStart.WorkingDirectory = workDir;
             procStart.Arguments = args;
-            procStart.UseShellExecute = (false);
+            procStart.UseShellExecute = false;
             PlayBoxLog.Info("DOCK_START [" + engineBadge + "] exe=" + exePath + " args=" + args);
             try
             {
@@ -578,10 +578,9 @@ namespace LorvaRen
                         extAudioPendingDevice = false;
                     }
 
-                    GameEntry gBoost = game;
-                    if (gBoost != null)
+                    if (game != null)
                     {
-                        if (HdGameTweaksManager.Load(baseDir, gBoost.FilePath).AutoGameBoost)
+                        if (HdGameTweaksManager.Load(baseDir, game.FilePath).AutoGameBoost)
                         {
                             ThreadPool.QueueUserWorkItem(delegate {
                                 try { SystemOptimizer.RunQuickGameBoost(); } catch { }
@@ -614,7 +613,7 @@ namespace LorvaRen
                     rec = new GameStatRecord();
                     gameStats[statKey] = rec;
                 }
-                rec.LastPlayedUtcTicks = (DateTime.UtcNow.Ticks);
+                rec.LastPlayedUtcTicks = DateTime.UtcNow.Ticks;
                 game.LastPlayedUtc = rec.LastPlayedUtcTicks;
                 LibraryHelper.SaveStats(baseDir, gameStats);
             }
@@ -625,7 +624,7 @@ namespace LorvaRen
                 if (host.CaptureEngine != null) host.CaptureEngine.ClearReplayBuffer();
             }
             this.hdExplicitBezelEnabled = false;
-            this.inGameplayView = (true);
+            this.inGameplayView = true;
             SyncVSyncHook();
             
             // Native-mode and PS4 engines run in their own window, so the launcher minimizes out
