@@ -274,7 +274,7 @@ namespace LorvaRen
 
             // When the status query could not be loaded the buffer is assumed complete rather than
             // failing every call.
-            uint st = glCheckFramebufferStatus != null ? (uint)glCheckFramebufferStatus(GL_FRAMEBUFFER) : GL_FRAMEBUFFER_COMPLETE;
+            uint st = glCheckFramebufferStatus != null ? glCheckFramebufferStatus(GL_FRAMEBUFFER) : GL_FRAMEBUFFER_COMPLETE;
             // An incomplete buffer is released on failure, so a retry with any size rebuilds it.
             fboW = w; fboH = h;
             if (st != GL_FRAMEBUFFER_COMPLETE)

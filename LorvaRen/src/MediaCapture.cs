@@ -245,14 +245,14 @@ namespace LorvaRen
 
                 WriteFourCC(bw, "strf");
                 bw.Write((uint)40);
-                bw.Write((int)40);
+                bw.Write(40);
                 bw.Write(videoW);
                 bw.Write(videoH);
                 bw.Write((ushort)1);
                 bw.Write((ushort)24);
                 WriteFourCC(bw, "MJPG");
                 bw.Write((uint)(videoW * videoH * 3));
-                bw.Write((int)0); bw.Write((int)0); bw.Write((uint)0); bw.Write((uint)0);
+                bw.Write(0); bw.Write(0); bw.Write((uint)0); bw.Write((uint)0);
 
                 // The strl list is patched before hdrl, because it is nested inside hdrl and has
                 // to be closed first.
@@ -528,14 +528,14 @@ namespace LorvaRen
 
                     WriteFourCC(bw, "strf");
                     bw.Write(40);
-                    bw.Write((int)40);
+                    bw.Write(40);
                     bw.Write(videoW);
                     bw.Write(videoH);
                     bw.Write((ushort)1);
                     bw.Write((ushort)24);
                     WriteFourCC(bw, "MJPG");
                     bw.Write(videoW * videoH * 3);
-                    bw.Write((int)0); bw.Write((int)0); bw.Write(0); bw.Write(0);
+                    bw.Write(0); bw.Write(0); bw.Write(0); bw.Write(0);
 
                     PatchChunkSize(fs, bw, strlVidSizePos, strlVidDataStart);
 

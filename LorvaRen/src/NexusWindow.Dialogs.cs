@@ -567,7 +567,7 @@ namespace LorvaRen
             {
                 crtScanlineAlpha = (int)slAlpha.Value;
                 crtScanlineStep = (int)slStep.Value;
-                lblAlpha.Text = StoreL("Scanline gücü: ", "Scanline strength: ", "Scanline gücü: ", "Сила сканлайнов: ", "Intensidad: ") + (int)(crtScanlineAlpha * 100 / 255) + "%";
+                lblAlpha.Text = StoreL("Scanline gücü: ", "Scanline strength: ", "Scanline gücü: ", "Сила сканлайнов: ", "Intensidad: ") + (crtScanlineAlpha * 100 / 255) + "%";
                 lblStep.Text = StoreL("Xətt aralığı: ", "Line spacing: ", "Satır aralığı: ", "Шаг линий: ", "Separación: ") + crtScanlineStep + " px";
                 if (!crtEnabled) return;
                 if (IsHardwareEngineActive()) UpdateHdFxOverlay();

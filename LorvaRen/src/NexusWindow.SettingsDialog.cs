@@ -235,7 +235,7 @@ namespace LorvaRen
                 {
                     CornerRadius = new CornerRadius(10),
                     Background = new LinearGradientBrush(Color.FromArgb(255, 19, 25, 38), Color.FromArgb(255, 14, 19, 30), new Point(0, 0), new Point(0, 1)),
-                    BorderBrush = new SolidColorBrush(Color.FromArgb((byte)44, 255, 255, 255)),
+                    BorderBrush = new SolidColorBrush(Color.FromArgb(44, 255, 255, 255)),
                     BorderThickness = new Thickness(1),
                     Padding = new Thickness(15, 10, 15, 10),
                     Margin = new Thickness(0, 0, 4, 8)
@@ -284,7 +284,7 @@ namespace LorvaRen
                 {
                     CornerRadius = new CornerRadius(10),
                     Background = new LinearGradientBrush(Color.FromArgb(255, 19, 25, 38), Color.FromArgb(255, 14, 19, 30), new Point(0, 0), new Point(0, 1)),
-                    BorderBrush = new SolidColorBrush(Color.FromArgb((byte)44, 255, 255, 255)),
+                    BorderBrush = new SolidColorBrush(Color.FromArgb(44, 255, 255, 255)),
                     BorderThickness = new Thickness(1),
                     Padding = new Thickness(15, 10, 15, 10),
                     Margin = new Thickness(0, 0, 4, 8)
@@ -414,7 +414,7 @@ namespace LorvaRen
             {
                 CornerRadius = new CornerRadius(10),
                 Background = new LinearGradientBrush(Color.FromArgb(255, 19, 25, 38), Color.FromArgb(255, 14, 19, 30), new Point(0, 0), new Point(0, 1)),
-                BorderBrush = new SolidColorBrush(Color.FromArgb((byte)44, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(44, 255, 255, 255)),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(15, 10, 15, 10),
                 Margin = new Thickness(0, 0, 4, 8)
@@ -492,7 +492,7 @@ namespace LorvaRen
             {
                 CornerRadius = new CornerRadius(10),
                 Background = new LinearGradientBrush(Color.FromArgb(255, 19, 25, 38), Color.FromArgb(255, 14, 19, 30), new Point(0, 0), new Point(0, 1)),
-                BorderBrush = new SolidColorBrush(Color.FromArgb((byte)44, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(44, 255, 255, 255)),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(15, 10, 15, 10),
                 Margin = new Thickness(0, 0, 4, 8)
@@ -545,7 +545,7 @@ namespace LorvaRen
             {
                 CornerRadius = new CornerRadius(10),
                 Background = new LinearGradientBrush(Color.FromArgb(255, 19, 25, 38), Color.FromArgb(255, 14, 19, 30), new Point(0, 0), new Point(0, 1)),
-                BorderBrush = new SolidColorBrush(Color.FromArgb((byte)44, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(44, 255, 255, 255)),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(15, 10, 15, 10),
                 Margin = new Thickness(0, 0, 4, 8)
@@ -611,7 +611,7 @@ namespace LorvaRen
                 {
                     CornerRadius = new CornerRadius(10),
                     Background = new LinearGradientBrush(Color.FromArgb(255, 19, 25, 38), Color.FromArgb(255, 14, 19, 30), new Point(0, 0), new Point(0, 1)),
-                    BorderBrush = new SolidColorBrush(Color.FromArgb((byte)44, 255, 255, 255)),
+                    BorderBrush = new SolidColorBrush(Color.FromArgb(44, 255, 255, 255)),
                     BorderThickness = new Thickness(1),
                     Padding = new Thickness(15, 10, 15, 10),
                     Margin = new Thickness(0, 0, 4, 8)
@@ -691,7 +691,7 @@ namespace LorvaRen
             {
                 CornerRadius = new CornerRadius(10),
                 Background = new LinearGradientBrush(Color.FromArgb(255, 19, 25, 38), Color.FromArgb(255, 14, 19, 30), new Point(0, 0), new Point(0, 1)),
-                BorderBrush = new SolidColorBrush(Color.FromArgb((byte)44, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(44, 255, 255, 255)),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(15, 10, 15, 10),
                 Margin = new Thickness(0, 0, 4, 8)
@@ -714,7 +714,7 @@ namespace LorvaRen
             Action paintSwatches = () => {
                 for (int i = 0; i < swRings.Count && i < presets.Length; i++) {
                     bool isActive = string.IsNullOrWhiteSpace(customAccentHex) && presets[i].Item1 == accentPreset;
-                    swRings[i].BorderBrush = isActive ? (Brush)Brushes.White : Brushes.Transparent;
+                    swRings[i].BorderBrush = isActive ? Brushes.White : Brushes.Transparent;
                 }
             };
             foreach (var preset in presets)
@@ -815,7 +815,7 @@ namespace LorvaRen
             var dnOuterBorder = new Border {
                 CornerRadius = new CornerRadius(10),
                 Background = new LinearGradientBrush(Color.FromArgb(255, 19, 25, 38), Color.FromArgb(255, 14, 19, 30), new Point(0, 0), new Point(0, 1)),
-                BorderBrush = new SolidColorBrush(Color.FromArgb((byte)44, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(44, 255, 255, 255)),
                 BorderThickness = new Thickness(1), Padding = new Thickness(15, 10, 15, 10), Margin = new Thickness(0, 0, 4, 8)
             };
             var nameDock = new DockPanel();
@@ -856,7 +856,7 @@ namespace LorvaRen
             {
                 CornerRadius = new CornerRadius(10),
                 Background = new LinearGradientBrush(Color.FromArgb(255, 19, 25, 38), Color.FromArgb(255, 14, 19, 30), new Point(0, 0), new Point(0, 1)),
-                BorderBrush = new SolidColorBrush(Color.FromArgb((byte)44, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(44, 255, 255, 255)),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(15, 10, 15, 10),
                 Margin = new Thickness(0, 0, 4, 8)
@@ -937,7 +937,7 @@ namespace LorvaRen
             {
                 CornerRadius = new CornerRadius(10),
                 Background = new LinearGradientBrush(Color.FromArgb(255, 19, 25, 38), Color.FromArgb(255, 14, 19, 30), new Point(0, 0), new Point(0, 1)),
-                BorderBrush = new SolidColorBrush(Color.FromArgb((byte)44, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(44, 255, 255, 255)),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(15, 10, 15, 10),
                 Margin = new Thickness(0, 0, 4, 8)
@@ -1006,7 +1006,7 @@ namespace LorvaRen
             {
                 CornerRadius = new CornerRadius(10),
                 Background = new LinearGradientBrush(Color.FromArgb(255, 19, 25, 38), Color.FromArgb(255, 14, 19, 30), new Point(0, 0), new Point(0, 1)),
-                BorderBrush = new SolidColorBrush(Color.FromArgb((byte)44, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(44, 255, 255, 255)),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(15, 10, 15, 10),
                 Margin = new Thickness(0, 0, 4, 8)
@@ -1083,7 +1083,7 @@ namespace LorvaRen
             {
                 CornerRadius = new CornerRadius(10),
                 Background = new LinearGradientBrush(Color.FromArgb(255, 19, 25, 38), Color.FromArgb(255, 14, 19, 30), new Point(0, 0), new Point(0, 1)),
-                BorderBrush = new SolidColorBrush(Color.FromArgb((byte)44, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(44, 255, 255, 255)),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(15, 10, 15, 10),
                 Margin = new Thickness(0, 0, 4, 8)

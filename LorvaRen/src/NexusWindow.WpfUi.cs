@@ -422,7 +422,7 @@ namespace LorvaRen
                     Text = string.IsNullOrEmpty(playtimeStr)
                         ? game.Genre
                         : game.Genre + "  •  " + playtimeStr,
-                    Foreground = (Brush)BrushInkSecondary,
+                    Foreground = BrushInkSecondary,
                     FontSize = 11.5,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 });
@@ -512,7 +512,7 @@ namespace LorvaRen
                 stack.Children.Add(new TextBlock
                 {
                     Text = Loc.T("Empty_Sub"),
-                    Foreground = (Brush)BrushInkSecondary,
+                    Foreground = BrushInkSecondary,
                     FontSize = 13,
                     TextWrapping = TextWrapping.Wrap
                 });

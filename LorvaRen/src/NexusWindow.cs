@@ -486,7 +486,7 @@ namespace LorvaRen
                 Margin = new Thickness(0, 18, 0, 18),
                 CornerRadius = new CornerRadius(2),
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
-                Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(220, (byte)0, (byte)195, (byte)227))
+                Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(220, 0, 195, 227))
             });
             showcaseInternalGrid.Children.Add(new Border
             {
@@ -584,8 +584,8 @@ namespace LorvaRen
             };
 
             LinearGradientBrush monitorRimBrush = new LinearGradientBrush(
-                System.Windows.Media.Color.FromArgb(235, (byte)0, (byte)195, (byte)227),
-                System.Windows.Media.Color.FromArgb(235, (byte)255, (byte)0, (byte)0),
+                System.Windows.Media.Color.FromArgb(235, 0, 195, 227),
+                System.Windows.Media.Color.FromArgb(235, 255, 0, 0),
                 new System.Windows.Point(0, 0), new System.Windows.Point(1, 1));
 
             this.showcaseMonitorBezel = new Border
@@ -616,7 +616,7 @@ namespace LorvaRen
 
             this.showcaseFallbackBox = new StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Visibility = Visibility.Collapsed, Margin = new Thickness(24) };
             this.txtFallbackTag = new TextBlock { FontFamily = this.FontDisplay, FontSize = 13, FontWeight = FontWeights.Bold, Foreground = new System.Windows.Media.SolidColorBrush(this.SwitchFocus), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 6) };
-            this.txtFallbackTitle = new TextBlock { FontFamily = this.FontDisplay, FontSize = 24, FontWeight = FontWeights.Bold, Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(220, (byte)240, (byte)245, (byte)255)), TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, MaxWidth = 360 };
+            this.txtFallbackTitle = new TextBlock { FontFamily = this.FontDisplay, FontSize = 24, FontWeight = FontWeights.Bold, Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(220, 240, 245, 255)), TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, MaxWidth = 360 };
             this.showcaseFallbackBox.Children.Add(this.txtFallbackTag);
             this.showcaseFallbackBox.Children.Add(this.txtFallbackTitle);
 
@@ -626,9 +626,9 @@ namespace LorvaRen
                 CornerRadius = new CornerRadius(10),
                 Background = new LinearGradientBrush(new GradientStopCollection
                 {
-                    new GradientStop(System.Windows.Media.Color.FromArgb(14, (byte)255, (byte)255, (byte)255), 0.0),
-                    new GradientStop(System.Windows.Media.Color.FromArgb(0, (byte)255, (byte)255, (byte)255), 0.35),
-                    new GradientStop(System.Windows.Media.Color.FromArgb(0, (byte)255, (byte)255, (byte)255), 1.0)
+                    new GradientStop(System.Windows.Media.Color.FromArgb(14, 255, 255, 255), 0.0),
+                    new GradientStop(System.Windows.Media.Color.FromArgb(0, 255, 255, 255), 0.35),
+                    new GradientStop(System.Windows.Media.Color.FromArgb(0, 255, 255, 255), 1.0)
                 }, new System.Windows.Point(0, 0), new System.Windows.Point(0.85, 0.95))
             };
 
@@ -660,7 +660,7 @@ namespace LorvaRen
                 Margin = new Thickness(0, 0, 10, 10),
                 Padding = new Thickness(10, 4, 10, 4),
                 CornerRadius = new CornerRadius(12),
-                Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(220, (byte)255, (byte)0, (byte)0)),
+                Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(220, 255, 0, 0)),
                 Child = new TextBlock { FontFamily = this.FontDisplay, Text = "▶ START", FontSize = 11, FontWeight = FontWeights.Bold, Foreground = Brushes.White }
             };
             monitorScreenContent.Children.Add(innerStartHint);
@@ -976,7 +976,7 @@ namespace LorvaRen
                 Visibility = Visibility.Hidden
             };
             this.scrubberTrackCanvas = new Canvas { Background = Brushes.Transparent };
-            this.scrubberThumb = new Border { Height = 4, Width = 100, CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, (byte)58, (byte)69, (byte)90)) };
+            this.scrubberThumb = new Border { Height = 4, Width = 100, CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 58, 69, 90)) };
             this.scrubberTrackCanvas.Children.Add(this.scrubberThumb);
 
             this.scrubberTrackCanvas.SizeChanged += new SizeChangedEventHandler(delegate (object s, SizeChangedEventArgs e) { this.UpdateConsoleScrubberThumb(); });
