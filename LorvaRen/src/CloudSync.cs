@@ -116,7 +116,14 @@ namespace LorvaRen
         /// versioned snapshot under saves\snapshots\. Only the newest maxKeep are kept.</summary>
         public static string CreateVersionSnapshot(string baseDir, int maxKeep = 8)
         {
-            lastSnapshotFailed = false;
+            return CreateVersionSnapshot(baseDir, maxKeep, out _);
+        }
+
+        // failed tells a snapshot that could not be written from one with nothing to save; both
+        // return "".
+        private static string CreateVersionSnapshot(string baseDir, int maxKeep, out bool failed)
+        {
+            failed = false;
             string zip = "";
             try
             {
@@ -181,15 +188,11 @@ namespace LorvaRen
             }
             catch
             {
-                lastSnapshotFailed = true;
+                failed = true;
                 if (zip.Length > 0) { try { File.Delete(zip); } catch { } }
                 return "";
             }
         }
-
-        // Set when the last CreateVersionSnapshot call failed, as opposed to having nothing to save.
-        [ThreadStatic]
-        private static bool lastSnapshotFailed;
 
         public static List<SaveSnapshotInfo> ListSnapshots(string baseDir)
         {
@@ -263,8 +266,8 @@ namespace LorvaRen
             try
             {
                 // Rollback point first.
-                CreateVersionSnapshot(baseDir, 8);
-                if (lastSnapshotFailed) return false;
+                CreateVersionSnapshot(baseDir, 8, out bool snapshotFailed);
+                if (snapshotFailed) return false;
 
                 string localDir = Path.Combine(baseDir, "saves");
                 string cloudDir = CloudSavesDir(cloudRoot);
