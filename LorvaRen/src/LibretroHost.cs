@@ -725,14 +725,10 @@ namespace LorvaRen
                             }
                             else if (!p2)
                             {
-                                bool lockPadSameAsXpad = (ConnectedPadLabel == "XInput Pad 1") && !isSony;
-                                if (!lockPadSameAsXpad)
-                                {
-                                    p2 = true;
-                                    HardwareGamepad2Connected = true;
-                                    ConnectedPad2Label = padDisplayName + " (P2)";
-                                    break;
-                                }
+                                p2 = true;
+                                HardwareGamepad2Connected = true;
+                                ConnectedPad2Label = padDisplayName + " (P2)";
+                                break;
                             }
                         }
                     }

@@ -30,7 +30,7 @@ namespace LorvaRen
                 // Title CUSA00223 is redirected to the CUSA00004 folder, but only when that folder
                 // exists; otherwise it falls through to the generic title lookup.
                 if (string.Equals(titleId, "CUSA00223", StringComparison.OrdinalIgnoreCase) && Directory.Exists(Path.Combine(ps4Root, "CUSA00004"))) return Path.Combine(ps4Root, "CUSA00004");
-                if (!string.IsNullOrEmpty(titleId) && Directory.Exists(Path.Combine(ps4Root, titleId))) return Path.Combine(ps4Root, titleId);
+                if (Directory.Exists(Path.Combine(ps4Root, titleId))) return Path.Combine(ps4Root, titleId);
                 // Falls back to the whole savedata root, so a snapshot or restore then covers
                 // every title's saves, not just this game's.
                 if (Directory.Exists(ps4Root)) return ps4Root;
